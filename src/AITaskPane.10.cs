@@ -1,0 +1,301 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Office.Interop.Outlook;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
+using Outlook = Microsoft.Office.Interop.Outlook;
+using OutlookApplication = Microsoft.Office.Interop.Outlook.Application;
+using Point = System.Drawing.Point;
+
+namespace OutlookAIAssistant
+{
+    public partial class AITaskPane : UserControl
+    {
+        /// <summary>
+        /// Holt eine Nachricht aus dem Archiv und öffnet sie, beantwortet oder leitet sie weiter.
+        /// </summary>
+        private async Task ArchivAktionAsync(string modus)
+        {
+            JObject antwort;
+            string fehler2;
+
+            JArray orte = aktuellerTreffer?["locations"] as JArray;
+
+            if (orte == null || orte.Count == 0)
+                return;
+
+            // The action buttons stay disabled until the result has been reported.
+            btnOpen.Enabled = btnReplyTo.Enabled = btnFwd.Enabled = false;
+            balken.Value = 0;
+            balken.Visible = true;
+            lblStatusDlg.Text = L("Nachricht wird geholt…", "Fetching message…");
+            ArchivSpur($"Serveranfrage beginnt ({modus})");
+
+            // Only the first location of the hit is used. A missing uid or uidvalidity is sent as
+            // 0. The raw message is requested only for "oeffnen", attachments only for
+            // "weiterleiten".
+            JObject ziel = new JObject
+            {
+                ["folder"] = orte[0]["folder"]?.ToString(),
+                ["uid"] = (long)(orte[0]["uid"] ?? 0),
+                ["uidvalidity"] = (long)(orte[0]["uidvalidity"] ?? 0),
+                ["raw"] = (modus == "oeffnen"),
+                ["with_attachments"] = (modus == "weiterleiten")
+            };
+
+            (antwort, fehler2) = await ArchivePostAsync("message", ziel, fortschrittAnzeigen);
+            ArchivSpur("Serveranfrage beendet, Fehler: " + (fehler2 ?? "keiner"));
+            AufBedienfaden(() => { balken.Visible = false; });
+
+            // On a failed fetch the buttons disabled above are not re-enabled here;
+            // ArchiveMeldenOderNachrichtAnzeigen is called with false in place of that.
+            if (antwort == null)
+            {
+                AufBedienfaden(() => { ArchiveMeldenOderNachrichtAnzeigen(false); });
+                return;
+            }
+
+            // The AI choice is read on the UI thread at the moment of the request and travels with
+            // the response, so a later change to the checkbox does not affect this action.
+            antwort["_mit_ki"] = VomBedienfaden(() => chkKI.Checked);
+            await ArchivMailOeffnen(antwort, modus, form);
+            ArchivSpur("Aktion abgeschlossen");
+            AufBedienfaden(() => { ArchiveMeldenOderNachrichtAnzeigen(true); });
+        }
+
+        /// <summary>
+        /// Stellt eine Frage an das Archiv und lässt die gefundenen Nachrichten auswerten.
+        /// </summary>
+        private async Task FrageStellenAsync(Action<string> meldung)
+        {
+            string frage = VomBedienfaden(() => txtFrage.Text.Trim());
+
+            if (frage.Length == 0)
+            {
+                meldung(L("Bitte eine Frage eingeben.", "Please enter a question."));
+                return;
+            }
+
+            if (!VomBedienfaden(() => chkKI.Checked))
+            {
+                MeldungVorn(L("Für eine Frage an das Archiv muss „mit KI behandeln“ eingeschaltet sein.", "To ask the archive, “use AI” must be switched on."),
+                    L("Mailarchiv", "Mail archive"));
+                return;
+            }
+
+            AufBedienfaden(() =>
+            {
+                btnFrage.Enabled = false;
+                lblStatusDlg.ForeColor = Color.FromArgb(90, 90, 90);
+                lblStatusDlg.Font = new Font("Segoe UI", 8f, FontStyle.Regular);
+                balken.Style = ProgressBarStyle.Marquee;
+                balken.Visible = true;
+            });
+
+            try
+            {
+                // Liegt noch keine Trefferliste vor, wird zuerst gesucht.
+                if (VomBedienfaden(() => liste.Items.Count) == 0)
+                {
+                    // Search terms are derived from the question only when the query box is empty,
+                    // so terms the user typed are never overwritten.
+                    if (VomBedienfaden(() => txtQuery.Text.Trim().Length) == 0)
+                    {
+                        meldung(L("Suchbegriffe werden abgeleitet…", "Deriving search terms…"));
+                        string datenBegriffe = await ArchivSuchbegriffeAsync(frage);
+
+                        // Without derived terms no search is started, because an empty query would
+                        // not narrow the archive.
+                        if (string.IsNullOrWhiteSpace(datenBegriffe))
+                        {
+                            meldung(L("Es ließen sich keine Suchbegriffe ableiten. Bitte selbst suchen.", "No search terms could be derived. Please search manually."));
+                            return;
+                        }
+
+                        AufBedienfaden(() => { txtQuery.Text = datenBegriffe; });
+                        ArchivSpur($"Frage: '{frage}' -> abgeleitete Suchbegriffe: '{datenBegriffe}'");
+                    }
+
+                    meldung(L("Archiv wird durchsucht…", "Searching the archive…"));
+                    await suchen(false);
+
+                    // The count is read again after the search, since suchen fills the list on the
+                    // UI thread.
+                    int ergebnisse = VomBedienfaden(() => liste.Items.Count);
+                    if (ergebnisse == 0)
+                    {
+                        meldung(L("Keine passenden Nachrichten gefunden.", "No matching messages found."));
+                        return;
+                    }
+                }
+
+                bool vollAnzahl = VomBedienfaden(() => chkVolltexte.Checked);
+                // With "Volltexte" off, wieviele is 0, so the loop below adds nothing, orte stays
+                // empty and no server request for messages is made; the model then gets only the
+                // total count and month distribution. With it on, at most ARCHIV_FRAGE_MAILS hits
+                // are taken, e.g. 40 hits and a limit of 10 give 10.
+                int wieviele = vollAnzahl ? Math.Min(ARCHIV_FRAGE_MAILS, VomBedienfaden(() => liste.Items.Count)) : 0;
+
+                meldung(wieviele > 0
+                    ? string.Format(L("{0} Nachrichten werden geholt…", "Fetching {0} messages…"), wieviele)
+                    : L("Trefferliste wird ausgewertet…", "Evaluating the result list…"));
+
+                JArray orte = new JArray();
+                JArray eckdaten = new JArray();
+                // Jede Nachricht einmal auslesen: Eckdaten und — auf Wunsch — Volltext zusammen.
+                AufBedienfaden(() =>
+                {
+                    // All access to liste and its Tag objects happens inside this UI-thread block,
+                    // because the items belong to the control.
+                    for (int i = 0; i < wieviele; i++)
+                    {
+                        JObject qu = liste.Items[i].Tag as JObject;
+                        if (qu == null) continue;
+
+                        var loc = new JObject
+                        {
+                            ["folder"] = qu["folder"]?.ToString() ?? "",
+                            ["uid"] = (long)(qu["uid"] ?? 0L),
+                            ["uidvalidity"] = (long)(qu["uidvalidity"] ?? 0L)
+                        };
+                        orte.Add(loc);
+
+                        // Fehlt die Lesebestätigung im Arbeitsspeicher, aus der Datenbank holen.
+                        if (string.IsNullOrEmpty(qu["read_receipt"]?.ToString()) && PruefeDatenbank())
+                        {
+                            try
+                            {
+                                // entry_id takes precedence; eid is only tried when entry_id is
+                                // missing, unparsable or not positive.
+                                int eid = 0;
+                                JToken et = qu["entry_id"];
+                                if (et != null) int.TryParse(et.ToString(), out eid);
+                                if (eid <= 0) int.TryParse(qu["eid"]?.ToString(), out eid);
+
+                                if (eid > 0)
+                                {
+                                    int kid = datenbank.Kontonummer(suchKonto.Text) ?? 0;
+                                    int dbid = datenbank.ZentrumID(kid, eid);
+                                    if (dbid > 0)
+                                    {
+                                        Outlook.MailItem zent = (Outlook.MailItem)application.Session.GetItemFromID(datenbank.EntryIDAusID(dbid) ?? "", datenbank.StoreIDAusID(dbid));
+                                        {
+                                            int kk;
+                                            if (int.TryParse(qu["konto"]?.ToString() ?? "", out kk))
+                                            {
+                                                datenbank.GemeldeteLesebestaetigungenSchreiben(kk, eid, datenbank.GemeldeteLesebestaetigungen(zent));
+                                                JArray gm = datenbank.GemeldeteLesebestaetigungenLesen(kk, eid);
+                                                // Entries are joined with ";" as "source sender am
+                                                // date [status]", with the date and status parts
+                                                // left out when absent.
+                                                if (gm != null) qu["read_receipt"] = string.Join(";", from mm in gm.Children() select mm["quelle"]?.ToString() + " " + mm["von"]?.ToString() + (mm["am"] != null ? " am " + mm["am"]?.ToString() : "") + (mm["status"] != null ? " [" + mm["status"]?.ToString() + "]" : ""));
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                            catch
+                            {
+                            }
+                        }
+
+                        var mail = new JObject();
+                        foreach (string f in new[] { "message_id", "subject", "from", "to", "cc", "date", "folder", "list_unsubscribe", "auto", "direction", "body", "read_receipt", "tags" })
+                            if (qu[f] != null) mail[f] = qu[f];
+
+                        mail["uid"] = qu["uid"];
+                        mail["uidvalidity"] = qu["uidvalidity"];
+                        // With full texts requested, the header data is passed to TexteAnhaengen
+                        // together with the current eckdaten count instead of being added here, so
+                        // each message is read once.
+                        if (vollAnzahl) TexteAnhaengen(mail, eckdaten.Count);
+                        else eckdaten.Add(mail);
+                    }
+                });
+
+                JArray nachrichten = new JArray();
+                if (orte.Count > 0)
+                {
+                    // Inhalte vom Server holen.
+                    (JObject antwort, string fehlerAbfrage) = await ArchivePostAsync("messages", new JObject
+                    {
+                        ["orte"] = orte,
+                        ["max_zeichen"] = 4000
+                    }, null);
+
+                    if (antwort == null)
+                    {
+                        meldung(L("Nachrichten konnten nicht geholt werden: ", "Messages could not be fetched: ") + fehlerAbfrage);
+                        return;
+                    }
+
+                    // A response without a "messages" array counts as an empty result rather than
+                    // an error.
+                    nachrichten = antwort["messages"] as JArray ?? new JArray();
+                }
+
+                meldung(L("Claude wertet aus…", "Claude is analysing…"));
+                string antwortText = await ArchivFrageStellenAsync(frage, nachrichten, eckdaten, letzteGesamtzahl, letzteMonatsverteilung);
+                ArchivSpur("Frage beantwortet, Anzeige beginnt");
+                AufBedienfaden(() => { FrageAntwortAnzeigen(frage, antwortText, nachrichten); });
+                ArchivSpur("Anzeige fertig");
+            }
+            finally
+            {
+                // Runs on every exit, including the early returns, so the question button and
+                // progress bar are always restored.
+                AufBedienfaden(() =>
+                {
+                    btnFrage.Enabled = true;
+                    balken.Visible = false;
+                    balken.Style = ProgressBarStyle.Continuous;
+                });
+                ArchivSpur("Frage abgeschlossen");
+            }
+        }
+
+        /// <summary>
+        /// Knopf „Frage an das Archiv“.
+        /// </summary>
+        private async void btnFrage_Click(object sender, EventArgs e)
+        {
+            await SicherAusfuehren("Frage an das Archiv", async () => await FrageStellenAsync(ArchiveMelden));
+        }
+
+        /// <summary>
+        /// Eingabetaste im Fragefeld stellt die Frage an das Archiv.
+        /// </summary>
+        private async void txtFrage_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode != Keys.Return)
+                return;
+
+            // Suppressing the key press keeps the Return key from also being handled by the text
+            // box.
+            e.SuppressKeyPress = true;
+            await SicherAusfuehren("Frage an das Archiv", async () => await FrageStellenAsync(ArchiveMelden));
+        }
+
+        private async void btnOpen_Click(object sender, EventArgs e)
+        {
+            await SicherAusfuehren("Mail öffnen", () => ArchivAktionAsync("oeffnen"));
+        }
+
+        private async void btnReplyTo_Click(object sender, EventArgs e)
+        {
+            await SicherAusfuehren("Antwort schreiben", () => ArchivAktionAsync("antwort"));
+        }
+
+        private async void btnFwd_Click(object sender, EventArgs e)
+        {
+            await SicherAusfuehren("Weiterleiten", () => ArchivAktionAsync("weiterleiten"));
+        }
+    }
+}
