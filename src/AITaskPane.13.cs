@@ -149,7 +149,7 @@ namespace OutlookAIAssistant
                     lblStatus.Text = routingLabel;
                     MessageBox.Show(feedback, "Coaching");
                 }));
-                RefreshUsageDisplay();
+                RefreshUsageDisplayAsync();
             }
             catch (Exception ex)
             {

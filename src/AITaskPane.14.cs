@@ -236,7 +236,7 @@ namespace OutlookAIAssistant
                     txtResult.Text = string.Join("\r\n\r\n", replies.Select((r, i) => (i + 1) + ". " + r));
                     lblStatus.Text = L("Fertig.", "Done.") + (routingLabel == null ? "" : " " + routingLabel);
                 }));
-                RefreshUsageDisplay();
+                RefreshUsageDisplayAsync();
             }
             catch (Exception ex)
             {
@@ -347,6 +347,14 @@ namespace OutlookAIAssistant
         // ----------------------------------------------------------------
         // Anhang lesen
         // ----------------------------------------------------------------
+        // Nach erfolgreichem Lesen: Ergebnis in normaler Farbe von oben zeigen.
+        private void FinalizeLocalModel()
+        {
+            txtResult.ForeColor = SystemColors.WindowText;
+            txtResult.SelectionStart = 0;
+            txtResult.ScrollToCaret();
+        }
+
         private async void btnAttachmentRead_Click(object sender, EventArgs e)
         {
             if (!CheckApiKey()) return;
@@ -385,7 +393,7 @@ namespace OutlookAIAssistant
                 System.IO.Directory.CreateDirectory(tempDir);
                 selected.SaveAsFile(tempPath);
                 // FinalizeLocalModel is only called when reading reported success.
-                if (await ReadAttachmentAsync(tempPath, selected.FileName, ext)) this.Invoke(new Action(FinalizeLocalModel));
+                if (await SummarizeAttachment(tempPath, ext, selected.FileName)) this.Invoke(new Action(FinalizeLocalModel));
             }
             catch (Exception ex) { this.Invoke(new Action(() => { txtResult.ForeColor = Color.FromArgb(180, 0, 0); txtResult.Text = L("Fehler beim Lesen: ", "Error reading file: ") + ex.Message; lblStatus.Text = L("Fehler.", "Error."); })); }
             finally

@@ -10,6 +10,17 @@ namespace OutlookAIAssistant
 {
     public partial class AITaskPane : UserControl
     {
+        // Verbrauchsanzeige als Zusatz zur Statuszeile.
+        private string UsageInfo() => string.IsNullOrEmpty(lblUsage.Text) ? "" : "  " + lblUsage.Text;
+
+        // Den verbesserten Text an die Stelle der Auswahl setzen und ihn markiert lassen.
+        private static void PasteWordInMail(string text, WordInterop.Application wordApp, WordInterop.Range bereich)
+        {
+            int anfang = bereich.Start;
+            bereich.Text = text;
+            wordApp.Selection.SetRange(anfang, anfang + text.Length);
+        }
+
         private async void ImproveSelectionAsync()
         {
             if (!CheckApiKey()) return;
@@ -158,7 +169,7 @@ namespace OutlookAIAssistant
                         }));
                         // Called after the paste has been posted, so the usage display reflects
                         // this request.
-                        RefreshUsageDisplay();
+                        RefreshUsageDisplayAsync();
                     }
                     catch (Exception ex)
                     {

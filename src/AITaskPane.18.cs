@@ -96,7 +96,7 @@ namespace OutlookAIAssistant
                 // The short delay gives the usage endpoint time to record this request before the
                 // display is refreshed.
                 await Task.Delay(800);
-                RefreshUsageDisplay();
+                RefreshUsageDisplayAsync();
                 return true;
             }
             catch (Exception ex)
@@ -144,6 +144,9 @@ namespace OutlookAIAssistant
             if (text.Length > 10000) text = text.Substring(0, 10000) + "\n[...]";
             return await CallClaudeStreaming($"Fasse den Text-Anhang '{fileName}' zusammen. Antworte in der Sprache des Dokuments. Kein Markdown.\n\n{text}");
         }
+
+        // Hinweis auf das aufgebrauchte Monatslimit nur einmal je Sitzung.
+        private bool _monthlyAlertFired;
 
         private async void RefreshUsageDisplayAsync()
         {
@@ -360,7 +363,7 @@ namespace OutlookAIAssistant
                         + (!string.IsNullOrEmpty(translateRoutingLabel) ? $"  ({translateRoutingLabel})" : "")
                         + " — klicke '🌐 Übersetzung anzeigen' zum Anzeigen.";
                 }));
-                RefreshUsageDisplay();
+                RefreshUsageDisplayAsync();
             }
             catch (Exception ex)
             {

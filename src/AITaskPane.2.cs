@@ -396,6 +396,39 @@ namespace OutlookAIAssistant
             return text.Trim();
         }
 
+        // Mailtext für Prompts: HTML als Klartext, sonst der Text, gekürzt.
+        private string CleanMailBody(MailItem mail)
+        {
+            string html = mail.HTMLBody ?? "";
+            return TrimBody(string.IsNullOrEmpty(html) ? (mail.Body ?? "") : HtmlToPlainText(html));
+        }
+
+        // Anfrage ohne Streaming; liefert den Antworttext oder null (Fehler steht dann in lblStatus).
+        private async System.Threading.Tasks.Task<string> CallClaudeAsync(string prompt)
+        {
+            try
+            {
+                var req = CreateClaudeRequest(JsonConvert.SerializeObject(new { model = ThisAddIn.ClaudeModel, max_tokens = 4096, messages = new[] { new { role = "user", content = prompt } } }));
+                var resp = await _http.SendAsync(req);
+                string body = await resp.Content.ReadAsStringAsync();
+                if (!resp.IsSuccessStatusCode) { lblStatus.Text = BuildApiErrorMessage(resp, body); return null; }
+                RefreshUsageDisplayAsync();
+                return ExtractClaudeText(Newtonsoft.Json.Linq.JObject.Parse(body));
+            }
+            catch (System.Exception ex) { lblStatus.Text = L("Fehler: ", "Error: ") + (ex.InnerException?.Message ?? ex.Message); return null; }
+        }
+
+        // Adressen im eingesetzten Text als Links setzen.
+        private static void LinkifyDocument(Word.Document wordDoc, string text)
+        {
+            foreach (Match m in Regex.Matches(text ?? "", @"https?://[^\s<>""]+"))
+            {
+                Word.Range bereich = wordDoc.Content;
+                bereich.Find.Text = m.Value;
+                if (bereich.Find.Execute()) wordDoc.Hyperlinks.Add(bereich, m.Value);
+            }
+        }
+
         private bool CheckApiKey()
         {
             if (!string.IsNullOrEmpty(ThisAddIn.ClaudeApiKey))
@@ -645,7 +678,7 @@ namespace OutlookAIAssistant
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OutlookAIAssistant", "invoice_keywords.json"); }
         }
 
-        private List<(string, bool)> LoadInvoiceKeywords()
+        private List<(string Word, bool Enabled)> LoadInvoiceKeywords()
         {
             try
             {

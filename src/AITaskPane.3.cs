@@ -332,7 +332,7 @@ namespace OutlookAIAssistant
                     lblStatus.Text = string.IsNullOrEmpty(ThisAddIn.ClaudeApiKey)
                         ? L("⚠ Bitte Lizenzschlüssel eingeben!", "⚠ Please enter a license key!")
                         : L("Einstellungen gespeichert.", "Settings saved.");
-                    RefreshUsageDisplay();
+                    RefreshUsageDisplayAsync();
                 }
             }
         }
@@ -341,7 +341,7 @@ namespace OutlookAIAssistant
         /// Nothing starts without a valid key and an open mail. ResetMode runs before the reply is
         /// generated.
         /// </summary>
-        async void BtnReply_Click(object sender, EventArgs e) { if (!CheckApiKey()) return; Outlook.MailItem mail = GetCurrentMail(); if (mail == null) return; ResetMode(); await AntwortSchreibenAsync(mail); }
+        async void BtnReply_Click(object sender, EventArgs e) { if (!CheckApiKey()) return; Outlook.MailItem mail = GetCurrentMail(); if (mail == null) return; ResetMode(); await AntwortSchreibenAsync(mail, null, null, null, null, null, false); }
 
         (string name, string hinweis) ShowNamePromptDialog()
         {

@@ -32,7 +32,7 @@ namespace OutlookAIAssistant
                 {
                     // A copy of the loop variable so each click handler keeps its own index.
                     int idx = i; // Capture
-                    var lbl = DialogText(labels[i], bold: true, margin: 0);
+                    var lbl = DialogText(labels[i], fett: true, maxBreite: 0);
                     lbl.ForeColor = Color.FromArgb(60, 60, 60);
                     lbl.Margin = new Padding(0, i == 0 ? 0 : 10, 0, 2);
                     panel.Controls.Add(lbl);
@@ -61,11 +61,17 @@ namespace OutlookAIAssistant
                     // through the draft's Word editor.
                     MailItem reply = mail.ReplyAll();
                     reply.Display(Type.Missing);
-                    InsertTextViaWordEditor(reply, WithFooter(replies[selectedIdx], isHtml: false, sourceMail: mail));
+                    InsertTextViaWordEditor(reply, WithFooter(replies[selectedIdx], isAppointment: false, sourceMail: mail));
                 }
                 catch { /* Falls Outlook-Reply blockiert, bleibt der Text zumindest im Ergebnisfenster */ }
             }
         }
+
+        // Spalte der Eintrags-ID in Outlook-Tabellen (Conversation.GetTable).
+        private const string PR_ENTRY_ID = "EntryID";
+
+        // Der Ton wird in der Ton-Zeile des Taskbereichs gewählt.
+        private string ShowToneDialog() => cmbTone.SelectedItem?.ToString();
 
         // Tonfall ändern
         private async void BtnTone_Click(object sender, EventArgs e)
@@ -271,65 +277,6 @@ Thread:
 
         }
 
-        // Anhang lesen: passende Anhänge aller Mails der Konversation finden
-        private async void BtnReadAttachment_Click(object sender, EventArgs e)
-        {
-            if (!CheckApiKey()) return;
-
-            MailItem mail = GetCurrentMail();
-            if (mail == null) { lblStatus.Text = L("Bitte zuerst eine Mail auswählen.", "Please select an email first."); return; }
-            // Anhänge der gesamten Conversation sammeln
-            lblStatus.Text = L("Suche Anhänge im Thread...", "Searching thread attachments...");
-            Dictionary<string, MailItem> mailByEntryId = new Dictionary<string, MailItem>();
-            if (mail.GetConversation() != null)
-            {
-                Table table = mail.GetConversation().GetTable();
-                while (!table.EndOfTable)
-                {
-                    Row row = table.GetNextRow();
-                    var msg = mail.Session.GetItemFromID(row[PR_ENTRY_ID] as string, Type.Missing) as MailItem;
-                    // Keyed by EntryID, so a mail reached twice is kept once.
-                    if (msg != null) mailByEntryId[msg.EntryID] = msg;
-                }
-            }
-            else mailByEntryId[mail.EntryID] = mail; // Fallback: nur die Mail selbst
-
-            List<Attachment> candidates = new List<Attachment>();
-            // parentMails is filled in step with candidates, so both lists share the same index.
-            List<MailItem> parentMails = new List<MailItem>();
-            foreach (MailItem m in mailByEntryId.Values)
-            {
-                Attachments atts = m.Attachments;
-                for (int i = 1; i <= atts.Count; i++)
-                {
-                    Attachment att = atts[i] as Attachment;
-                    if (att == null || string.IsNullOrEmpty(att.FileName)) continue;
-                    string ext = Path.GetExtension(att.FileName).ToLower();
-                    // The extension was lowercased, so ".PDF" and ".Docx" qualify.
-                    if (ext == ".pdf" || ext == ".docx" || ext == ".doc") { candidates.Add(att); parentMails.Add(m); }
-                }
-            }
-            if (candidates.Count == 0) { lblStatus.Text = L("Keine unterstützten Anhänge im Thread.", "No supported attachments in thread."); return; }
-
-            int selectedIndex;
-            // With exactly one candidate, no dialog is shown.
-            if (candidates.Count == 1) selectedIndex = 0;
-            else {
-                Attachment chosen = ShowAttachmentDialog(new AttachmentListAdapter(candidates));
-                if (chosen == null) { lblStatus.Text = L("Abgebrochen.", "Cancelled."); return; }
-                selectedIndex = candidates.IndexOf(chosen);
-            }
-
-            // Ausgewählten Anhang in Temp speichern und lesen
-            string fn = candidates[selectedIndex].FileName;
-            // GetFileName keeps only the file-name part of the attachment name before it is
-            // combined with the temp path.
-            string tempPath = Path.Combine(Path.GetTempPath(), Path.GetFileName(fn));
-            candidates[selectedIndex].SaveAsFile(tempPath);
-            // The extension is passed lowercase without the dot, e.g. "pdf".
-            await ReadAttachmentAsync(tempPath, fn, Path.GetExtension(fn).TrimStart('.').ToLower());
-        }
-
         // Anhang-Auswahl
         private Attachment ShowAttachmentDialog(Attachments attachments)
         {
@@ -349,7 +296,7 @@ Thread:
                 form.Padding = new Padding(12, 10, 12, 10);
 
                 var panel = DialogStapel();
-                var titel = DialogText(L("Welchen Anhang möchtest du lesen?", "Which attachment would you like to read?"), bold: true, margin: 0);
+                var titel = DialogText(L("Welchen Anhang möchtest du lesen?", "Which attachment would you like to read?"), fett: true, maxBreite: 0);
                 titel.ForeColor = Color.FromArgb(30, 30, 80);
                 panel.Controls.Add(titel);
 
@@ -398,80 +345,6 @@ Thread:
             return result;
         }
 
-        /// <summary>
-        /// Liest eine Anhang-Datei (PDF/DOCX) über den Relay. Word-Dateien werden
-        /// vorher client-seitig als Text gelesen.
-        /// </summary>
-        private async Task<bool> ReadAttachmentAsync(string filePath, string fileName, string ext)
-        {
-            lblStatus.Text = L("Anhang wird gelesen...", "Reading attachment...");
-            bool istPdf = ext == "pdf";
-
-            string dateiName;
-            byte[] dateiBytes;
-            string dateiTyp; // "pdf" oder "text"
-
-            // Only "pdf" is sent as raw bytes. "doc" and "docx" are turned into plain text first
-            // and sent as a .txt file.
-            if (istPdf)
-            {
-                dateiBytes = File.ReadAllBytes(filePath);
-                dateiName = fileName;
-                dateiTyp = "pdf";
-            }
-            else
-            {
-                string text = ExtractWordText(filePath);
-                if (string.IsNullOrWhiteSpace(text)) { lblStatus.Text = L("Word-Datei enthält keinen lesbaren Text.", "Word file contains no readable text."); return false; }
-                // "Angebot.docx" is sent as "Angebot.txt".
-                dateiName = Path.GetFileNameWithoutExtension(fileName) + ".txt";
-                dateiBytes = Encoding.UTF8.GetBytes(text);
-                dateiTyp = "text";
-            }
-
-            HttpResponseMessage response = await SendToEndpointAsync("pdf", dateiName, dateiBytes, "anhang.pdf", relayPath: "/v1/invoice/pdf");
-            if (response == null) return false;
-
-            string body = await response.Content.ReadAsStringAsync();
-            if (!response.IsSuccessStatusCode)
-            {
-                string msg = ExtractError(body) ?? response.ReasonPhrase;
-                lblStatus.Text = string.Format(L("Fehler: {0}", "Error: {0}"), msg);
-                return false;
-            }
-
-            JObject data = JObject.Parse(body);
-            // "text" is preferred over "text_vollstaendig". If both are empty, the method stops
-            // with a status message.
-            string textInhalt = data["text"]?.ToString() ?? data["text_vollstaendig"]?.ToString() ?? "";
-            if (string.IsNullOrEmpty(textInhalt)) { lblStatus.Text = L("Anhang enthält keinen lesbaren Text.", "Attachment contains no readable text."); return false; }
-
-            var labels = new List<string>();
-            string dateiTypLabel = dateiTyp == "text" ? "Word" : "PDF";
-            labels.Add(dateiTypLabel + " " + L("gelesen", "read"));
-
-            // Hinweis aus dem Rechnungs-Ordner-Eintrag
-            JObject folder = data["invoice_folder"] as JObject;
-            // The folder hint appears only when "ok" is present and true. A missing, null or false
-            // "ok" adds no hint.
-            if (folder != null && folder["ok"] != null && (bool?)folder["ok"] == true)
-            {
-                JArray invoices = folder["invoices"] as JArray;
-                string name = invoices != null && invoices.Count > 0 ? (string)invoices[0]["name"] : null;
-                labels.Add(string.IsNullOrEmpty(name) ? L("im Rechnungs-Ordner", "added to invoice folder") : L("im Rechnungs-Ordner: ", "in invoice folder: ") + name);
-            }
-
-            // Prefers anyone_explanation, then explanation, and shows the raw text only when
-            // neither exists.
-            string content = data["anyone_explanation"]?.ToString() ?? data["explanation"]?.ToString() ?? textInhalt;
-            // Builds a header like "[PDF read · in invoice folder: name]" with a middle dot
-            // between labels.
-            string prefix = "[" + string.Join(" \u00b7 ", labels) + "]\r\n\r\n";
-            txtResult.Text = prefix + content;
-            lblStatus.Text = L("Fertig. Anhang gelesen.", "Done. Attachment read.");
-            return true;
-        }
-
         // Word-Inhalt extrahieren (.docx ist ein ZIP)
         private string ExtractWordText(string filePath)
         {
@@ -497,83 +370,6 @@ Thread:
                 }
             }
             catch { return ""; }
-        }
-
-        // Neue Mail: KI-Ergebnis als An/Betreff/Inhalt einlesen
-        private async void BtnNewMail_Click(object sender, EventArgs e)
-        {
-            if (!CheckApiKey()) return;
-
-            string anweisung = tbPromptNewMail.Text.Trim();
-            if (string.IsNullOrEmpty(anweisung)) { lblStatus.Text = L("Bitte Anweisung eingeben.", "Please enter an instruction."); return; }
-            // Uses the SMTP address of the first account (Outlook collections start at 1), or an
-            // empty string when no account exists.
-            _currentActionAccount = Globals.ThisAddIn.Application.GetNamespace("MAPI").Accounts.Count > 0 ? Globals.ThisAddIn.Application.GetNamespace("MAPI").Accounts[1].SmtpAddress : "";
-            _currentFeature = "Neue Mail";
-
-            lblStatus.Text = L("KI erstellt Mail...", "AI creating email...");
-
-            string prompt = $@"{L(
-"Erstelle eine E-Mail auf Deutsch. Antworte NUR als JSON (kein Markdown):",
-"Create an email. Respond ONLY as JSON (no Markdown):")}
-{{
-  ""to"": ""{L("Empfänger E-Mail-Adresse","Recipient email address")}"",
-  ""subject"": ""{L("Betreff","Subject")}"",
-  ""content"": ""{L("E-Mail-Inhalt (auch als Feature-Request formulieren, wenn angefragt)","Email content (also formulate as feature request if requested)")}""
-}}
-
-{L("Anweisung","Instruction")}: {anweisung}";
-
-            string raw = await CallClaudeAsync(prompt);
-            if (string.IsNullOrEmpty(raw)) { lblStatus.Text = L("Fehler.", "Error."); return; }
-
-            // With Multiline, a code fence at the start of any line is removed, not only at the
-            // start of the reply.
-            string cleaned = Regex.Replace(raw.Trim(), @"^```(?:json)?", "", RegexOptions.Multiline);
-            cleaned = Regex.Replace(cleaned, @"```$", "", RegexOptions.Multiline).Trim();
-            // Cuts from the first "{" to the last "}", dropping any prose around the JSON. Without
-            // a valid pair, the raw reply is shown instead.
-            int s = cleaned.IndexOf('{'), en = cleaned.LastIndexOf('}');
-            if (s < 0 || en <= s) { txtResult.Text = cleaned; lblStatus.Text = L("JSON nicht erkannt.", "JSON not recognized."); return; }
-
-            try
-            {
-                JObject json = JsonConvert.DeserializeObject<JObject>(cleaned.Substring(s, en - s + 1));
-                string to = ((string)json["to"])?.Trim();
-                string subject = (string)json["subject"];
-                string content = (string)json["content"];
-
-                // Validierung: nur akzeptieren wenn wirklich nach Mail aussieht
-                bool looksLikeMail = !string.IsNullOrWhiteSpace(to) || !string.IsNullOrWhiteSpace(subject);
-                if (!looksLikeMail)
-                {
-                    string clean = cleaned.Trim();
-                    if (clean.StartsWith("{") && clean.Contains("\"to\"")) // evtl. nur Leerzeichen/Whitespace im JSON
-                        clean = clean.Substring(clean.IndexOf("{") + 1).Replace("\"to\"", "").Trim('"', ' ', ':', '\n', '\r');
-                    txtResult.Text = clean;
-                    lblStatus.Text = L("Kein gültiges Mail-JSON erkannt. Prüfe die Anweisung.", "No valid mail JSON detected. Check the instruction.");
-                    return;
-                }
-
-                MailItem mail = Globals.ThisAddIn.Application.CreateItem(OlItemType.olMailItem);
-                // To is left unset when the model gave no recipient.
-                if (!string.IsNullOrWhiteSpace(to)) mail.To = to; // leere Empfänger lässt Outlook-Fehler vermeiden
-                mail.Subject = subject ?? "";
-                var displayContent = content ?? "";
-                // The text is passed with isHtml false but stored in HTMLBody.
-                mail.HTMLBody = WithFooter(displayContent, isHtml: false, sourceMail: null);
-                mail.Display(Type.Missing);
-
-                // Inhalt für Word-basiertes Einfügen merken
-                _translationMode = false;
-                // Keeps the new draft as the target for later Word-based insertion, with
-                // translation mode off.
-                _originalMailForTranslation = mail;
-
-                txtResult.Text = "An: " + to + "\r\nBetreff: " + subject + "\r\n\r\n" + displayContent;
-                lblStatus.Text = L("E-Mail erstellt. Bitte nachbearbeiten (Anhang hinzufügen falls benötigt).", "Email created. Please review (add attachment if needed).");
-            }
-            catch (System.Exception ex) { lblStatus.Text = string.Format(L("Fehler: {0}", "Error: {0}"), ex.Message); }
         }
 
         // Termin erstellen: KI extrahiert Termindaten, wir öffnen einen Termin-Entwurf
@@ -743,7 +539,7 @@ Thread:
                     AppointmentItem appointment = (AppointmentItem)Globals.ThisAddIn.Application.CreateItem(OlItemType.olAppointmentItem);
                     appointment.Subject = tbSubject.Text;
                     appointment.Location = tbLocation.Text;
-                    appointment.Body = WithFooter(tbBody.Text, isHtml: true, sourceMail: sourceMail);
+                    appointment.Body = WithFooter(tbBody.Text, isAppointment: true, sourceMail: sourceMail);
 
                     DateTime date = dtpDate.Value.Date;
                     // An unparseable time leaves Outlook's default Start or End unchanged. The
@@ -763,288 +559,6 @@ Thread:
                 }
                 catch (System.Exception ex) { MessageBox.Show(L("Fehler beim Erstellen: ", "Error creating: ") + ex.Message); }
             }
-        }
-
-        // Aktionspunkte extrahieren
-        private async void BtnActionPoints_Click(object sender, EventArgs e)
-        {
-            if (!CheckApiKey()) return;
-
-            MailItem mail = GetCurrentMail();
-            if (mail == null)
-            { lblStatus.Text = L("Bitte zuerst eine Mail auswählen.", "Please select an email first."); return; }
-
-            _currentActionAccount = GetAccountForMail(mail);
-            _currentFeature = "Aktionen extrahieren";
-
-            lblStatus.Text = L("KI extrahiert Aktionen...", "AI extracting actions...");
-            string absender = mail.SenderName + " <" + mail.SenderEmailAddress + ">";
-            string betreff = mail.Subject;
-            string textContent = CleanMailBody(mail);
-
-            // The extraction prompt is always requested in German (isGerman: true), whatever the
-            // UI language.
-            string extraktPrompt = DueDateExtractPrompt(isGerman: true) + $@"
-
-Mail:
-Von: {absender}
-Betreff: {betreff}
-{textContent}
-
-";
-
-            string extraktRaw = await CallClaudeAsync(extraktPrompt);
-            if (string.IsNullOrEmpty(extraktRaw))
-            { lblStatus.Text = L("Fehler.", "Error."); return; }
-
-            // ParseJsonObject returning null means the reply could not be read as JSON, so the raw
-            // text is shown instead.
-            JObject parsed = ParseJsonObject(extraktRaw);
-            if (parsed == null)
-            {
-                txtResult.Text = extraktRaw;
-                lblStatus.Text = L("JSON nicht erkannt. Klicke erneut für neue Analyse.", "JSON not recognized. Click again for a fresh analysis.");
-                return;
-            }
-
-            List<(string Task, string Due)> points = ActionPointsFrom(parsed);
-            if (points.Count == 0)
-            {
-                txtResult.Text = "✅ Keine offenen Aktionspunkte in dieser Mail.";
-                lblStatus.Text = L("Keine Aktionen gefunden.", "No actions found.");
-                return;
-            }
-
-            // Anzeige: nur die Nennungen — die Erinnerung wird separat erstellt
-            StringBuilder sb = new StringBuilder();
-            sb.AppendLine(string.Format(L("── {0} Aktion(en) gefunden ──", "── {0} action(s) found ──"), points.Count));
-            for (int i = 0; i < points.Count; i++)
-                sb.AppendLine(string.Format(L("{0}. {1}   (Frist: {2})", "{0}. {1}   (Deadline: {2})"), i + 1, points[i].Task, points[i].Due));
-            sb.AppendLine();
-            sb.AppendLine(L("→ Erinnerungen werden als neue Mail an dich ohne Original-Anhang erstellt.", "→ Reminders will be created as new mail to yourself without original attachment."));
-            sb.AppendLine(L("→ Erinnerungen senden folgt das Geschäftszeitenmodell (Mo–Fr 08:00–17:00 Berlin).", "→ Reminders follows the business-hours model (Mon-Fr 08:00–17:00 Berlin)."));
-            txtResult.Text = sb.ToString();
-            lblStatus.Text = string.Format(L("{0} Aktion(en) gefunden. Erinnerungen werden erstellt...", "{0} action(s) found. Creating reminders..."), points.Count);
-
-            // Reminders are created only after the list has been shown.
-            await CreateActionPointReminders(points, mail);
-        }
-
-        // Aktionspunkte + Prio extrahieren für eine Mail
-        private async void BtnPriority_Click(object sender, EventArgs e)
-        {
-            if (!CheckApiKey()) return;
-
-            MailItem mail = GetCurrentMail();
-            if (mail == null)
-            { lblStatus.Text = L("Bitte zuerst eine Mail auswählen.", "Please select an email first."); return; }
-
-            _currentActionAccount = GetAccountForMail(mail);
-            _currentFeature = "Prio & Aktionen";
-
-            lblStatus.Text = L("KI analysiert Dringlichkeit + Aktionen...", "AI analyzing urgency + actions...");
-            string absender = mail.SenderName + " <" + mail.SenderEmailAddress + ">";
-            string betreff = mail.Subject;
-            string inhalt = CleanMailBody(mail);
-
-            string prioPrompt = L(
-@"Analysiere die folgende Mail. Antworte NUR mit validem JSON, ohne Markdown, ohne Erklärungen.
-
-{
-  ""priority"": ""sehr_hoch"",
-  ""justification"": ""kurzer Satz warum diese Priorität + ob eine Frist genannt ist (1 Satz)"",
-  ""actions"": [
-    {""task"": ""konkrete Aktion"", ""due"": ""YYYY-MM-DD""}
-  ]
-}
-
-Regeln:
-- 'priority': genau einer: 'niedrig', 'normal', 'hoch', 'dringend', 'sehr_hoch'.
-- 'priority'-Kriterien: Interne Infos/Newsletter = normal oder niedrig; konkrete Fragen/Bitten ohne Frist = normal; konkrete Aufgaben an dich = hoch; Deadline diese Woche = dringend; sehr zeitkritisch (heute/morgen/DSGVO-Frist) = sehr_hoch.
-- Wenn 'priority' = 'sehr_hoch' und konkrete Frist festgestellt → direkt 'due' setzen. Wenn eine Mail innerhalb von 7 Tagen erwartet wird → direkt 'due' setzen.
-- 'actions' (Aktionspunkte) sind Aufgaben die AN DICH gerichtet sind (die du tun musst). Sie können 'due' besitzen wenn eine konkrete Frist gegeben ist.
-- Wenn 'priority' = 'niedrig' ODER 'normal' ist, immer BEIDE setzen: Aktionspunkte UND Priorität (immer). Immer setzen mit höchster Priorität."
-, @"Analyze the following email. Respond ONLY with valid JSON, no Markdown, no explanations.
-
-{
-  ""priority"": ""very_high"",
-  ""justification"": ""short sentence why this priority + if a deadline is mentioned (1 sentence)"",
-  ""actions"": [
-    {""task"": ""concrete action"", ""due"": ""YYYY-MM-DD""}
-  ]
-}
-
-Rules:
-- 'priority': exactly one: 'low', 'normal', 'high', 'urgent', 'very_high'.
-- 'priority' criteria: Internal info/newsletter = normal or low; concrete questions/requests without deadline = normal; concrete tasks for you = high; deadline this week = urgent; very time-critical (today/tomorrow/GDPR deadline) = very_high.
-- If 'priority' = 'very_high' and concrete deadline found → directly set 'due'. If an email is expected within 7 days → directly set 'due'.
-- 'actions' (action points) are tasks ADRESSED TO YOU (you must do). They can have 'due' if a concrete deadline is given.
-- If 'priority' = 'low' OR 'normal', always set BOTH: action points AND priority (always). Always set with the highest priority.");
-
-            string prompt = prioPrompt + $@"
-
-Mail:
-Von: {absender}
-Betreff: {betreff}
-Inhalt: {inhalt}";
-
-            string raw = await CallClaudeAsync(prompt);
-            if (string.IsNullOrEmpty(raw))
-            { lblStatus.Text = L("Fehler.", "Error."); return; }
-
-            // JSON parsen — Markdown-Code-Fences entfernen
-            string cleaned = Regex.Replace(raw.Trim(), @"^```(?:json)?", "", RegexOptions.Multiline);
-            cleaned = Regex.Replace(cleaned, @"```$", "", RegexOptions.Multiline);
-            cleaned = cleaned.Trim();
-            // JSON-Objekt extrahieren (vom ersten { bis zum letzten })
-            int jsonStart = cleaned.IndexOf('{');
-            int jsonEnd = cleaned.LastIndexOf('}');
-            // When no brace pair is found, the whole cleaned text is parsed. A parse error then
-            // lands in the catch below, together with the model's reply.
-            if (jsonStart >= 0 && jsonEnd > jsonStart)
-                cleaned = cleaned.Substring(jsonStart, jsonEnd - jsonStart + 1);
-
-            try
-            {
-                JObject parsed = JsonConvert.DeserializeObject<JObject>(cleaned);
-                // Lowercased and trimmed, so "HOCH " and "hoch" display the same.
-                string prio = ((string)parsed["priority"])?.ToLower().Trim();
-                var fristText = (string)parsed["justification"];
-                JArray aktionen = parsed["actions"] as JArray ?? new JArray();
-
-                if (string.IsNullOrEmpty(prio))
-                {
-                    txtResult.Text = cleaned;
-                    lblStatus.Text = L("Priorität nicht erkannt. Klicke erneut für neue Analyse.", "Priority not recognized. Click again for a fresh analysis.");
-                    return;
-                }
-
-                // Ergebnis aufbauen
-                StringBuilder sb = new StringBuilder();
-                sb.AppendLine(string.Format(L("📌 Priorität: {0}", "📌 Priority: {0}"), prio.ToUpper()));
-                if (!string.IsNullOrEmpty(fristText))
-                    sb.AppendLine("⏰ " + fristText);
-                sb.AppendLine();
-
-                var points = ActionPointsFrom(parsed);
-                if (points.Count > 0)
-                {
-                    sb.AppendLine(string.Format(L("── {0} Aktion(en) gefunden ──", "── {0} action(s) found ──"), points.Count));
-                    for (int i = 0; i < points.Count; i++)
-                        sb.AppendLine(string.Format(L("{0}. {1}   (Frist: {2})", "{0}. {1}   (Deadline: {2})"), i + 1, points[i].Task, points[i].Due));
-                    sb.AppendLine();
-                    sb.AppendLine(L("→ Sende Erinnerungen als Mail-Entwurf (klicken 'Senden' wenn ok)", "→ Create reminders as mail draft (click 'Send' if ok)"));
-                    sb.AppendLine(L("→ Erinnerungen senden folgt das Geschäftszeitenmodell (Mo–Fr 08:00–17:00 Berlin).", "→ Reminders follows the business-hours model (Mon-Fr 08:00–17:00 Berlin)."));
-                    txtResult.Text = sb.ToString();
-                    lblStatus.Text = string.Format(L("{0} Aktion(en) gefunden. Erinnerungen init...", "{0} action(s) found. Creating reminders..."), points.Count);
-                    await CreateActionPointReminders(points, mail);
-                }
-                else
-                {
-                    sb.AppendLine(L("Keine konkreten Aktionspunkte in dieser Mail.", "No concrete action points in this email."));
-                    txtResult.Text = sb.ToString();
-                    lblStatus.Text = L("Keine offenen Aktionspunkte gefunden.", "No open action points found.");
-                }
-            }
-            catch (System.Exception ex)
-            {
-                txtResult.Text = L("Fehler beim JSON-Parsing: ", "JSON parsing error: ") + ex.Message + "\n\nKI-Antwort:\n" + cleaned;
-                lblStatus.Text = L("Fehler beim Parsing.", "Parsing error.");
-            }
-        }
-
-        // Durchsucht die Posteingänge aller Konten und deren Unterordner.
-        private async void BtnSearchAnalyze_Click(object sender, EventArgs e)
-        {
-            if (!CheckApiKey()) return;
-            string suchbegriff = tbSearchPrompt.Text.Trim();
-            if (string.IsNullOrEmpty(suchbegriff)) { lblStatus.Text = L("Bitte Suchbegriff eingeben.", "Please enter a search term."); return; }
-
-            lblStatus.Text = L("Suche Mails...", "Searching emails...");
-            txtResult.Text = "";
-            Microsoft.Office.Interop.Outlook.Application app = Globals.ThisAddIn.Application;
-            NameSpace ns = app.GetNamespace("MAPI");
-            var alleVorhandenenOrdner = new List<MAPIFolder>();
-
-            // Alle Posteingaenge aller Konten, sortiert nach Mail-Anzahl.
-            var inboxRaw = new List<MAPIFolder>();
-            try
-            {
-                foreach (Account account in ns.Accounts)
-                {
-                    // Only Exchange and IMAP accounts are searched; other account types are
-                    // skipped.
-                    if (account.AccountType != OlAccountType.olExchange && account.AccountType != OlAccountType.olImap) continue;
-                    try { inboxRaw.Add(account.DeliveryStore.GetDefaultFolder(OlDefaultFolders.olFolderInbox)); } catch { }
-                }
-            }
-            catch { }
-            // Inboxes are ordered by item count, largest first.
-            var inboxFolders = inboxRaw.OrderByDescending(f => f.Items.Count).ToList();
-
-            foreach (MAPIFolder ib in inboxFolders)
-            {
-                try
-                {
-                    // Posteingang selbst immer durchsuchen
-                    alleVorhandenenOrdner.Add(ib);
-                    // Unterordner des Posteingangs
-                    foreach (MAPIFolder x in ib.Folders) if (!alleVorhandenenOrdner.Contains(x)) alleVorhandenenOrdner.Add(x);
-                }
-                catch { continue; }
-            }
-
-            // "Rechnung, Mahnung" becomes two subject LIKE clauses joined by OR. Single quotes are
-            // doubled so a term cannot end the DASL string.
-            string suchstring = string.Join(" OR ", suchbegriff.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(k => "\"urn:schemas:httpmail:subject\" LIKE '%" + k.Trim().Replace("'", "''") + "%'"));
-            var gefundeneMails = new List<MailItem>();
-
-            // Jeden Ordner einzeln abfragen und Duplikate verwerfen (gleicher Betreff kann in mehreren Konten-Ordnern liegen)
-            foreach (MAPIFolder f in alleVorhandenenOrdner)
-            {
-                try
-                {
-                    Items ergebnis = f.Items.Restrict("@SQL=" + suchstring);
-                    // Duplicates are detected by EntryID across all folders searched.
-                    foreach (object o in ergebnis) if (o is MailItem m && gefundeneMails.All(x => x.EntryID != m.EntryID)) gefundeneMails.Add(m);
-                }
-                catch { /* Ordner ohne Suche ueberspringen */ }
-            }
-
-            // Mails without a real received time are dropped; the rest are ordered newest first.
-            var mailsMitDatum = gefundeneMails.Where(m => m.ReceivedTime > DateTime.MinValue).OrderByDescending(m => m.ReceivedTime).ToList();
-            if (mailsMitDatum.Count == 0) { lblStatus.Text = L("Keine Mails zum Suchbegriff gefunden.", "No emails found for search term."); return; }
-            _currentActionAccount = GetAccountForMail(mailsMitDatum[0]);
-            _currentFeature = "Suche und Analyse";
-            // Die letzten ARCHIV_FRAGE_MAILS verwenden; bei mehr Treffern wird nachgefragt.
-            if (mailsMitDatum.Count > ARCHIV_FRAGE_MAILS)
-            {
-                DialogResult? frage = ThreeWayDialog(
-                    string.Format(L("{0} Mails mit gleichem Betreff gefunden.", "{0} emails with same subject found."), mailsMitDatum.Count),
-                    string.Format(L("Ich analysiere die letzten {0} chronologischen Mails ({1} Mails nicht in den Dialog verarbeitet, um die KI-API nicht zu überfrachten).", "I analyze the last {0} chronological emails ({1} emails not included to avoid overloading the AI API)."), ARCHIV_FRAGE_MAILS, mailsMitDatum.Count - ARCHIV_FRAGE_MAILS),
-                    L("Alle", "All"), DialogResult.Yes, $"({mailsMitDatum.Count} {L("Mails", "emails")})", string.Format(L("Die letzten {0}", "Last {0}"), ARCHIV_FRAGE_MAILS), DialogResult.No);
-                if (frage == null) { lblStatus.Text = L("Abgebrochen.", "Cancelled."); return; }
-            }
-
-            // At most ARCHIV_FRAGE_MAILS of the newest mails are processed.
-            var verarbeiten = mailsMitDatum.Take(ARCHIV_FRAGE_MAILS).ToList();
-            lblStatus.Text = string.Format(L("{0} Mails gefunden. Sende an KI...", "{0} emails found. Sending to AI..."), verarbeiten.Count);
-
-            // Mails nach Empfangszeit sortieren (älteste zuerst)
-            verarbeiten.Sort((mA, mB) => mA.ReceivedTime.CompareTo(mB.ReceivedTime));
-
-            StringBuilder alleMails = new StringBuilder();
-            int m_idx = 0;
-            foreach (MailItem m in verarbeiten) { m_idx++;
-                string absender = m.SenderName + " <" + m.SenderEmailAddress + ">";
-                string inhalt = CleanMailBody(m);
-                alleMails.AppendLine($"{L("--- MAIL","--- EMAIL")} {m_idx} ---\nZeitstempel: {m.ReceivedTime:yyyy-MM-dd HH:mm}\nVon: {absender}\nBetreff: {m.Subject}\nInhalt: {inhalt}\n\n");
-            }
-
-            string response = await CallClaudeAsync((L("Analysiere diese Mails (ALLE Details).", "Analyze these emails (ALL details).") + "\n" + alleMails.ToString()));
-            if (response != null) { txtResult.Text = response; lblStatus.Text = L("Fertig. Zusammenfassung erstellt.", "Done. Summary created."); }
-            else lblStatus.Text = L("Fehler bei der Analyse.", "Analysis error.");
         }
 
         // ===== Rechnungs-PDF-Datum-Extraktion =====
@@ -1239,7 +753,7 @@ Inhalt: {inhalt}";
             _translationMode = true;
             _currentFeature = $"Mail übersetzen: {zielsprache} (HTML)";
 
-            await TranslateHtmlInPlaceAsync(mail, zielsprache);
+            await TranslateMailAsync(mail, zielsprache);
         }
 
         /// <summary>
@@ -1266,7 +780,7 @@ Inhalt: {inhalt}";
                     // The translation goes into a copy; the original mail stays unchanged.
                     MailItem finalMail = (MailItem)mail.Copy();
                     finalMail.Subject = L("Übersetzung: ", "Translation: ") + orig_subject;
-                    finalMail.HTMLBody = WithFooter(translatedBody, isHtml: true, sourceMail: mail);
+                    finalMail.HTMLBody = WithFooter(translatedBody, isAppointment: true, sourceMail: mail);
                     finalMail.Display(Type.Missing);
                     lblStatus.Text = string.Format(L("HTML-Übersetzung nach {0} fertig.", "HTML translation to {0} done."), zielsprache);
                     txtResult.Text = translatedBody;
@@ -1279,85 +793,6 @@ Inhalt: {inhalt}";
             catch (System.Exception ex)
             {
                 lblStatus.Text = string.Format(L("HTML-Übersetzung fehlgeschlagen: {0}", "HTML translation failed: {0}"), ex.Message);
-            }
-        }
-
-        /// <summary>
-        /// Call the relay with streaming for fast results. Returns true on success.
-        /// </summary>
-        private async Task<bool> CallClaudeStreaming(string prompt)
-        {
-            // The persona is looked up from _currentActionAccount, so every caller must set that
-            // field before calling.
-            var persona = PersonaForm(_currentActionAccount);
-            if (persona == null)
-            {
-                lblStatus.Text = string.Format(L("Keine Persona für Konto '{0}' gefunden.", "No persona found for account '{0}'."), _currentActionAccount); return false;
-            }
-            string personaId = persona["id"].Value<string>();
-            try
-            {
-                var request = new HttpRequestMessage(HttpMethod.Post, RELAY_URL + "/v1/ai/stream");
-                request.Content = new StringContent(
-                    JsonConvert.SerializeObject(new
-                    {
-                        persona_id = personaId,
-                        feature = _currentFeature,
-                        messages = new[] { new { role = "user", content = prompt } },
-                        stream = true
-                    }), Encoding.UTF8, "application/json");
-
-                // ResponseHeadersRead returns as soon as the headers arrive. The body can then be
-                // read as a stream and shown while it is still arriving.
-                HttpResponseMessage response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
-                // A 401 is shown as a message box instead of in the status line, and no body is
-                // read.
-                if (response.StatusCode == HttpStatusCode.Unauthorized) { MessageBox.Show(L("Relay meldet 401 — Token falsch oder abgelaufen.", "Relay reports 401 — Token wrong or expired.")); return false; }
-                if (!response.IsSuccessStatusCode) { var errText = await response.Content.ReadAsStringAsync(); lblStatus.Text = L("Fehler: ", "Error: ") + response.ReasonPhrase + " – " + errText; return false; }
-                // The header is read before the body stream is consumed and is used for the final
-                // status text.
-                string routing = GetRoutingLabel(response);
-
-                using (Stream stream = await response.Content.ReadAsStreamAsync())
-                using (var reader = new StreamReader(stream))
-                {
-
-                    while (!reader.EndOfStream)
-                    {
-                        string line = await reader.ReadLineAsync();
-                        // Only server-sent-event data lines carry a payload; event names and blank
-                        // separator lines are skipped.
-                        if (!line.StartsWith("data: ")) continue;
-                        // 6 is the length of the "data: " prefix.
-                        string json = line.Substring(6);
-                        // This literal payload is skipped before JSON parsing.
-                        if (json == "keine") continue;
-
-                        var chunk = JsonConvert.DeserializeObject<JObject>(json);
-                        string type = (string)chunk["type"];
-
-                        // Only text deltas are appended; other event types are ignored, and
-                        // message_stop ends the read loop early.
-                        if (type == "content_block_delta")
-                        {
-                            // Direkt im Ergebnisfenster streamen.
-                            string deltaText = (string)chunk["delta"]?["text"] ?? "";
-                            // Appending to the control is allowed here because each await resumes
-                            // on the WinForms UI thread.
-                            txtResult.AppendText(deltaText);
-                        }
-                        else if (type == "message_stop")
-                            break;
-                    }
-                    // Status mit Routing-Hinweis
-                    lblStatus.Text = (!string.IsNullOrEmpty(routing) ? (L("Gesendet im relay (", "Sent in relay (") + routing + L(").", ").")) : L("Gesendet im relay.", "Sent in relay."));
-                }
-                return true;
-            }
-            catch (System.Exception ex)
-            {
-                lblStatus.Text = string.Format(L("Stream-Fehler: {0}", "Stream error: {0}"), ex.Message);
-                return false;
             }
         }
 

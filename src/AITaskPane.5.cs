@@ -139,7 +139,7 @@ namespace OutlookAIAssistant
                 // The usage display is refreshed only after a short pause, which gives the figures
                 // time to include this request before they are read.
                 await Task.Delay(800);
-                RefreshUsageDisplay();
+                RefreshUsageDisplayAsync();
                 return true;
             }
             catch (Exception ex)

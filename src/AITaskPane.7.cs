@@ -115,7 +115,7 @@ namespace OutlookAIAssistant
 
         private void AITaskPane_Load(object s, EventArgs e)
         {
-            RefreshUsageDisplay();
+            RefreshUsageDisplayAsync();
             // A one-shot timer that stops and disposes itself on its first tick, so the key check
             // runs once, 800 ms after load, and not during the load itself.
             var startupTimer = new System.Windows.Forms.Timer { Interval = 800 };
@@ -337,7 +337,7 @@ namespace OutlookAIAssistant
         /// <summary>
         /// Each entry holds a button id, its German label and its English label.
         /// </summary>
-        private static readonly (string, string, string)[] ButtonCatalog = new (string, string, string)[] {
+        private static readonly (string Id, string Name, string NameEn)[] ButtonCatalog = new (string, string, string)[] {
             ("reply", "Antwort schreiben", "Write Reply"),
             ("quickreply", "Schnellantworten", "Quick Replies"),
             ("newmail", "Neue Mail schreiben", "Write New Email"),

@@ -32,6 +32,9 @@ namespace OutlookAIAssistant
                 : "Hinweis: Dieser Termin wurde mit einem Klick ohne weitere Eingaben durch unseren „KI-Assistent für Outlook\" erstellt.\nEine Testversion ist kostenfrei verfügbar via https://api.assistant-vendor.example/");
         }
 
+        // Gespeicherte Texte trennen Zeilen mit "\n", ein mehrzeiliges Textfeld braucht Environment.NewLine.
+        private static string FooterToDisplay(string text) => text.Replace("\n", Environment.NewLine);
+
         /// <summary>
         /// The check ignores case, so the same address typed with different capitals is not added a
         /// second time.

@@ -12,7 +12,7 @@ namespace OutlookAIAssistant
 {
     public partial class AITaskPane : UserControl
     {
-        private sealed partial class ArchivSuchfenster
+        private sealed partial class ArchivSuche
         {
             /// <summary>
             /// The layout is rebuilt in a set order because docked controls added later claim their
@@ -44,15 +44,15 @@ namespace OutlookAIAssistant
             /// <summary>
             /// Clicking the sorted column again reverses the direction. A new column starts
             /// descending for columns 0, 3 and 4 and ascending for the others. Assigning the sorter
-            /// re-sorts the list at once, and ArchivSpalten is cleared after every sort.
+            /// re-sorts the list at once.
             /// </summary>
-            internal async void SpalteAngeklickt(object s, ColumnClickEventArgs ev) { await pb.SicherAusfuehren("Sortieren", async () => { if (vergleich.Spalte == ev.Column) vergleich.Absteigend = !vergleich.Absteigend; else { vergleich.Spalte = ev.Column; vergleich.Absteigend = ev.Column == 0 || ev.Column == 3 || ev.Column == 4; } liste.ListViewItemSorter = vergleich; pb.ArchivSpalten = null; SortierpfeileSetzen();} ); }
-            internal async void SuchenGeklickt(object s, EventArgs ev) { await pb.SicherAusfuehren("Suchen", () => suchen(false)); }
+            internal async void SpalteAngeklickt(object s, ColumnClickEventArgs ev) { await pane.SicherAusfuehren("Sortieren", async () => { if (vergleich.Spalte == ev.Column) vergleich.Absteigend = !vergleich.Absteigend; else { vergleich.Spalte = ev.Column; vergleich.Absteigend = ev.Column == 0 || ev.Column == 3 || ev.Column == 4; } liste.ListViewItemSorter = vergleich; SortierpfeileSetzen();} ); }
+            internal async void SuchenGeklickt(object s, EventArgs ev) { await pane.SicherAusfuehren("Suchen", () => suchen(false)); }
             /// <summary>
             /// SuppressKeyPress keeps Enter from reaching the text box after the search starts.
             /// </summary>
-            internal async void SuchfeldTaste(object s, KeyEventArgs ev) { if (ev.KeyCode == Keys.Return) { ev.SuppressKeyPress = true; await pb.SicherAusfuehren("Suchen", () => suchen(false)); } }
-            internal async void VorschauAngefordert(object s, EventArgs ev) { await pb.SicherAusfuehren("Vorschau", () => VorschauLaden()); }
+            internal async void SuchfeldTaste(object s, KeyEventArgs ev) { if (ev.KeyCode == Keys.Return) { ev.SuppressKeyPress = true; await pane.SicherAusfuehren("Suchen", () => suchen(false)); } }
+            internal async void VorschauAngefordert(object s, EventArgs ev) { await pane.SicherAusfuehren("Vorschau", () => VorschauLaden()); }
             internal void FortschrittSetzen(int prozent)
             {
                 // Values above 100 are capped so the bar's maximum is never exceeded.
@@ -64,11 +64,11 @@ namespace OutlookAIAssistant
                 VorschauRechts = cmbVorschau.SelectedIndex == 1;
                 anordnen(VorschauRechts);
             }
-            internal async void WeitereGeklickt(object s, EventArgs ev) { await pb.SicherAusfuehren("Weitere laden", () => suchen(true)); }
+            internal async void WeitereGeklickt(object s, EventArgs ev) { await pane.SicherAusfuehren("Weitere laden", () => suchen(true)); }
             /// <summary>
             /// This only searches again when there are already hits in the list.
             /// </summary>
-            internal async void FundeAnzeigenGeklickt(object s, EventArgs ev) { if (liste.Items.Count > 0) await pb.SicherAusfuehren("Funde anzeigen", () => suchen(false)); }
+            internal async void FundeAnzeigenGeklickt(object s, EventArgs ev) { if (liste.Items.Count > 0) await pane.SicherAusfuehren("Funde anzeigen", () => suchen(false)); }
             internal void VorschauKopieren(object s, EventArgs ev)
             {
                 // An empty preview leaves the clipboard as it is, and clipboard errors are
@@ -78,23 +78,23 @@ namespace OutlookAIAssistant
             /// <summary>
             /// The bar is capped at 100, but the label shows the percentage as passed.
             /// </summary>
-            internal void AbrufFortschritt(int prozent) { balken.Value = Math.Min(100, prozent); lblStatusDlg.Text = string.Format(pb.L("Nachricht wird geholt… {0} %", "Fetching message… {0} %"), prozent); }
+            internal void AbrufFortschritt(int prozent) { balken.Value = Math.Min(100, prozent); lblStatusDlg.Text = string.Format(pane.L("Nachricht wird geholt… {0} %", "Fetching message… {0} %"), prozent); }
 
             internal void NachrichtGeoeffnet()
             {
                 btnReplyTo.Enabled = btnFwd.Enabled = btnOpen.Enabled = true;
                 balken.Visible = false;
-                lblStatusDlg.Text = pb.L("Nachricht wird in Outlook geöffnet…", "Opening message in Outlook…");
+                lblStatusDlg.Text = pane.L("Nachricht wird in Outlook geöffnet…", "Opening message in Outlook…");
             }
             internal bool KiAktiv() { return chkKI.Checked; }
             internal void StatusBereit()
             {
-                lblStatusDlg.Text = pb.L("Bereit.", "Ready.");
+                lblStatusDlg.Text = pane.L("Bereit.", "Ready.");
             }
             internal void StatusSetzen(string t)
             {
                 // Routed to the UI thread, so this may be called from background work.
-                pb.AufBedienfaden( () => { lblStatusDlg.Text = t; });
+                pane.AufBedienfaden( () => { lblStatusDlg.Text = t; });
             }
             internal string FrageText()
             {
@@ -155,6 +155,24 @@ namespace OutlookAIAssistant
             {
                 txtQuery.Focus();
             }
+            // Die Datumsfelder gelten nur für den benutzerdefinierten Zeitraum (Index 4).
+            internal void ZeitraumGeaendert(object s, EventArgs ev) { dtpVon.Enabled = dtpBis.Enabled = cmbZeit.SelectedIndex == 4; }
+            /// <summary>
+            /// The attachment column shows a paperclip in the emoji font for a marked hit; every
+            /// other cell is drawn by default.
+            /// </summary>
+            internal void ZelleZeichnen(object s, DrawListViewSubItemEventArgs ev)
+            {
+                if (ev.ColumnIndex != 1 || ev.SubItem.Text.Length == 0) { ev.DrawDefault = true; return; }
+                if (ev.Item.Selected) ev.Graphics.FillRectangle(SystemBrushes.Highlight, ev.Bounds); else ev.DrawBackground();
+                TextRenderer.DrawText(ev.Graphics, "📎", klammerSchrift, ev.Bounds, ev.Item.Selected ? SystemColors.HighlightText : ev.Item.ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            }
+            internal void ListeEntsorgt(object s, EventArgs ev) { klammerSchrift.Dispose(); }
+        }
+
+        private sealed partial class AnhangsKnopf
+        {
+            internal async void Geklickt(object s, EventArgs ev) { await kontext.pane.SicherAusfuehren("Anhang öffnen", () => kontext.pane.AnhangOeffnenAsync(kontext.ort, nummer, name, kontext.balken, kontext.status)); }
         }
     }
 }

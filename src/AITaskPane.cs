@@ -98,7 +98,7 @@ namespace OutlookAIAssistant
             ApplyFontSize(ThisAddIn.CurrentFontSize);
             Load += (s, e) =>
             {
-                RefreshUsageDisplay();
+                RefreshUsageDisplayAsync();
                 // Key-Hinweis erst kurz nach Aufbau des Taskbereichs.
                 var startupTimer = new Timer { Interval = 800 };
                 startupTimer.Tick += (s2, e2) =>
@@ -376,6 +376,12 @@ namespace OutlookAIAssistant
                 wurzel.Hide();
                 return ergebnis;
             }
+        }
+
+        /// <summary>Ja/Nein-Frage; liefert DialogResult.Yes oder DialogResult.No.</summary>
+        internal static DialogResult MeldungFrage(string text, string titel, MessageBoxDefaultButton standard = MessageBoxDefaultButton.Button1)
+        {
+            return MessageBox.Show(text, titel, MessageBoxButtons.YesNo, MessageBoxIcon.Question, standard);
         }
 
         /// <summary>Hauptfenster des eigenen Outlook-Prozesses als Besitzer für Dialoge;

@@ -38,6 +38,27 @@ namespace OutlookAIAssistant
 {
     public partial class AITaskPane : UserControl
     {
+        // Build-Angabe hinter Fehlermeldungen, für Rückfragen beim Support.
+        private static readonly string _codeHint = " (" + BuildVersion + ")";
+
+        private void ShowResult(string text)
+        {
+            txtResult.Text = text;
+            lblStatus.Text = L("Fehler.", "Error.");
+        }
+
+        private void ShowApptError(MailItem mail)
+        {
+            txtResult.Text = L("In der Mail „" + mail.Subject + "\" wurden keine Termindaten erkannt.", "No appointment data was recognized in the email \"" + mail.Subject + "\".");
+            ParseFehler();
+        }
+
+        private void RestoreNormalView(MailItem mail)
+        {
+            SetButtonsEnabled(true);
+            UpdateSubjectLabel(mail.Subject ?? "");
+        }
+
         private async void btnInvite_Click(object sender, EventArgs e)
         {
             if (!CheckApiKey()) return;
@@ -104,9 +125,9 @@ namespace OutlookAIAssistant
                 catch { Invoke(new Action(() => ShowApptError(mail))); return; }
                 // ResetMode runs again right before showing the result, in case the mode changed
                 // while the request was pending.
-                Invoke(new Action(() => { ResetMode(); ShowInviteResult(appt, routingLabel); }));
+                Invoke(new Action(() => { ResetMode(); ZeigeTermin(appt, mail, routingLabel); }));
                 // Usage nach dem Invoke aktualisieren
-                RefreshUsageDisplay();
+                RefreshUsageDisplayAsync();
             }
             catch (Exception ex) { Invoke(new Action(() => ShowResult(L("Fehler: ", "Error: ") + ex.Message + _codeHint))); }
             finally { Invoke(new Action(() => RestoreNormalView(mail))); }
@@ -311,8 +332,8 @@ namespace OutlookAIAssistant
             // Betreff-Keywords laden, leere und deaktivierte Zeilen herausfiltern.
             // Findet eine Mail kein einziges Keyword, wird sie ignoriert.
             var aktiveKeywords = LoadInvoiceKeywords()
-                .Where(k => k.aktiv && !string.IsNullOrWhiteSpace(k.text))
-                .Select(k => k.text)
+                .Where(k => k.Enabled && !string.IsNullOrWhiteSpace(k.Word))
+                .Select(k => k.Word)
                 .ToList();
             // If every keyword is blank or disabled, the built-in defaults are used, so the search
             // never runs with an empty filter.
@@ -409,7 +430,7 @@ namespace OutlookAIAssistant
                                 // The PDF is parsed on a worker thread, but the Outlook objects
                                 // stay on the UI thread because the method resumes there after
                                 // each await.
-                                var docDate = await Task.Run(() => ReadDocumentDate(pdfSource));
+                                var docDate = await Task.Run(() => TryExtractInvoiceDateFromPdf(pdfSource));
                                 // When the document date falls on another day, the file is moved
                                 // into the document's month folder under a name that starts with
                                 // that date. If a file with that name already exists, the copy

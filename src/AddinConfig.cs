@@ -19,6 +19,7 @@ namespace OutlookAIAssistant
         public bool ArchiveEnabled { get; set; }
         public bool SignatureEnabled { get; set; }
         public string ApiKey { get; set; } = "";
+        public string ClaudeUrl { get; set; } = "https://api.vendor.example/api/claude/proxy";
         /// <summary>
         /// Defaults to 8 when the stored configuration lacks this value.
         /// </summary>
