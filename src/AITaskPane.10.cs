@@ -18,10 +18,12 @@ namespace OutlookAIAssistant
 {
     public partial class AITaskPane : UserControl
     {
+        private sealed partial class ArchivSuche
+        {
         /// <summary>
         /// Holt eine Nachricht aus dem Archiv und öffnet sie, beantwortet oder leitet sie weiter.
         /// </summary>
-        private async Task ArchivAktionAsync(string modus)
+        internal async Task ArchivAktionAsync(string modus)
         {
             JObject antwort;
             string fehler2;
@@ -35,7 +37,7 @@ namespace OutlookAIAssistant
             btnOpen.Enabled = btnReplyTo.Enabled = btnFwd.Enabled = false;
             balken.Value = 0;
             balken.Visible = true;
-            lblStatusDlg.Text = L("Nachricht wird geholt…", "Fetching message…");
+            lblStatusDlg.Text = pane.L("Nachricht wird geholt…", "Fetching message…");
             ArchivSpur($"Serveranfrage beginnt ({modus})");
 
             // Only the first location of the hit is used. A missing uid or uidvalidity is sent as
@@ -50,47 +52,47 @@ namespace OutlookAIAssistant
                 ["with_attachments"] = (modus == "weiterleiten")
             };
 
-            (antwort, fehler2) = await ArchivePostAsync("message", ziel, fortschrittAnzeigen);
+            (antwort, fehler2) = await pane.ArchivePostAsync("message", ziel, AbrufFortschritt);
             ArchivSpur("Serveranfrage beendet, Fehler: " + (fehler2 ?? "keiner"));
-            AufBedienfaden(() => { balken.Visible = false; });
+            pane.AufBedienfaden(() => { balken.Visible = false; });
 
-            // On a failed fetch the buttons disabled above are not re-enabled here;
-            // ArchiveMeldenOderNachrichtAnzeigen is called with false in place of that.
+            // On a failed fetch the buttons come back as after an opened message, and the error is
+            // shown.
             if (antwort == null)
             {
-                AufBedienfaden(() => { ArchiveMeldenOderNachrichtAnzeigen(false); });
+                pane.AufBedienfaden(() => { NachrichtGeoeffnet(); lblStatusDlg.Text = pane.L("Fehler: ", "Error: ") + fehler2; });
                 return;
             }
 
             // The AI choice is read on the UI thread at the moment of the request and travels with
             // the response, so a later change to the checkbox does not affect this action.
-            antwort["_mit_ki"] = VomBedienfaden(() => chkKI.Checked);
-            await ArchivMailOeffnen(antwort, modus, form);
+            antwort["_mit_ki"] = pane.VomBedienfaden(() => chkKI.Checked);
+            await pane.OeffneMailAlsAsync(antwort, modus, form);
             ArchivSpur("Aktion abgeschlossen");
-            AufBedienfaden(() => { ArchiveMeldenOderNachrichtAnzeigen(true); });
+            pane.AufBedienfaden(() => { NachrichtGeoeffnet(); });
         }
 
         /// <summary>
         /// Stellt eine Frage an das Archiv und lässt die gefundenen Nachrichten auswerten.
         /// </summary>
-        private async Task FrageStellenAsync(Action<string> meldung)
+        internal async Task FrageStellenAsync(Action<string> meldung)
         {
-            string frage = VomBedienfaden(() => txtFrage.Text.Trim());
+            string frage = pane.VomBedienfaden(() => txtFrage.Text.Trim());
 
             if (frage.Length == 0)
             {
-                meldung(L("Bitte eine Frage eingeben.", "Please enter a question."));
+                meldung(pane.L("Bitte eine Frage eingeben.", "Please enter a question."));
                 return;
             }
 
-            if (!VomBedienfaden(() => chkKI.Checked))
+            if (!pane.VomBedienfaden(() => chkKI.Checked))
             {
-                MeldungVorn(L("Für eine Frage an das Archiv muss „mit KI behandeln“ eingeschaltet sein.", "To ask the archive, “use AI” must be switched on."),
-                    L("Mailarchiv", "Mail archive"));
+                MeldungVorn(pane.L("Für eine Frage an das Archiv muss „mit KI behandeln“ eingeschaltet sein.", "To ask the archive, “use AI” must be switched on."),
+                    pane.L("Mailarchiv", "Mail archive"));
                 return;
             }
 
-            AufBedienfaden(() =>
+            pane.AufBedienfaden(() =>
             {
                 btnFrage.Enabled = false;
                 lblStatusDlg.ForeColor = Color.FromArgb(90, 90, 90);
@@ -102,55 +104,55 @@ namespace OutlookAIAssistant
             try
             {
                 // Liegt noch keine Trefferliste vor, wird zuerst gesucht.
-                if (VomBedienfaden(() => liste.Items.Count) == 0)
+                if (pane.VomBedienfaden(() => liste.Items.Count) == 0)
                 {
                     // Search terms are derived from the question only when the query box is empty,
                     // so terms the user typed are never overwritten.
-                    if (VomBedienfaden(() => txtQuery.Text.Trim().Length) == 0)
+                    if (pane.VomBedienfaden(() => txtQuery.Text.Trim().Length) == 0)
                     {
-                        meldung(L("Suchbegriffe werden abgeleitet…", "Deriving search terms…"));
-                        string datenBegriffe = await ArchivSuchbegriffeAsync(frage);
+                        meldung(pane.L("Suchbegriffe werden abgeleitet…", "Deriving search terms…"));
+                        string datenBegriffe = await pane.ResolveSearchTerms(frage);
 
                         // Without derived terms no search is started, because an empty query would
                         // not narrow the archive.
                         if (string.IsNullOrWhiteSpace(datenBegriffe))
                         {
-                            meldung(L("Es ließen sich keine Suchbegriffe ableiten. Bitte selbst suchen.", "No search terms could be derived. Please search manually."));
+                            meldung(pane.L("Es ließen sich keine Suchbegriffe ableiten. Bitte selbst suchen.", "No search terms could be derived. Please search manually."));
                             return;
                         }
 
-                        AufBedienfaden(() => { txtQuery.Text = datenBegriffe; });
+                        pane.AufBedienfaden(() => { txtQuery.Text = datenBegriffe; });
                         ArchivSpur($"Frage: '{frage}' -> abgeleitete Suchbegriffe: '{datenBegriffe}'");
                     }
 
-                    meldung(L("Archiv wird durchsucht…", "Searching the archive…"));
+                    meldung(pane.L("Archiv wird durchsucht…", "Searching the archive…"));
                     await suchen(false);
 
                     // The count is read again after the search, since suchen fills the list on the
                     // UI thread.
-                    int ergebnisse = VomBedienfaden(() => liste.Items.Count);
+                    int ergebnisse = pane.VomBedienfaden(() => liste.Items.Count);
                     if (ergebnisse == 0)
                     {
-                        meldung(L("Keine passenden Nachrichten gefunden.", "No matching messages found."));
+                        meldung(pane.L("Keine passenden Nachrichten gefunden.", "No matching messages found."));
                         return;
                     }
                 }
 
-                bool vollAnzahl = VomBedienfaden(() => chkVolltexte.Checked);
+                bool vollAnzahl = pane.VomBedienfaden(() => chkVolltexte.Checked);
                 // With "Volltexte" off, wieviele is 0, so the loop below adds nothing, orte stays
                 // empty and no server request for messages is made; the model then gets only the
                 // total count and month distribution. With it on, at most ARCHIV_FRAGE_MAILS hits
                 // are taken, e.g. 40 hits and a limit of 10 give 10.
-                int wieviele = vollAnzahl ? Math.Min(ARCHIV_FRAGE_MAILS, VomBedienfaden(() => liste.Items.Count)) : 0;
+                int wieviele = vollAnzahl ? Math.Min(ARCHIV_FRAGE_MAILS, pane.VomBedienfaden(() => liste.Items.Count)) : 0;
 
                 meldung(wieviele > 0
-                    ? string.Format(L("{0} Nachrichten werden geholt…", "Fetching {0} messages…"), wieviele)
-                    : L("Trefferliste wird ausgewertet…", "Evaluating the result list…"));
+                    ? string.Format(pane.L("{0} Nachrichten werden geholt…", "Fetching {0} messages…"), wieviele)
+                    : pane.L("Trefferliste wird ausgewertet…", "Evaluating the result list…"));
 
                 JArray orte = new JArray();
                 JArray eckdaten = new JArray();
                 // Jede Nachricht einmal auslesen: Eckdaten und — auf Wunsch — Volltext zusammen.
-                AufBedienfaden(() =>
+                pane.AufBedienfaden(() =>
                 {
                     // All access to liste and its Tag objects happens inside this UI-thread block,
                     // because the items belong to the control.
@@ -212,11 +214,7 @@ namespace OutlookAIAssistant
 
                         mail["uid"] = qu["uid"];
                         mail["uidvalidity"] = qu["uidvalidity"];
-                        // With full texts requested, the header data is passed to TexteAnhaengen
-                        // together with the current eckdaten count instead of being added here, so
-                        // each message is read once.
-                        if (vollAnzahl) TexteAnhaengen(mail, eckdaten.Count);
-                        else eckdaten.Add(mail);
+                        eckdaten.Add(mail);
                     }
                 });
 
@@ -224,7 +222,7 @@ namespace OutlookAIAssistant
                 if (orte.Count > 0)
                 {
                     // Inhalte vom Server holen.
-                    (JObject antwort, string fehlerAbfrage) = await ArchivePostAsync("messages", new JObject
+                    (JObject antwort, string fehlerAbfrage) = await pane.ArchivePostAsync("messages", new JObject
                     {
                         ["orte"] = orte,
                         ["max_zeichen"] = 4000
@@ -232,7 +230,7 @@ namespace OutlookAIAssistant
 
                     if (antwort == null)
                     {
-                        meldung(L("Nachrichten konnten nicht geholt werden: ", "Messages could not be fetched: ") + fehlerAbfrage);
+                        meldung(pane.L("Nachrichten konnten nicht geholt werden: ", "Messages could not be fetched: ") + fehlerAbfrage);
                         return;
                     }
 
@@ -241,17 +239,17 @@ namespace OutlookAIAssistant
                     nachrichten = antwort["messages"] as JArray ?? new JArray();
                 }
 
-                meldung(L("Claude wertet aus…", "Claude is analysing…"));
-                string antwortText = await ArchivFrageStellenAsync(frage, nachrichten, eckdaten, letzteGesamtzahl, letzteMonatsverteilung);
+                meldung(pane.L("Claude wertet aus…", "Claude is analysing…"));
+                string antwortText = await pane.AntwortenAufArchivAsync(frage, letzteGesamtzahl, eckdaten, nachrichten, letzteMonatsverteilung);
                 ArchivSpur("Frage beantwortet, Anzeige beginnt");
-                AufBedienfaden(() => { FrageAntwortAnzeigen(frage, antwortText, nachrichten); });
+                pane.AufBedienfaden(() => { pane.AntwortAnzeigen(txtVorschau, frage, antwortText, nachrichten.Count, letzteGesamtzahl); });
                 ArchivSpur("Anzeige fertig");
             }
             finally
             {
                 // Runs on every exit, including the early returns, so the question button and
                 // progress bar are always restored.
-                AufBedienfaden(() =>
+                pane.AufBedienfaden(() =>
                 {
                     btnFrage.Enabled = true;
                     balken.Visible = false;
@@ -264,15 +262,15 @@ namespace OutlookAIAssistant
         /// <summary>
         /// Knopf „Frage an das Archiv“.
         /// </summary>
-        private async void btnFrage_Click(object sender, EventArgs e)
+        internal async void btnFrage_Click(object sender, EventArgs e)
         {
-            await SicherAusfuehren("Frage an das Archiv", async () => await FrageStellenAsync(ArchiveMelden));
+            await pane.SicherAusfuehren("Frage an das Archiv", async () => await FrageStellenAsync(StatusSetzen));
         }
 
         /// <summary>
         /// Eingabetaste im Fragefeld stellt die Frage an das Archiv.
         /// </summary>
-        private async void txtFrage_KeyDown(object sender, KeyEventArgs e)
+        internal async void txtFrage_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode != Keys.Return)
                 return;
@@ -280,22 +278,23 @@ namespace OutlookAIAssistant
             // Suppressing the key press keeps the Return key from also being handled by the text
             // box.
             e.SuppressKeyPress = true;
-            await SicherAusfuehren("Frage an das Archiv", async () => await FrageStellenAsync(ArchiveMelden));
+            await pane.SicherAusfuehren("Frage an das Archiv", async () => await FrageStellenAsync(StatusSetzen));
         }
 
-        private async void btnOpen_Click(object sender, EventArgs e)
+        internal async void btnOpen_Click(object sender, EventArgs e)
         {
-            await SicherAusfuehren("Mail öffnen", () => ArchivAktionAsync("oeffnen"));
+            await pane.SicherAusfuehren("Mail öffnen", () => ArchivAktionAsync("oeffnen"));
         }
 
-        private async void btnReplyTo_Click(object sender, EventArgs e)
+        internal async void btnReplyTo_Click(object sender, EventArgs e)
         {
-            await SicherAusfuehren("Antwort schreiben", () => ArchivAktionAsync("antwort"));
+            await pane.SicherAusfuehren("Antwort schreiben", () => ArchivAktionAsync("antwort"));
         }
 
-        private async void btnFwd_Click(object sender, EventArgs e)
+        internal async void btnFwd_Click(object sender, EventArgs e)
         {
-            await SicherAusfuehren("Weiterleiten", () => ArchivAktionAsync("weiterleiten"));
+            await pane.SicherAusfuehren("Weiterleiten", () => ArchivAktionAsync("weiterleiten"));
+        }
         }
     }
 }

@@ -601,7 +601,7 @@ namespace OutlookAIAssistant
 
         private async Task<(JObject, string)> ArchivePostAsync(string endpunkt, JObject koerper, Action<int> fortschritt = null)
         {
-            return await ArchivePostRohAsync(endpunkt, koerper, fortschritt);
+            return await CallArchiveApi(endpunkt, koerper, fortschritt);
         }
     }
 }

@@ -382,10 +382,10 @@ namespace OutlookAIAssistant {
             } catch {
             }
 
-            // The splitter must exist before Anordnen runs, because Anordnen docks the preview
+            // The splitter must exist before AnsichtAnordnen runs, because it docks the preview
             // either below or to the right.
             suche.trenner = new Splitter { MinExtra = 120, MinSize = 120, BackColor = Color.FromArgb(225, 225, 225) };
-            suche.anordnen = suche.Anordnen;
+            suche.anordnen = suche.AnsichtAnordnen;
             suche.anordnen(VorschauRechts);
             suche.aktuellerTreffer = null;
             suche.letzteGesamtzahl = 0;
@@ -438,25 +438,25 @@ namespace OutlookAIAssistant {
             suche.suchen = suche.SuchenAsync;
             // Column 0 descending is the date, newest first, matching the preselected sort.
             suche.vergleich = new ArchivSpaltenVergleich { Spalte = 0, Absteigend = true };
-            suche.pfeileSetzen = suche.PfeileSetzen;
+            suche.pfeileSetzen = suche.SortierpfeileSetzen;
             suche.liste.ColumnClick += suche.SpalteGeklickt;
             suche.btnSearch.Click += suche.SuchenGeklickt;
             suche.txtQuery.KeyDown += suche.SuchfeldTaste;
-            suche.liste.SelectedIndexChanged += suche.AuswahlGeaendert;
-            suche.cmbVorschau.SelectedIndexChanged += suche.VorschauOrtGeaendert;
-            suche.btnMore.Click += suche.MehrGeklickt;
-            suche.cmbAnzahl.SelectedIndexChanged += suche.AnzahlGeaendert;
-            suche.btnCopy.Click += suche.KopierenGeklickt;
+            suche.liste.SelectedIndexChanged += suche.VorschauAngefordert;
+            suche.cmbVorschau.SelectedIndexChanged += suche.VorschauPositionGeaendert;
+            suche.btnMore.Click += suche.WeitereGeklickt;
+            suche.cmbAnzahl.SelectedIndexChanged += suche.FundeAnzeigenGeklickt;
+            suche.btnCopy.Click += suche.VorschauKopieren;
             suche.archivAktion = suche.ArchivAktionAsync;
-            suche.fragen = suche.FragenAsync;
-            suche.btnFrage.Click += suche.FragenGeklickt;
-            suche.txtFrage.KeyDown += suche.FrageTaste;
-            suche.btnOpen.Click += suche.OeffnenGeklickt;
-            suche.btnReplyTo.Click += suche.AntwortGeklickt;
-            suche.btnFwd.Click += suche.WeiterleitenGeklickt;
+            suche.fragen = () => suche.FrageStellenAsync(suche.StatusSetzen);
+            suche.btnFrage.Click += suche.btnFrage_Click;
+            suche.txtFrage.KeyDown += suche.txtFrage_KeyDown;
+            suche.btnOpen.Click += suche.btnOpen_Click;
+            suche.btnReplyTo.Click += suche.btnReplyTo_Click;
+            suche.btnFwd.Click += suche.btnFwd_Click;
             // Handlers are attached before Show so that the first Shown and any early clicks
             // already reach the search state.
-            suche.form.Shown += suche.FensterGezeigt;
+            suche.form.Shown += suche.SuchfeldFokussieren;
             suche.form.Show();
         }
 

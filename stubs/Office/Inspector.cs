@@ -42,9 +42,11 @@ namespace Microsoft.Office.Interop.Outlook
             Button("Close", () => { });
             if (item is MailItem m)
             {
+                bool received = m.ReceivedTime != default(DateTime);
+                if (received) Field("From", m.SenderName + " <" + m.SenderEmailAddress + ">", null);
                 Field("To", m.To, v => m.To = v);
                 Field("CC", m.CC, v => m.CC = v);
-                Button("Send", m.Send);
+                if (!received) Button("Send", m.Send);
             }
             Field("Subject", item.Subject, v => form.Text = item.Subject = v);
             if (item is AppointmentItem a)

@@ -50,7 +50,7 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class MailItem : OutlookItem
     {
-        internal string MessageId, Thread;
+        internal string MessageId, Thread, ReceiptFor;
 
         internal MailItem(Application app) : base(app) { Thread = EntryID; }
         public string SenderName { get; internal set; } = "";
@@ -62,7 +62,7 @@ namespace Microsoft.Office.Interop.Outlook
         public Attachments Attachments { get; } = new Attachments();
         public string HTMLBody
         {
-            get => html ?? "<html><body>" + WebUtility.HtmlEncode(Body).Replace("\n", "<br>\n") + "</body></html>";
+            get => html ?? "<html><body>" + Body.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\n", "<br>\n") + "</body></html>";
             set { Body = HtmlToText(value); html = value; }
         }
 
@@ -98,7 +98,7 @@ namespace Microsoft.Office.Interop.Outlook
         {
             var store = (Parent as MAPIFolder)?.Store;
             if (store == null) return null;
-            return new Conversation(store.AllFolders().SelectMany(f => f.List).OfType<MailItem>()
+            return new Conversation(store.Folders.SelectMany(f => f.List).OfType<MailItem>()
                 .Where(m => m.Thread == Thread || Topic(m.Subject) == Topic(Subject)).OrderBy(m => m.ReceivedTime));
         }
         static string Topic(string subject) => Regex.Replace(subject ?? "", @"^\s*((re|aw|fw|fwd|wg|antw)\s*:\s*)+", "", RegexOptions.IgnoreCase).Trim().ToLowerInvariant();
@@ -125,6 +125,7 @@ namespace Microsoft.Office.Interop.Outlook
                 SenderEmailAddress = from?.Address ?? "", ReceivedTime = msg.Date.LocalDateTime,
                 Importance = (OlImportance)(int)msg.Importance,
             };
+            m.ReceiptFor = msg.BodyParts.OfType<MessageDispositionNotification>().FirstOrDefault()?.Fields["Original-Message-ID"]?.Trim(' ', '<', '>');
             foreach (var r in msg.To.Mailboxes) m.Recipients.List.Add(new Recipient(r.Address, r.Name));
             foreach (var r in msg.Cc.Mailboxes) m.Recipients.List.Add(new Recipient(r.Address, r.Name) { Cc = true });
             if (msg.HtmlBody != null) m.HTMLBody = msg.HtmlBody;
@@ -145,12 +146,13 @@ namespace Microsoft.Office.Interop.Outlook
         {
             Start = DateTime.Today.AddHours(DateTime.Now.Hour + 1);
             End = Start.AddMinutes(30);
+            Organizer = app.Session?.CurrentUser.Name ?? ""; // null while the mailbox loads
         }
         public DateTime Start { get; set; }
         public DateTime End { get; set; }
         public string Location { get; set; } = "";
         public string Categories { get; set; } = "";
-        public string Organizer { get; internal set; } = "";
+        public string Organizer { get; internal set; }
         public bool AllDayEvent { get; set; }
         public string RequiredAttendees => Recipients.Text(false);
 

@@ -5,20 +5,23 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("OutlookHost")]
 
 namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlItemType { olMailItem = 0, olAppointmentItem = 1 }
     public enum OlDefaultFolders { olFolderInbox = 6, olFolderCalendar = 9 }
     public enum OlImportance { olImportanceLow = 0, olImportanceNormal = 1, olImportanceHigh = 2 }
-    public enum OlAccountType { olExchange = 0, olImap = 1 }
     public enum OlAttachmentType { olByValue = 1 }
+    public enum OlTrackingStatus { olTrackingNone, olTrackingRead }
 
     // Outlook collections count from 1.
     public class OlCollection<T> : IEnumerable<T>
     {
         internal readonly List<T> List;
-        public OlCollection(IEnumerable<T> items = null) { List = items?.ToList() ?? new List<T>(); }
+        internal OlCollection(IEnumerable<T> items = null) { List = items?.ToList() ?? new List<T>(); }
         public int Count => List.Count;
         public T this[int index] => List[index - 1];
         public IEnumerator<T> GetEnumerator() => List.GetEnumerator();
@@ -27,8 +30,7 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class Stores : OlCollection<Store> { }
     public class Accounts : OlCollection<Account> { }
-    public class Folders : OlCollection<MAPIFolder> { }
-    public class Selection : OlCollection<object> { public Selection(IEnumerable<object> items) : base(items) { } }
+    public class Selection : OlCollection<object> { internal Selection(IEnumerable<object> items) : base(items) { } }
 
     public class Application
     {
@@ -45,20 +47,27 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class NameSpace
     {
-        public NameSpace(Application app, string dir)
+        internal NameSpace(Application app, string dir)
         {
             foreach (var d in Directory.GetDirectories(dir).OrderBy(d => d, StringComparer.Ordinal))
                 Stores.List.Add(new Store(app, d));
             foreach (var s in Stores) Accounts.List.Add(new Account { DisplayName = s.DisplayName, SmtpAddress = s.DisplayName, DeliveryStore = s });
+            // A read receipt (MDN) in the mailbox marks its recipient of the original mail as read.
+            var mails = Stores.SelectMany(s => s.Folders).SelectMany(f => f.List).OfType<MailItem>().ToList();
+            foreach (var receipt in mails.Where(m => m.ReceiptFor != null))
+                foreach (var r in mails.Where(m => m.MessageId == receipt.ReceiptFor).SelectMany(m => m.Recipients)
+                    .Where(r => r.Address.Equals(receipt.SenderEmailAddress, StringComparison.OrdinalIgnoreCase)))
+                { r.TrackingStatus = OlTrackingStatus.olTrackingRead; r.TrackingStatusTime = receipt.ReceivedTime; }
             var first = Accounts.FirstOrDefault();
-            CurrentUser = new Recipient(first?.SmtpAddress ?? "", Environment.UserName);
+            string name = mails.SelectMany(m => m.Recipients).FirstOrDefault(r => r.Address == first?.SmtpAddress && r.Name != r.Address)?.Name;
+            CurrentUser = new Recipient(first?.SmtpAddress ?? "", name ?? Environment.UserName);
         }
         public Stores Stores { get; } = new Stores();
         public Accounts Accounts { get; } = new Accounts();
         public Recipient CurrentUser { get; }
         public MAPIFolder GetDefaultFolder(OlDefaultFolders folder) => Stores.First().GetDefaultFolder(folder);
         public object GetItemFromID(string entryId, object storeId = null) =>
-            Stores.SelectMany(s => s.AllFolders()).SelectMany(f => f.List).FirstOrDefault(i => i.EntryID == entryId)
+            Stores.SelectMany(s => s.Folders).SelectMany(f => f.List).FirstOrDefault(i => i.EntryID == entryId)
             ?? throw new ArgumentException("No item with EntryID " + entryId);
     }
 
@@ -67,17 +76,16 @@ namespace Microsoft.Office.Interop.Outlook
         public string DisplayName { get; internal set; }
         public string SmtpAddress { get; internal set; }
         public Store DeliveryStore { get; internal set; }
-        public OlAccountType AccountType => OlAccountType.olImap;
     }
 
     public class Store
     {
-        readonly Folders root = new Folders();
+        internal readonly List<MAPIFolder> Folders = new List<MAPIFolder>();
         internal Store(Application app, string dir)
         {
             DisplayName = Path.GetFileName(dir);
             this.app = app;
-            foreach (var d in Directory.GetDirectories(dir)) root.List.Add(new Folder(app, this, Path.GetFileName(d), d));
+            foreach (var d in Directory.GetDirectories(dir).OrderBy(d => d, StringComparer.Ordinal)) Folders.Add(new Folder(app, this, Path.GetFileName(d), d));
         }
         readonly Application app;
         public string DisplayName { get; }
@@ -85,12 +93,11 @@ namespace Microsoft.Office.Interop.Outlook
         public MAPIFolder GetDefaultFolder(OlDefaultFolders folder) =>
             Folder(folder == OlDefaultFolders.olFolderInbox ? "Inbox" : "Calendar", false)
             ?? throw new InvalidOperationException(DisplayName + " has no " + folder);
-        internal IEnumerable<MAPIFolder> AllFolders() => root.SelectMany(f => f.Tree());
         // The folder of that name; made (in memory only) when asked to.
         internal MAPIFolder Folder(string name, bool make)
         {
-            var f = root.FirstOrDefault(x => x.Name == name);
-            if (f == null && make) root.List.Add(f = new Folder(app, this, name));
+            var f = Folders.FirstOrDefault(x => x.Name == name);
+            if (f == null && make) Folders.Add(f = new Folder(app, this, name));
             return f;
         }
     }
@@ -110,14 +117,11 @@ namespace Microsoft.Office.Interop.Outlook
                 else if (file.EndsWith(".ics", StringComparison.OrdinalIgnoreCase))
                     foreach (var a in AppointmentItem.Load(app, file, id)) Add(a);
             }
-            foreach (var d in Directory.GetDirectories(dir)) Folders.List.Add(new Folder(app, store, Path.GetFileName(d), d));
         }
         public string Name { get; }
         public Store Store { get; }
-        public Folders Folders { get; } = new Folders();
         public Items Items => new Items(this, List);
         internal void Add(OutlookItem item) { item.Parent = this; List.Add(item); }
-        internal IEnumerable<MAPIFolder> Tree() => new[] { this }.Concat(Folders.SelectMany(f => f.Tree()));
     }
 
     public class Folder : MAPIFolder { internal Folder(Application app, Store store, string name, string dir = null) : base(app, store, name, dir) { } }
@@ -143,9 +147,9 @@ namespace Microsoft.Office.Interop.Outlook
         }
         public object GetFirst() { next = 0; return GetNext(); }
         public object GetNext() => next < list.Count ? list[next++] : null;
-        public object Add(object type)
+        public object Add(OlItemType type)
         {
-            OutlookItem item = folder.App.CreateItem((OlItemType)type);
+            OutlookItem item = folder.App.CreateItem(type);
             folder.Add(item); list.Add(item);
             return item;
         }
@@ -190,6 +194,8 @@ namespace Microsoft.Office.Interop.Outlook
         internal Recipient(string address, string name = null) { Address = address; Name = string.IsNullOrEmpty(name) ? address : name; }
         public string Name { get; }
         public string Address { get; }
+        public OlTrackingStatus TrackingStatus { get; internal set; }
+        public DateTime TrackingStatusTime { get; internal set; }
         public override string ToString() => Name == Address ? Address : Name + " <" + Address + ">";
     }
 
@@ -222,10 +228,8 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class Attachments : OlCollection<Attachment>
     {
-        public Attachments(IEnumerable<Attachment> items = null) : base(items) { }
-        public Attachment Add(object source, object type = null, object position = null, object displayName = null)
+        public Attachment Add(string path, object type = null, object position = null, object displayName = null)
         {
-            string path = (string)source;
             var a = new Attachment(displayName as string ?? Path.GetFileName(path), File.ReadAllBytes(path));
             List.Add(a);
             return a;

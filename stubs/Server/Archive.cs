@@ -81,7 +81,7 @@ namespace VendorServer
             var m = new ArchivedMail
             {
                 File = file, Message = msg, Attachments = atts, Size = new FileInfo(file).Length,
-                Id = msg.MessageId ?? file, From = msg.From.ToString(), To = msg.To.ToString(), Cc = msg.Cc.ToString(),
+                Id = msg.MessageId ?? file, From = Names(msg.From), To = Names(msg.To), Cc = Names(msg.Cc),
                 Subject = msg.Subject ?? "", Html = msg.HtmlBody ?? "",
                 Date = msg.Date != DateTimeOffset.MinValue ? msg.Date : System.IO.File.GetLastWriteTime(file),
                 Names = atts.Select(a => a is MessagePart mp ? (mp.Message?.Subject ?? "nachricht") + ".eml" : ((MimePart)a).FileName ?? "anhang.bin").ToArray()
@@ -90,6 +90,9 @@ namespace VendorServer
             m.Search = string.Join("\n", m.Subject, m.Subject, m.Subject, m.From, m.To, m.Cc, m.Text, string.Join(" ", m.Names));
             return m;
         }
+
+        static string Names(InternetAddressList list) =>
+            string.Join(", ", list.Mailboxes.Select(b => string.IsNullOrEmpty(b.Name) ? b.Address : b.Name + " <" + b.Address + ">"));
 
         static string PlainText(string html)
         {

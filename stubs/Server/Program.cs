@@ -68,8 +68,14 @@ namespace VendorServer
             {
                 string key = ctx.Request.Headers["x-api-key"] ?? "";
                 string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                if (!Keys.Contains(key))
+                // The newest build is public: the daily update check sends no licence key.
+                if (path == "/api/plugin/latest")
+                    status = Send(ctx, 200, new JObject { ["build"] = latestBuild });
+                else if (!Keys.Contains(key))
+                {
                     status = Send(ctx, 401, Detail(key == "" ? "Kein Lizenzschlüssel angegeben." : "Ungültiger Lizenzschlüssel."));
+                    note = "key refused";
+                }
                 else if (path == "/api/claude/proxy" && ctx.Request.HttpMethod == "POST")
                     status = Proxy(ctx, key, JObject.Parse(body), out note);
                 else if (path == "/api/usage/summary")
@@ -81,8 +87,6 @@ namespace VendorServer
                         ["percent"] = limit > 0 ? (int)(used * 100 / limit) : 0, ["email"] = email
                     });
                 }
-                else if (path == "/api/plugin/latest")
-                    status = Send(ctx, 200, new JObject { ["build"] = latestBuild });
                 else if (path.StartsWith("/api/archive/") && ctx.Request.HttpMethod == "POST")
                 {
                     var q = JObject.Parse(body);
