@@ -286,7 +286,7 @@ namespace OutlookAIAssistant
                     // to the sender, and the archived subject and text take the place of the
                     // missing mail's values.
                     await AntwortSchreibenAsync(null, fenster, absender,
-                        () => { var f = Globals.ThisAddIn.Application.CreateItem(Microsoft.Office.Interop.Outlook.OlItemType.olMailItem) as Microsoft.Office.Interop.Outlook.MailItem; f.To = absender; f.Subject = L("AW: ", "RE: ") + betreff; return f; },
+                        () => ArchivAntwortFensterBauen(betreff, absender, zitat),
                         betreff, json["text"]?.ToString() ?? "", !mitKi);
                 }
                 catch (Exception ex) { MeldungVorn(L("Die Antwort konnte nicht vorbereitet werden: ", "The reply could not be prepared: ") + ex.Message, L("Mailarchiv", "Mail archive")); }

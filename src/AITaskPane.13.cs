@@ -147,7 +147,7 @@ namespace OutlookAIAssistant
                 this.Invoke((Action)(() =>
                 {
                     lblStatus.Text = routingLabel;
-                    MessageBox.Show(feedback, "Coaching");
+                    ZeigeCoaching(feedback, routingLabel);
                 }));
                 RefreshUsageDisplayAsync();
             }

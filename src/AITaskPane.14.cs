@@ -236,6 +236,7 @@ namespace OutlookAIAssistant
                     txtResult.Text = string.Join("\r\n\r\n", replies.Select((r, i) => (i + 1) + ". " + r));
                     lblStatus.Text = L("Fertig.", "Done.") + (routingLabel == null ? "" : " " + routingLabel);
                 }));
+                ZeigeSchnellantworten(replies, mail, routingLabel);
                 RefreshUsageDisplayAsync();
             }
             catch (Exception ex)
@@ -393,7 +394,7 @@ namespace OutlookAIAssistant
                 System.IO.Directory.CreateDirectory(tempDir);
                 selected.SaveAsFile(tempPath);
                 // FinalizeLocalModel is only called when reading reported success.
-                if (await SummarizeAttachment(tempPath, ext, selected.FileName)) this.Invoke(new Action(FinalizeLocalModel));
+                if (await SummarizeAttachment(tempPath, ext, selected.FileName)) { this.Invoke(new Action(FinalizeLocalModel)); AnhangErgebnisAlsMail(selected); }
             }
             catch (Exception ex) { this.Invoke(new Action(() => { txtResult.ForeColor = Color.FromArgb(180, 0, 0); txtResult.Text = L("Fehler beim Lesen: ", "Error reading file: ") + ex.Message; lblStatus.Text = L("Fehler.", "Error."); })); }
             finally

@@ -350,7 +350,7 @@ namespace OutlookAIAssistant
                 {
                     string orig = System.Net.WebUtility.HtmlDecode(m.Value).Trim();
                     if (translations.TryGetValue(orig, out string tr2))
-                        return System.Net.WebUtility.HtmlEncode(tr2);
+                        return UebersetzungEinsetzen(m, translations);
                     return m.Value;
                 });
 
@@ -362,6 +362,7 @@ namespace OutlookAIAssistant
                     txtResult.Text = $"✅ {translations.Count}/{segments.Count} Segmente übersetzt"
                         + (!string.IsNullOrEmpty(translateRoutingLabel) ? $"  ({translateRoutingLabel})" : "")
                         + " — klicke '🌐 Übersetzung anzeigen' zum Anzeigen.";
+                    UebersetzungAbschliessen(mail, segments, translations, translateRoutingLabel);
                 }));
                 RefreshUsageDisplayAsync();
             }

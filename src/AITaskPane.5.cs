@@ -458,7 +458,7 @@ namespace OutlookAIAssistant
                 var layout = new TableLayoutPanel
                 {
                     ColumnCount = 2,
-                    RowCount = 5,
+                    RowCount = 6,
                     AutoSize = true,
                     AutoSizeMode = AutoSizeMode.GrowAndShrink,
                     Padding = new Padding(12, 10, 12, 10)
@@ -569,7 +569,8 @@ namespace OutlookAIAssistant
                 buttons.Controls.Add(btnOk);
 
                 dlg.Controls.Add(layout);
-                dlg.Controls.Add(buttons);
+                layout.Controls.Add(buttons, 0, 5);
+                layout.SetColumnSpan(buttons, 2);
                 dlg.AcceptButton = btnOk;
                 dlg.CancelButton = btnCancel;
 

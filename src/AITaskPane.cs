@@ -133,7 +133,7 @@ namespace OutlookAIAssistant
                 {
                     { "x-api-key", ThisAddIn.ClaudeApiKey },
                     { "anthropic-version", "2023-06-01" },
-                    { "x-feature", featureOverride ?? _currentFeature },
+                    { "x-feature", Regex.Replace(featureOverride ?? _currentFeature ?? "", "[^\\x20-\\x7E]", z => Uri.EscapeDataString(z.Value)) },   // Kopfzeilen nur ASCII (sonst scheitert "Mail kürzen")
                     { "x-account", _currentActionAccount ?? GetCurrentAccount() },
                     { "x-computer", Environment.MachineName },
                     { "x-windows-user", Environment.UserName },

@@ -86,18 +86,19 @@ namespace OutlookAIAssistant
 
         private static AddinConfig LoadConfig()
         {
-            try
-            {
-                if (File.Exists(ConfigPath)) return JsonConvert.DeserializeObject<AddinConfig>(File.ReadAllText(ConfigPath)) ?? new AddinConfig();
-            }
-            catch { }
-            // Erster Start: Hinweistexte mit den Vorgaben vorbelegen.
-            return new AddinConfig
+            // Erster Start oder in der Datei fehlende Werte: Hinweistexte mit den Vorgaben vorbelegen.
+            var config = new AddinConfig
             {
                 FooterTextReply = FooterDefaultsDe[0], FooterTextReplyNoInput = FooterDefaultsDe[1], FooterTextAppointment = FooterDefaultsDe[2],
                 FooterTextReplyEn = FooterDefaultsEn[0], FooterTextReplyNoInputEn = FooterDefaultsEn[1], FooterTextAppointmentEn = FooterDefaultsEn[2],
                 SignatureTextDe = SignatureDefaultDe, SignatureTextEn = SignatureDefaultEn
             };
+            try
+            {
+                if (File.Exists(ConfigPath)) JsonConvert.PopulateObject(File.ReadAllText(ConfigPath), config);
+            }
+            catch { }
+            return config;
         }
 
         private static void SaveConfig()
@@ -210,7 +211,8 @@ namespace OutlookAIAssistant
                     if (BuildNummer(neu) > BuildNummer(AITaskPane.BuildVersion)) _pane.ShowUpdateAvailable(neu);
                 }
             }
-            catch { }
+            // Server nicht erreichbar: Hinweis, wenn die installierte Version älter als ein Monat ist.
+            catch { if (File.GetLastWriteTime(typeof(ThisAddIn).Assembly.Location) < DateTime.Now.AddMonths(-1)) _pane.ShowUpdateRecommended(); }
         }
 
         private static int BuildNummer(string build) => int.TryParse((build ?? "").TrimStart('B', 'b'), out int n) ? n : 0;

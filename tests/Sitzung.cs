@@ -38,6 +38,7 @@ namespace OutlookAIAssistant.Tests
             string wurzel = Path.Combine(Path.GetTempPath(), "oaa-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(wurzel, "config"));
             Environment.SetEnvironmentVariable("HOME", wurzel);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(wurzel, "registry")); // HKLM of this run only
             string repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(repo, "stubs", "mailbox"))) repo = Path.GetDirectoryName(repo);
             Postfach = Path.Combine(wurzel, "mailbox");

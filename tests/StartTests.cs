@@ -19,13 +19,14 @@ namespace OutlookAIAssistant.Tests
                 Assert.Equal(18, catalog.Cast<object>().Count());
                 Assert.Equal(18, sitzung.Widgets.Count);
 
-                var ribbon = new RibbonAI();
-                string xml = ribbon.GetCustomUI("Microsoft.Outlook.Explorer");
+                string xml = sitzung.Host.AddIn.RibbonExtensibility.GetCustomUI("Microsoft.Outlook.Explorer");
                 Assert.Contains("onAction=\"OnTogglePane\"", xml);
                 var taskPane = sitzung.Host.Factory.TaskPanes.First();
                 bool sichtbar = taskPane.Visible;
-                sitzung.RibbonButton().PerformClick();
+                Sitzung.Ui(() => sitzung.RibbonButton().PerformClick());
                 Assert.Equal(!sichtbar, taskPane.Visible);
+                Sitzung.Ui(() => sitzung.RibbonButton().PerformClick());
+                Assert.Equal(sichtbar, taskPane.Visible);
             }
         }
     }
