@@ -22,6 +22,7 @@ namespace OutlookAIAssistant.Tests
         static OutlookHost.Host host;
         public static string Schluessel, ArchivBenutzer, ArchivPasswort, Postfach, Konfig, ServerUrl;
         static Process server;
+        static Exception startFehler;
 
         public OutlookHost.Host Host => host;
         public AITaskPane Pane => (AITaskPane)Host.Factory.TaskPanes.First().Control;
@@ -29,7 +30,12 @@ namespace OutlookAIAssistant.Tests
 
         public Sitzung()
         {
-            lock (Sperre) if (host == null) Starten();
+            lock (Sperre)
+            {
+                // A failed start fails every test at once instead of starting again for each.
+                if (startFehler != null) throw new InvalidOperationException("Start fehlgeschlagen", startFehler);
+                if (host == null) try { Starten(); } catch (Exception e) { startFehler = e; throw; }
+            }
             Ui(() => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != host.Window).ToList()) f.Close(); });
         }
 
@@ -64,14 +70,17 @@ namespace OutlookAIAssistant.Tests
             var bereit = new ManualResetEventSlim();
             var faden = new Thread(() =>
             {
-                host = OutlookHost.Host.Start(Postfach);
-                host.Window.Shown += (s, e) => bereit.Set();
-                Application.Run(host.Window);
+                OutlookHost.Host neu;
+                try { neu = OutlookHost.Host.Start(Postfach); }
+                catch (Exception e) { startFehler = e; bereit.Set(); return; }
+                neu.Window.Shown += (s, e) => { host = neu; bereit.Set(); };
+                Application.Run(neu.Window);
             });
             faden.SetApartmentState(ApartmentState.STA);
             faden.IsBackground = true;
             faden.Start();
-            Assert.True(bereit.Wait(60000));
+            Assert.True(bereit.Wait(120000), "Das Explorer-Fenster erschien nicht.");
+            if (startFehler != null) throw startFehler;
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch { } };
         }
 
