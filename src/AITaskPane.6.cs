@@ -144,7 +144,7 @@ namespace OutlookAIAssistant {
                 L("Benutzerdefiniert", "Custom")
             });
             // Index 0 is "All time", so the date pickers stay disabled until a custom range is
-            // chosen in ZeitraumGeaendert.
+            // chosen (BenutzerZeitraumUmschalten).
             suche.cmbZeit.SelectedIndex = 0;
             suche.dtpVon = new DateTimePicker {
                 Width = 110,
@@ -162,7 +162,7 @@ namespace OutlookAIAssistant {
                 Font = new Font("Segoe UI", 8f),
                 Margin = new Padding(0, 4, 12, 4)
             };
-            suche.cmbZeit.SelectedIndexChanged += suche.ZeitraumGeaendert;
+            suche.cmbZeit.SelectedIndexChanged += BenutzerZeitraumUmschalten(suche.cmbZeit, suche.dtpVon, suche.dtpBis);
 
             Label lblFrom = beschriftung(L("Absender:", "From:"), false);
             suche.txtFrom = new TextBox { Width = 130, Font = new Font("Segoe UI", 8f), Margin = new Padding(0, 4, 12, 4) };
@@ -258,14 +258,14 @@ namespace OutlookAIAssistant {
             suche.liste.Columns.Add(L("Ordner", "Folder"), 260);
             suche.klammerSchrift = new Font("Segoe UI Emoji", suche.liste.Font.Size);
             // With OwnerDraw on, headers use default drawing, and DrawItem is left empty because
-            // in Details view every cell, including the first, is drawn in ZelleZeichnen.
+            // in Details view every cell, including the first, is drawn in AnhangsSpalteZeichnen.
             suche.liste.OwnerDraw = true;
             suche.liste.DrawColumnHeader += (s, ev) => { ev.DrawDefault = true; };
             suche.liste.DrawItem += (s, ev) => { };
-            suche.liste.DrawSubItem += suche.ZelleZeichnen;
-            // The extra emoji font belongs to the search window and is released in ListeEntsorgt
+            suche.liste.DrawSubItem += AnhangsSpalteZeichnen(suche.liste, suche.klammerSchrift);
+            // The extra emoji font belongs to the search window and is released in SchriftFreigeben
             // when the list is disposed.
-            suche.liste.Disposed += suche.ListeEntsorgt;
+            suche.liste.Disposed += SchriftFreigeben(suche.klammerSchrift);
 
             suche.unten = new Panel { Dock = DockStyle.Bottom, Height = 240 };
             suche.txtVorschau = new RichTextBox {

@@ -21,15 +21,10 @@ namespace OutlookAIAssistant
             bool en = curLang == "en";
             // Every footer goes through FooterToDisplay, and the German variants mix „ with a
             // plain " as the closing mark.
-            txtReply.Text = FooterToDisplay(en
-                ? "Note: This reply was created from the input \"{eingabe}\" alone, with the support of our \"AI Assistant for Outlook\".\nA free trial is available at https://api.assistant-vendor.example/"
-                : "Hinweis: Diese Antwort wurde nur durch Eingabe dieser Daten „{eingabe}\" mit Unterstützung durch unseren „KI-Assistent für Outlook\" erstellt.\nEine Testversion ist kostenfrei verfügbar via https://api.assistant-vendor.example/");
-            txtNoInput.Text = FooterToDisplay(en
-                ? "Note: This reply was created with a single click, without any further input, with the support of our \"AI Assistant for Outlook\".\nA free trial is available at https://api.assistant-vendor.example/"
-                : "Hinweis: Diese Antwort wurde mit einem Klick ohne weitere Eingaben durch unseren „KI-Assistent für Outlook\" erstellt.\nEine Testversion ist kostenfrei verfügbar via https://api.assistant-vendor.example/");
-            txtAppt.Text = FooterToDisplay(en
-                ? "Note: This appointment was created with a single click, without any further input, with the support of our \"AI Assistant for Outlook\".\nA free trial is available at https://api.assistant-vendor.example/"
-                : "Hinweis: Dieser Termin wurde mit einem Klick ohne weitere Eingaben durch unseren „KI-Assistent für Outlook\" erstellt.\nEine Testversion ist kostenfrei verfügbar via https://api.assistant-vendor.example/");
+            string[] vorgaben = en ? ThisAddIn.FooterDefaultsEn : ThisAddIn.FooterDefaultsDe;
+            txtReply.Text = FooterToDisplay(vorgaben[0]);
+            txtNoInput.Text = FooterToDisplay(vorgaben[1]);
+            txtAppt.Text = FooterToDisplay(vorgaben[2]);
         }
 
         // Gespeicherte Texte trennen Zeilen mit "\n", ein mehrzeiliges Textfeld braucht Environment.NewLine.

@@ -155,19 +155,6 @@ namespace OutlookAIAssistant
             {
                 txtQuery.Focus();
             }
-            // Die Datumsfelder gelten nur für den benutzerdefinierten Zeitraum (Index 4).
-            internal void ZeitraumGeaendert(object s, EventArgs ev) { dtpVon.Enabled = dtpBis.Enabled = cmbZeit.SelectedIndex == 4; }
-            /// <summary>
-            /// The attachment column shows a paperclip in the emoji font for a marked hit; every
-            /// other cell is drawn by default.
-            /// </summary>
-            internal void ZelleZeichnen(object s, DrawListViewSubItemEventArgs ev)
-            {
-                if (ev.ColumnIndex != 1 || ev.SubItem.Text.Length == 0) { ev.DrawDefault = true; return; }
-                if (ev.Item.Selected) ev.Graphics.FillRectangle(SystemBrushes.Highlight, ev.Bounds); else ev.DrawBackground();
-                TextRenderer.DrawText(ev.Graphics, "📎", klammerSchrift, ev.Bounds, ev.Item.Selected ? SystemColors.HighlightText : ev.Item.ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-            }
-            internal void ListeEntsorgt(object s, EventArgs ev) { klammerSchrift.Dispose(); }
         }
 
         private sealed partial class AnhangsKnopf

@@ -82,7 +82,6 @@ namespace OutlookAIAssistant
         {
             var zeile = new Panel { Dock = DockStyle.Top, Height = 34 };
             knopf.SetBounds(114, 0, 120, 30);
-            knopf.Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right;
             StyleFlatButton(knopf, Color.FromArgb(240, 244, 250), Color.FromArgb(30, 30, 30));
             SetupDisabledLabelPainting(knopf);
             knopf.Click += klick;

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static OutlookAIAssistant.Tests.Sitzung;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace OutlookAIAssistant.Tests
@@ -29,7 +30,6 @@ namespace OutlookAIAssistant.Tests
         });
 
         internal static object Rufe(Sitzung s, string name, params object[] args) => Sitzung.Ui(() => typeof(AITaskPane).GetMethod(name, Privat).Invoke(s.Pane, args));
-        static object Regel(string name, params object[] args) => typeof(AITaskPane).GetMethod(name, Privat).Invoke(null, args);
         static void Anmelden(Sitzung s, string benutzer, string passwort) => Sitzung.Ui(() =>
         {
             typeof(AITaskPane).GetField("_archiveUser", Privat).SetValue(s.Pane, benutzer);
@@ -50,7 +50,6 @@ namespace OutlookAIAssistant.Tests
         internal static TextBox Textfeld(Form f, int nummer) => Sitzung.Ui(() => Sitzung.Alle(f).OfType<TextBox>().ElementAt(nummer));
         internal static ListView Liste(Form f) => In<ListView>(f);
         internal static string Status(Form f) => Sitzung.Ui(() => f.Controls.OfType<Label>().First(l => l.Dock == DockStyle.Bottom).Text);
-        internal static void Druecken(Form f, string knopf) { var b = Sitzung.KnopfIn(f, knopf); Sitzung.Ui(() => b.PerformClick()); }
         internal static void Suchen(Form f, string worte)
         {
             Sitzung.Ui(() => Textfeld(f, 0).Text = worte);

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
+using static OutlookAIAssistant.Tests.Sitzung;
 
 namespace OutlookAIAssistant.Tests
 {
@@ -19,7 +20,6 @@ namespace OutlookAIAssistant.Tests
         // A click whose handler opens a modal dialog first must not wait for it.
         void Los(Action klick) => s.Host.Window.BeginInvoke(klick);
         object Rufe(string name, params object[] args) => Sitzung.Ui(() => typeof(AITaskPane).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(s.Pane, args));
-        static void Druecken(Form form, string knopf) { var b = Sitzung.KnopfIn(form, knopf); Sitzung.Ui(() => b.PerformClick()); }
 
         static Form Entwurf(string titel, string enthaelt, out string text)
         {
@@ -128,7 +128,6 @@ namespace OutlookAIAssistant.Tests
             finally { File.Delete(datei); }
         }
 
-        static object Regel(string name, params object[] args) => typeof(AITaskPane).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
 
         [Fact]
         public void InvoiceDateRulesSkipRangesAndMeasureGapToLabel()

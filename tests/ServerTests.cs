@@ -68,7 +68,7 @@ namespace OutlookAIAssistant.Tests
                     ArchiveTests.Spalte(f, 0);
                     Sitzung.Warten(() => ArchiveTests.Status(f).StartsWith("30 Funde insgesamt, 25 angezeigt") && Erste() == "Altarchiv Meldung 30");
 
-                    ArchiveTests.Druecken(f, "Weitere 5 laden");
+                    Sitzung.Druecken(f, "Weitere 5 laden");
                     Sitzung.Warten(() => ArchiveTests.Status(f).StartsWith("30 Funde insgesamt, 30 angezeigt"));
                     Assert.Equal("Altarchiv Meldung 1", Sitzung.Ui(() => ArchiveTests.Liste(f).Items[29].SubItems[4].Text));
                     Assert.False(Sitzung.Ui(() => Sitzung.KnopfIn(f, "Weitere").Enabled));

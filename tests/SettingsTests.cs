@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static OutlookAIAssistant.Tests.Sitzung;
 
 namespace OutlookAIAssistant.Tests
 {
@@ -40,7 +41,6 @@ namespace OutlookAIAssistant.Tests
         object Rufe(string name, params object[] args) => Sitzung.Ui(() => typeof(AITaskPane).GetMethod(name, Privat).Invoke(s.Pane, args));
         void Los(Button knopf) => s.Host.Window.BeginInvoke((Action)(() => knopf.PerformClick()));
         Form Oeffne(string knopf, string titel) { Los(s.Feld<Button>(knopf)); return Sitzung.Fenster(titel); }
-        static void Druecken(Form form, string knopf) { var b = Sitzung.KnopfIn(form, knopf); Sitzung.Ui(() => b.PerformClick()); }
         static void Fertig(Form form, string knopf) { Druecken(form, knopf); Sitzung.Warten(() => form.IsDisposed); }
         static T In<T>(Form form) where T : Control => Sitzung.Ui(() => Sitzung.Alle(form).OfType<T>().FirstOrDefault());
         static TextBox Schluesselfeld(Form form) => Sitzung.Ui(() => Sitzung.Alle(form).OfType<TextBox>().FirstOrDefault(t => t.PasswordChar != '\0'));

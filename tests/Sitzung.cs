@@ -124,6 +124,8 @@ namespace OutlookAIAssistant.Tests
             throw new TimeoutException("Zeitüberschreitung beim Warten");
         }
 
+        public static void Druecken(Form form, string knopf) { var b = KnopfIn(form, knopf); Ui(() => b.PerformClick()); }
+        public static object Regel(string name, params object[] args) => typeof(AITaskPane).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
         public static Button KnopfIn(Form form, string text) => Ui(() => Alle(form).OfType<Button>().First(b => b.Text.Contains(text)));
         public static IEnumerable<Control> Alle(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k)));
     }

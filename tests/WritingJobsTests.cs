@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static OutlookAIAssistant.Tests.Sitzung;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace OutlookAIAssistant.Tests
@@ -51,7 +52,6 @@ namespace OutlookAIAssistant.Tests
             Sitzung.Ui(() => { for (int i = 0; i < texte.Length; i++) felder[i].Text = texte[i]; });
         }
 
-        static void Druecken(Form form, string knopf) { var b = Sitzung.KnopfIn(form, knopf); Sitzung.Ui(() => b.PerformClick()); }
 
         [Fact]
         public void ReplyWritesDraftWithClosingAndInputFooter()
