@@ -133,9 +133,9 @@ namespace OutlookAIAssistant
             ArchivSpur("Anfrage an Claude beginnt");
             // Mail bodies are cut to 10000 by TrimBody before they go into the prompt. The prompt
             // asks for no closing line because the signature supplies it.
-            await CallClaudeStreaming("Du hilfst " + meinName + " beim Verfassen einer Antwort.\n" +
+            if (!await CallClaudeStreaming("Du hilfst " + meinName + " beim Verfassen einer Antwort.\n" +
                 meinName + " erhielt diese Mail von " + absender + ":\n\nBetreff: " + betreff + "\n" + TrimBody(koerper, 10000) + "\n\n" +
-                "Schreibe die Antwort. Stil: " + stil + "\n" + stichwortZeile + LangInstruction(betreff, koerper) + "\nBeginne mit Anrede, kein Betreff, kein Markdown. Schreibe keinen Abschlussgruß, die Signatur übernimmt das.");
+                "Schreibe die Antwort. Stil: " + stil + "\n" + stichwortZeile + LangInstruction(betreff, koerper) + "\nBeginne mit Anrede, kein Betreff, kein Markdown. Schreibe keinen Abschlussgruß, die Signatur übernimmt das.")) return;
 
             // Antwort im Outlook-Standardfenster
             try

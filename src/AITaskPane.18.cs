@@ -72,13 +72,13 @@ namespace OutlookAIAssistant
                             {
                                 sb.Append(obj["delta"]["text"]?.ToString() ?? "");
                                 // The text box is refreshed only on every 5th delta to limit UI
-                                // marshalling. BeginInvoke does not wait, and the snapshot in cur
-                                // keeps later appends out of the queued update. The final Invoke
-                                // after the loop always shows the complete text.
+                                // marshalling. Invoke runs the update before the next line is read,
+                                // so no queued snapshot can follow the final Invoke after the loop,
+                                // which shows the complete text.
                                 if (++chunkCount % 5 == 0)
                                 {
                                     string cur = sb.ToString();
-                                    BeginInvoke(new Action(() => { txtResult.Text = cur; }));
+                                    Invoke(new Action(() => { txtResult.Text = cur; }));
                                 }
                             }
                             else if (type == "message_stop")

@@ -109,10 +109,10 @@ namespace OutlookAIAssistant
                                     // The snapshot is taken here because the StringBuilder keeps
                                     // growing on this thread while the queued UI update waits.
                                     string current = sb.ToString();
-                                    // BeginInvoke does not wait for the UI, so a slow repaint does
-                                    // not hold up reading the stream; Invoke is used elsewhere
-                                    // where the order of updates matters.
-                                    this.BeginInvoke(new Action(() =>
+                                    // Invoke waits for the UI, so this update is done before the
+                                    // final one below and can never overwrite the complete text;
+                                    // the order of updates matters here.
+                                    this.Invoke(new Action(() =>
                                     {
                                         txtResult.Text = current;
                                         txtResult.SelectionStart = txtResult.Text.Length;

@@ -287,9 +287,9 @@ namespace OutlookAIAssistant
                     listBox.Items.Clear(); idsInOrder.Clear();
                     foreach (var b in ButtonCatalog)
                     {
-                        // Reset uses the catalog Name while other rows use ButtonDisplayName(id),
-                        // so both must give the same text for the list to look consistent.
-                        listBox.Items.Add(b.Name, true);
+                        // Reset uses ButtonDisplayName(id) as the other rows do, so the list
+                        // shows the same text in either UI language.
+                        listBox.Items.Add(ButtonDisplayName(b.Id), true);
                         idsInOrder.Add(b.Id);
                     }
                 };

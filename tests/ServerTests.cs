@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -29,17 +30,39 @@ namespace OutlookAIAssistant.Tests
 
                 Klick("coaching");
                 Sitzung.Warten(() => s.Text("lblStatus") == "Fehler 401: Ungültiger Lizenzschlüssel.");
+
+                // A refused reply leaves the error in the status line and opens no draft.
+                Klick("reply");
+                var dlg = Sitzung.Fenster("Antwort schreiben");
+                Sitzung.Druecken(dlg, "Generieren");
+                Sitzung.Warten(() => s.Text("lblStatus") == "❌ [401] Ungültiger Lizenzschlüssel." && s.Widgets["reply"].Enabled);
+                System.Threading.Thread.Sleep(1500);
+                Assert.DoesNotContain(Sitzung.Ui(() => Application.OpenForms.Cast<Form>().Select(f => f.Text).ToList()), t => t.StartsWith("RE: "));
+                Assert.Equal("❌ [401] Ungültiger Lizenzschlüssel.", s.Text("lblStatus"));
             }
             finally { ThisAddIn.SaveApiKey(Sitzung.Schluessel); }
         }
 
+        // The whole streamed answer (far more than 5 deltas) reaches the result and the draft,
+        // run after run.
         [Fact]
-        public void StreamedAnswerReachesTheResult()
+        public void StreamedAnswerReachesTheResultAndTheDraftWhole()
         {
-            s.MailWaehlen("Reklamation Lieferung 4711");
-            Klick("summarize");
-            Sitzung.Warten(() => s.Text("txtResult").Contains("20 Montageschienen"), 40);
-            Sitzung.Warten(() => s.Text("lblStatus") == "✅ Fertig!");
+            for (int lauf = 0; lauf < 3; lauf++)
+            {
+                Sitzung.Ui(() => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Text.StartsWith("Zusammenfassung")).ToList()) f.Close(); });
+                int stand = Sitzung.ServerLog.Count;
+                s.MailWaehlen("Reklamation Lieferung 4711");
+                Klick("summarize");
+                var entwurf = Sitzung.Fenster("Zusammenfassung: Reklamation", 40);
+                string roh = Sitzung.GesendetSeit(stand);
+                string gesendet = Sitzung.Ui(() => (string)typeof(AITaskPane).GetMethod("CleanResult", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(s.Pane, new object[] { roh })).Replace("\r", "");
+                Assert.True(gesendet.Length > 200, gesendet);
+                var box = Sitzung.Ui(() => Sitzung.Alle(entwurf).OfType<RichTextBox>().First());
+                Assert.StartsWith(gesendet, Sitzung.Warten(() => box.Text.Length > 0 ? box.Text : null));
+                Assert.Equal(gesendet, s.Text("txtResult").Replace("\r", ""));
+                Sitzung.Warten(() => s.Text("lblStatus").StartsWith("✅ Fertig!"));
+            }
         }
 
         [Fact]

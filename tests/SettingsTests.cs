@@ -179,13 +179,16 @@ namespace OutlookAIAssistant.Tests
                 Assert.True(Sitzung.Ui(() => knopf["quickreply"].Top < knopf["reply"].Top));
                 Assert.Equal("quickreply", ((List<(string Id, bool Visible)>)Rufe("LoadButtonLayout"))[0].Id);
 
-                dlg = Oeffne("btnLayoutCustomize", "Buttons anordnen");
-                Druecken(dlg, "Zurücksetzen");
-                Fertig(dlg, "Speichern");
+                // Reset lists the names of the UI language, as the dialog's other rows do.
+                Cfg.UiLanguagePref = "en";
+                dlg = Oeffne("btnLayoutCustomize", "Customize Buttons");
+                Druecken(dlg, "Reset");
+                Assert.Contains("Summarize Email", Sitzung.Ui(() => Sitzung.Alle(dlg).OfType<CheckedListBox>().First().Items.Cast<string>().ToList()));
+                Fertig(dlg, "Save");
                 Assert.True(ImPanel("summarize"));
                 Assert.True(Sitzung.Ui(() => knopf["reply"].Top < knopf["quickreply"].Top));
             }
-            finally { File.Delete(LayoutDatei); Rufe("RebuildTopPanel"); }
+            finally { Cfg.UiLanguagePref = "de"; File.Delete(LayoutDatei); Rufe("RebuildTopPanel"); }
         }
 
         static string LayoutDatei => (string)typeof(AITaskPane).GetProperty("ButtonLayoutPath", Privat).GetValue(null);

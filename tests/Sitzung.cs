@@ -22,6 +22,7 @@ namespace OutlookAIAssistant.Tests
         static OutlookHost.Host host;
         public static string Schluessel, ArchivBenutzer, ArchivPasswort, Postfach, Konfig, ServerUrl;
         static Process server;
+        public static readonly List<string> ServerLog = new List<string>();
         static Exception startFehler;
 
         public OutlookHost.Host Host => host;
@@ -60,7 +61,7 @@ namespace OutlookAIAssistant.Tests
             ServerUrl = "http://127.0.0.1:" + port;
             server = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" --port {1} --mail-archive \"{2}\" --key {3} --archive-user {4} --archive-password {5} --email tester@mail.example --limit 2000000 --latest-build B240",
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VendorServer.exe"), port, Postfach, Schluessel, ArchivBenutzer, ArchivPasswort)) { UseShellExecute = false, RedirectStandardOutput = true });
-            server.OutputDataReceived += (s, e) => { };
+            server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (ServerLog) ServerLog.Add(e.Data); };
             server.BeginOutputReadLine();
             for (int i = 0; i < 100; i++) { try { new TcpClient("127.0.0.1", port).Close(); break; } catch { Thread.Sleep(100); } }
 
@@ -81,10 +82,27 @@ namespace OutlookAIAssistant.Tests
             faden.Start();
             Assert.True(bereit.Wait(120000), "Das Explorer-Fenster erschien nicht.");
             if (startFehler != null) throw startFehler;
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch { } };
         }
 
         public void Dispose() { }
+
+        // The whole answer the server stand-in sent after log line ab, as its log line shows it.
+        public static string GesendetSeit(int ab) => Warten(() =>
+        {
+            lock (ServerLog)
+            {
+                string zeile = ServerLog.Skip(ab).LastOrDefault(z => z.Contains("/api/claude/proxy -> 200"));
+                return zeile == null ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<string>(zeile.Substring(zeile.IndexOf("Zeichen) ") + 9));
+            }
+        });
+
+        // The Mono test host ends without running ProcessExit handlers, so the server stand-in is
+        // ended when the collection's tests are done.
+        [CollectionDefinition("Pane")]
+        public sealed class ServerEnde : ICollectionFixture<ServerEnde>, IDisposable
+        {
+            public void Dispose() { try { server?.Kill(); } catch { } }
+        }
 
         public static T Ui<T>(Func<T> tun) => (T)host.Window.Invoke(tun);
         public static void Ui(Action tun) => host.Window.Invoke(tun);

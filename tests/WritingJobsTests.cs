@@ -177,7 +177,8 @@ namespace OutlookAIAssistant.Tests
         [Fact]
         public void ImproveReplacesSelectionInOpenMailWindow()
         {
-            const string satz = "Die Lieferung ist unterwegs und kommt morgen. Der Fahrer ruft vorher an und bringt alles bis zur Baustelle. Die Rechnung schicken wir erst danach.";
+            // The selection spans line breaks; just it is replaced.
+            const string satz = "Die Lieferung ist unterwegs und kommt morgen.\nDer Fahrer ruft vorher an und bringt alles bis zur Baustelle.\nDie Rechnung schicken wir erst danach.";
             var box = Sitzung.Ui(() =>
             {
                 var mail = (Outlook.MailItem)s.Host.Application.CreateItem(Outlook.OlItemType.olMailItem);

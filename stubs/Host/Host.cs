@@ -54,7 +54,7 @@ namespace OutlookHost
         public HostWindow(Host host)
         {
             Text = "Outlook (stand-in)";
-            Size = new Size(1300, 850);
+            StartPosition = FormStartPosition.Manual; Bounds = Screen.PrimaryScreen.WorkingArea;   // fills the screen it starts on
             var explorer = host.Application.ActiveExplorer();
             Mails.Columns.Add("From", 200); Mails.Columns.Add("Subject", 420); Mails.Columns.Add("Date", 140);
             Mails.SelectedIndexChanged += (s, e) => explorer.Select(Mails.SelectedItems.Cast<ListViewItem>().Select(i => i.Tag));

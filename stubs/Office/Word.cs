@@ -34,7 +34,8 @@ namespace Microsoft.Office.Interop.Word
         readonly Application app;
         internal Selection(Application app) { this.app = app; }
         public string Text => app.Box.SelectedText;
-        public Range Range => new Range(app, app.Box.SelectionStart, app.Box.SelectionStart + app.Box.SelectionLength);
+        // Mono's SelectionLength counts a line break twice; the selected text's length does not.
+        public Range Range => new Range(app, app.Box.SelectionStart, app.Box.SelectionStart + app.Box.SelectedText.Length);
         public void SetRange(int start, int end) => app.Box.Select(start, end - start);
     }
 
@@ -74,7 +75,7 @@ namespace Microsoft.Office.Interop.Word
         internal void Edit(Action<RichTextBox> change)
         {
             var box = Application.Box;
-            int start = box.SelectionStart, length = box.SelectionLength, before = box.TextLength, end = End;
+            int start = box.SelectionStart, length = box.SelectedText.Length, before = box.TextLength, end = End;
             box.Select(Start, End - Start);
             change(box);
             int delta = box.TextLength - before;

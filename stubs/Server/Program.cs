@@ -141,6 +141,7 @@ namespace VendorServer
             int maxTokens = (int?)req["max_tokens"] ?? 1024;
             string stop = "end_turn";
             if (answer.Length > maxTokens * 4) { answer = answer.Substring(0, maxTokens * 4); stop = "max_tokens"; }
+            note += " " + JsonConvert.SerializeObject(answer);   // the log shows the whole answer sent
             int inTokens = prompt.Length / 4 + 1, outTokens = answer.Length / 4 + 1;
             Used.AddOrUpdate(key, inTokens + outTokens, (_, old) => old + inTokens + outTokens);
             string id = "msg_" + Guid.NewGuid().ToString("N").Substring(0, 24), model = (string)req["model"] ?? "";
