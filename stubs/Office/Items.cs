@@ -62,7 +62,7 @@ namespace Microsoft.Office.Interop.Outlook
         public Attachments Attachments { get; } = new Attachments();
         public string HTMLBody
         {
-            get => html ?? "<html><body>" + Body.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\n", "<br>\n") + "</body></html>";
+            get => html ?? "<html><body>" + Body.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\n", "<br>") + "</body></html>";
             set { Body = HtmlToText(value); html = value; }
         }
 
