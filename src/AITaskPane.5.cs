@@ -107,7 +107,7 @@ namespace OutlookAIAssistant
                                 if (tokenCount % 5 == 0)
                                 {
                                     // The snapshot is taken here because the StringBuilder keeps
-                                    // growing on this thread while the queued UI update waits.
+                                    // growing on this thread; the update shows it as it is now.
                                     string current = sb.ToString();
                                     // Invoke waits for the UI, so this update is done before the
                                     // final one below and can never overwrite the complete text;

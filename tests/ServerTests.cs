@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -54,12 +53,10 @@ namespace OutlookAIAssistant.Tests
                 int stand = Sitzung.ServerLog.Count;
                 s.MailWaehlen("Reklamation Lieferung 4711");
                 Klick("summarize");
-                var entwurf = Sitzung.Fenster("Zusammenfassung: Reklamation", 40);
-                string roh = Sitzung.GesendetSeit(stand);
-                string gesendet = Sitzung.Ui(() => (string)typeof(AITaskPane).GetMethod("CleanResult", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(s.Pane, new object[] { roh })).Replace("\r", "");
+                string text = WritingJobsTests.Entwurf("Zusammenfassung: Reklamation", ".");
+                string gesendet = ((string)ArchiveTests.Rufe(s, "CleanResult", Sitzung.GesendetSeit(stand))).Replace("\r", "");
                 Assert.True(gesendet.Length > 200, gesendet);
-                var box = Sitzung.Ui(() => Sitzung.Alle(entwurf).OfType<RichTextBox>().First());
-                Assert.StartsWith(gesendet, Sitzung.Warten(() => box.Text.Length > 0 ? box.Text : null));
+                Assert.StartsWith(gesendet, text);
                 Assert.Equal(gesendet, s.Text("txtResult").Replace("\r", ""));
                 Sitzung.Warten(() => s.Text("lblStatus").StartsWith("✅ Fertig!"));
             }

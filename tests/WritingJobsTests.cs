@@ -39,7 +39,7 @@ namespace OutlookAIAssistant.Tests
         Outlook.MailItem Gewaehlt() => (Outlook.MailItem)s.Host.Application.ActiveExplorer().Selection[1];
 
         // The body of the inspector window with that title, once it holds the text.
-        static string Entwurf(string titel, string enthaelt)
+        internal static string Entwurf(string titel, string enthaelt)
         {
             var form = Sitzung.Fenster(titel, 40);
             var box = Sitzung.Ui(() => Sitzung.Alle(form).OfType<RichTextBox>().First());
