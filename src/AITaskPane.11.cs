@@ -190,6 +190,9 @@ namespace OutlookAIAssistant
                 });
                 pane.AufBedienfaden(() =>
                 {
+                    // An answer for a hit that is no longer selected arrives late and is dropped,
+                    // so preview, attachments and actions stay with the newer selection.
+                    if (!ReferenceEquals(orte, aktuellerTreffer?["locations"])) return;
                     balken.Visible = false;
                     if (json == null)
                     {

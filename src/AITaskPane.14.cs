@@ -135,7 +135,7 @@ namespace OutlookAIAssistant
                     lblStatus.Text = L("Fertig. Wichtigkeit in Outlook gesetzt: ", "Done. Importance set in Outlook: ") + m.Groups[1].Value + ".";
                 }
             }
-            catch { }
+            catch (Exception ex) { ZeigeFehlerKurz(ex); }
 
             // Zeigt das Ergebnis zusätzlich in einem neuen Mail-Fenster an.
             try
@@ -342,7 +342,7 @@ namespace OutlookAIAssistant
                 await Task.Delay(300);
                 InsertTextViaWordEditor(window, WithFooter(txtResult.Text, false, null));
             }
-            catch { }
+            catch (Exception ex) { ZeigeFehlerKurz(ex); }
         }
 
         // ----------------------------------------------------------------

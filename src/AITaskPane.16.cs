@@ -319,7 +319,9 @@ namespace OutlookAIAssistant
                                 // The default calendar is added again by the store loop. EntryID
                                 // deduplication keeps it from being listed twice. HashSet.Add runs
                                 // only for items inside the range.
-                                if (start >= von && start <= bis && seenCalIds.Add(item.EntryID))
+                                // The occurrences of a series share one EntryID, so the start is
+                                // part of the key.
+                                if (start >= von && start <= bis && seenCalIds.Add(item.EntryID + "|" + start.Ticks))
                                 {
                                     // Gezielte Suche in Betreff, Teilnehmern, Organisator und Kategorie
                                     if (!string.IsNullOrWhiteSpace(wert))

@@ -205,7 +205,7 @@ namespace OutlookAIAssistant
                 if (string.IsNullOrEmpty(html)) { lblStatus.Text = L("Kein HTML.", "No HTML."); return; }
 
                 // Regex: alle sichtbaren Textfragmente zwischen HTML-Tags erfassen.
-                var rgx = new System.Text.RegularExpressions.Regex(@"(?<=>)([ \t\r\n]*[^<\r\n]{2,}?[ \t\r\n]*)(?=<)",
+                var rgx = new System.Text.RegularExpressions.Regex(@"(?<=>)([ \t\r\n]*[^<]{2,}?[ \t\r\n]*)(?=<)",
                     System.Text.RegularExpressions.RegexOptions.Singleline);
 
                 var segments = new System.Collections.Generic.List<string>();

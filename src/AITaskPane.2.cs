@@ -43,10 +43,8 @@ namespace OutlookAIAssistant
             // Automatic scaling is turned off first so the framework does not scale the form a
             // second time on top of the manual factor.
             form.AutoScaleMode = AutoScaleMode.None;
-            form.Width = (int)(form.Width * faktor);
-            form.Height = (int)(form.Height * faktor);
             // Scale moves and resizes child controls but not their fonts, hence the separate font
-            // pass below.
+            // pass below. It resizes the form itself as well.
             form.Scale(new SizeF(faktor, faktor));
             SchriftenSkalieren(form, faktor);
         }
@@ -55,6 +53,11 @@ namespace OutlookAIAssistant
         {
             foreach (Control child in wurzel.Controls)
             {
+                // Nested controls come first: one that inherits its font still reads the unscaled
+                // font of this child, which is scaled only afterwards.
+                if (child.HasChildren)
+                    SchriftenSkalieren(child, faktor);
+
                 try
                 {
                     // Fonts are scaled one control at a time; a control that rejects the new font
@@ -62,9 +65,6 @@ namespace OutlookAIAssistant
                     child.Font = new Font(child.Font.FontFamily, child.Font.Size * faktor, child.Font.Style);
                 }
                 catch { }
-
-                if (child.HasChildren)
-                    SchriftenSkalieren(child, faktor);
             }
         }
 
@@ -557,7 +557,7 @@ namespace OutlookAIAssistant
                     _footerBoldPhrases.Clear();
                 }
             }
-            catch { }
+            catch (Exception ex) { ZeigeFehlerKurz(ex); }
             finally
             {
                 ReleaseCom(rangeRef);
@@ -659,7 +659,7 @@ namespace OutlookAIAssistant
                 // front of the whole HTML.
                 mail.HTMLBody = insertAt >= 0 ? html.Substring(0, insertAt) + block + html.Substring(insertAt) : block + html;
             }
-            catch { }
+            catch (Exception ex) { ZeigeFehlerKurz(ex); }
         }
 
         private string ButtonDisplayName(string id)
@@ -704,7 +704,7 @@ namespace OutlookAIAssistant
                 var items = keywords.Select(k => new InvoiceKeywordItem { Word = k.Item1, Enabled = k.Item2 }).ToList();
                 File.WriteAllText(InvoiceKeywordsPath, JsonConvert.SerializeObject(items, Formatting.Indented));
             }
-            catch { }
+            catch (Exception ex) { MeldungVorn(L("Die Suchbegriffe konnten nicht gespeichert werden: ", "The keywords could not be saved: ") + ex.Message); }
         }
 
         private static string InvoiceExportPathFile

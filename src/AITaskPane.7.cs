@@ -151,6 +151,9 @@ namespace OutlookAIAssistant
             return mode;
         }
 
+        // Dateitypen, die Windows beim Öffnen als Programm oder Skript ausführt.
+        private static readonly string[] AusfuehrbareEndungen = { ".exe", ".com", ".scr", ".pif", ".bat", ".cmd", ".msi", ".msp", ".cpl", ".hta", ".js", ".jse", ".vbs", ".vbe", ".wsf", ".wsh", ".ps1", ".psm1", ".jar", ".lnk", ".reg", ".inf", ".application", ".appref-ms" };
+
         // Holt einen Anhang einer archivierten Mail vom Backend und öffnet ihn mit dem zugeordneten Programm.
         private async Task AnhangOeffnenAsync(Newtonsoft.Json.Linq.JToken ort, int nummer, string name, ProgressBar balken, Label status)
         {
@@ -188,6 +191,15 @@ namespace OutlookAIAssistant
                 // Characters that Windows does not allow in file names become '_'. For example,
                 // "a/b:c.pdf" becomes "a_b_c.pdf".
                 foreach (char c in System.IO.Path.GetInvalidFileNameChars()) dateiname = dateiname.Replace(c, '_');
+                // Programme und Skripte aus dem Archiv startet die Shell nur nach Rückfrage
+                // (Standard: Nein); ohne Zustimmung wird nichts geschrieben.
+                if (AusfuehrbareEndungen.Contains(System.IO.Path.GetExtension(dateiname).ToLowerInvariant())
+                    && MeldungFrage(string.Format(L("\"{0}\" ist ein Programm oder Skript und kann Ihren Rechner verändern. Nur öffnen, wenn Sie dem Absender vertrauen. Trotzdem öffnen?", "\"{0}\" is a program or script and can change your computer. Only open it if you trust the sender. Open anyway?"), dateiname),
+                        L("Mailarchiv", "Mail archive"), MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                {
+                    AufBedienfaden(() => { status.Text = L("Bereit.", "Ready."); });
+                    return;
+                }
                 string pfad = ArchivDateiSchreiben(Convert.FromBase64String(eintrag["data"].ToString()), dateiname);
                 // UseShellExecute makes Windows open the file with the program associated with its
                 // extension.

@@ -178,7 +178,7 @@ namespace OutlookAIAssistant
                 // window.
                 InsertTextViaWordEditor(mail, txtResult.Text);
             }
-            catch { }
+            catch (Exception ex) { ZeigeFehlerKurz(ex); }
         }
 
         private void ZeigeFehlerKurz(Exception ex)
@@ -402,7 +402,7 @@ namespace OutlookAIAssistant
                 weiterleitung.HTMLBody = _translatedHtml;
                 weiterleitung.Display();
             }
-            catch { }
+            catch (Exception ex) { ZeigeFehlerKurz(ex); }
         }
 
         private void UebersetzungFehlgeschlagen(List<string> segments, string errorDetail)

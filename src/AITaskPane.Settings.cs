@@ -172,7 +172,7 @@ namespace OutlookAIAssistant
             return defaults;
         }
 
-        private void SaveButtonLayout(List<(string Id, bool Visible)> layout)
+        private bool SaveButtonLayout(List<(string Id, bool Visible)> layout)
         {
             try
             {
@@ -181,8 +181,9 @@ namespace OutlookAIAssistant
                 Directory.CreateDirectory(Path.GetDirectoryName(ButtonLayoutPath));
                 var items = layout.Select(l => new ButtonLayoutItem { Id = l.Id, Visible = l.Visible }).ToList();
                 File.WriteAllText(ButtonLayoutPath, JsonConvert.SerializeObject(items, Formatting.Indented));
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         // Panel dynamisch nach Layout-Einstellung neu aufbauen.
@@ -312,9 +313,9 @@ namespace OutlookAIAssistant
                         final.Add((idsInOrder[i], listBox.GetItemChecked(i)));
                     // The layout is saved first because RebuildTopPanel reads it back from disk
                     // rather than taking the list directly.
-                    SaveButtonLayout(final);
+                    bool gespeichert = SaveButtonLayout(final);
                     RebuildTopPanel();
-                    lblStatus.Text = L("Button-Layout gespeichert.", "Button layout saved.");
+                    lblStatus.Text = gespeichert ? L("Button-Layout gespeichert.", "Button layout saved.") : L("Button-Layout konnte nicht gespeichert werden.", "Button layout could not be saved.");
                 }
             }
         }

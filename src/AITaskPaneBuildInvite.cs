@@ -145,12 +145,12 @@ namespace OutlookAIAssistant
 
             try
             {
-                // If GetDefaultFolder fails here, folderList is shifted by one. The combo box and
-                // the "start at 1" loops then skip the first store instead of the default inbox.
+                // If GetDefaultFolder fails here, an empty entry 0 keeps the stores at index 1 and
+                // up, where the combo box and the "start at 1" loops expect them.
                 folderList.Add(session.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderInbox));
                 folderNames.Add(L("Alle Konten", "All Accounts"));
             }
-            catch { }
+            catch { folderList.Add(null); folderNames.Add(L("Alle Konten", "All Accounts")); }
 
             try
             {

@@ -74,7 +74,10 @@ namespace OutlookAIAssistant
                 var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("OutlookAIAssistant.OutlookAI_Robot_white_32.png");
                 if (stream != null)
                 {
-                    return AxHostConverter.ImageToIPictureDisp(new System.Drawing.Bitmap(stream));
+                    // The picture holds its own copy of the bitmap, so stream and bitmap are freed.
+                    using (stream)
+                    using (var bild = new System.Drawing.Bitmap(stream))
+                        return AxHostConverter.ImageToIPictureDisp(bild);
                 }
             }
             catch { }

@@ -131,6 +131,15 @@ namespace OutlookAIAssistant.Tests
             Assert.Equal(DockStyle.Right, Sitzung.Ui(() => In<RichTextBox>(wieder).Parent.Dock));
             Sitzung.Ui(() => In<ComboBox>(wieder, c => c.Items.Contains("rechts")).SelectedIndex = 0);
             Assert.Contains("Suchfenster geoeffnet", File.ReadAllText(Path.Combine(Path.GetDirectoryName(Sitzung.Konfig), "archiv_ablauf.log")));
+
+            // A script attachment is started only after a question; "No" writes and starts nothing.
+            Suchen(wieder, "Sendung 4471");
+            Sitzung.Ui(() => Liste(wieder).Items[0].Selected = true);
+            var skript = Sitzung.Warten(() => Sitzung.Alle(wieder).OfType<Button>().FirstOrDefault(b => b.Text.Contains("Sendungsdetails.js")));
+            s.Host.Window.BeginInvoke((Action)(() => skript.PerformClick()));
+            Druecken(Sitzung.Warten(() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.Text == "Mailarchiv")), "No");
+            Sitzung.Warten(() => Status(wieder) == "Bereit.");
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "OutlookAI-Archiv", "Sendungsdetails.js")));
         }
 
         [Fact]

@@ -72,7 +72,9 @@ namespace OutlookAIAssistant.Tests
             });
             Druecken(dlg, "Suchen");
             Entwurf("Analyse: Mails/Kalender", "Weihnachtsfeier Team", out string text);
-            foreach (var teil in new[] { "Markus Weber | 07.12.2026 | Betreff: Projekt Phoenix", "Markus Weber | 09.12.2026 | Betreff: AW: AW: Projekt Phoenix", "17.12.2026 11:00 - 12:30 | Projekt Phoenix Kickoff" })
+            // Every occurrence of a weekly series in the range is listed, not only its first.
+            foreach (var teil in new[] { "Markus Weber | 07.12.2026 | Betreff: Projekt Phoenix", "Markus Weber | 09.12.2026 | Betreff: AW: AW: Projekt Phoenix", "17.12.2026 11:00 - 12:30 | Projekt Phoenix Kickoff",
+                "07.12.2026 09:00 - 09:30 | Jour fixe Projekt Phoenix", "14.12.2026 09:00 - 09:30 | Jour fixe Projekt Phoenix", "28.12.2026 09:00 - 09:30 | Jour fixe Projekt Phoenix" })
                 Assert.Contains(teil, text);
             Assert.DoesNotContain("Julia Becker |", text);
             Assert.DoesNotContain("Jahresplanung", text);

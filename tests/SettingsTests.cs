@@ -161,6 +161,24 @@ namespace OutlookAIAssistant.Tests
                 Assert.Equal(30, Skaliert(40), 2);
                 Assert.Equal(8, Skaliert(4), 2);
                 Assert.Equal(10, Skaliert(8.1f), 2);
+                // The form grows by the factor once, and a nested label that inherits its font
+                // gets it scaled once.
+                Cfg.FontSize = 12;
+                var (basis, breite, innen) = Sitzung.Ui(() =>
+                {
+                    using (var form = new Form { ClientSize = new Size(400, 200) })
+                    {
+                        var rahmen = new Panel();
+                        var text = new Label();
+                        rahmen.Controls.Add(text);
+                        form.Controls.Add(rahmen);
+                        float schrift = form.Font.Size;
+                        AITaskPane.FensterAnpassen(form);
+                        return (schrift, form.ClientSize.Width, text.Font.Size);
+                    }
+                });
+                Assert.Equal(600, breite);
+                Assert.Equal(basis * 1.5, innen, 2);
             }
             finally { Cfg.FontSize = 8; }
         }

@@ -204,9 +204,12 @@ namespace OutlookAIAssistant.Tests
         {
             s.MailWaehlen("Supplier review meeting");
             Sitzung.Ui(() => s.Feld<ComboBox>("cmbLanguage").SelectedIndex = 0);
+            int ab = Sitzung.ServerLog.Count;
             s.Klick("translaterow");
             string text = Entwurf("[Übersetzt] Supplier review", "Hello Anna");
             Assert.Contains("supplier review on Friday, December 18, 2026", text);
+            // A paragraph that the HTML wraps over two lines is a segment too.
+            Assert.Contains(Newtonsoft.Json.Linq.JArray.Parse(Sitzung.GesendetSeit(ab)), t => System.Text.RegularExpressions.Regex.IsMatch((string)t, @"^Topics: .+ for 2027 and the\s+contract renewal\."));
             Assert.Matches("✅ (\\d+)/\\1 Segmente übersetzt", s.Text("txtResult"));
         }
 

@@ -156,8 +156,18 @@ namespace Microsoft.Office.Interop.Outlook
         public bool AllDayEvent { get; set; }
         public string RequiredAttendees => Recipients.Text(false);
 
+        // A series (RRULE FREQ=DAILY or WEEKLY with COUNT and INTERVAL): its occurrences, each
+        // with the series' EntryID, as Items lists them when IncludeRecurrences is set.
+        internal int Count = 1, StepDays;
+        internal IEnumerable<OutlookItem> Occurrences() => Enumerable.Range(0, Count).Select(k =>
+        {
+            var o = (AppointmentItem)MemberwiseClone();
+            o.Start = Start.AddDays(k * StepDays); o.End = End.AddDays(k * StepDays);
+            return (OutlookItem)o;
+        });
+
         // A plain VEVENT reader: SUMMARY, DTSTART, DTEND, LOCATION, DESCRIPTION, CATEGORIES,
-        // ORGANIZER, ATTENDEE.
+        // ORGANIZER, ATTENDEE, RRULE.
         internal static IEnumerable<AppointmentItem> Load(Application app, string file, string id)
         {
             AppointmentItem a = null;
@@ -181,6 +191,12 @@ namespace Microsoft.Office.Interop.Outlook
                 else if (name == "ATTENDEE") a.Recipients.Add(person);
                 else if (name == "DTSTART") { a.Start = Date(value); a.AllDayEvent = value.Length == 8; }
                 else if (name == "DTEND") a.End = Date(value);
+                else if (name == "RRULE")
+                {
+                    var rule = value.Split(';').Select(x => x.Split('=')).ToDictionary(x => x[0].ToUpperInvariant(), x => x[1]);
+                    a.StepDays = (rule["FREQ"] == "WEEKLY" ? 7 : 1) * (rule.TryGetValue("INTERVAL", out string n2) ? int.Parse(n2) : 1);
+                    a.Count = int.Parse(rule["COUNT"]);
+                }
                 else if (name == "END" && value == "VEVENT") { yield return a; a = null; }
             }
         }

@@ -134,7 +134,13 @@ namespace Microsoft.Office.Interop.Outlook
         internal Items(MAPIFolder folder, IEnumerable<OutlookItem> items) { this.folder = folder; list = items.ToList(); }
         public int Count => list.Count;
         public object this[int index] => list[index - 1];
-        public bool IncludeRecurrences { get; set; } // the sample calendars hold no recurring series
+        bool recurrences;
+        // Set, it lists each occurrence of a series as an item of its own.
+        public bool IncludeRecurrences
+        {
+            get => recurrences;
+            set { recurrences = value; if (value) list = list.SelectMany(i => i is AppointmentItem a && a.Count > 1 ? a.Occurrences() : new[] { i }).ToList(); }
+        }
         public void Sort(string property, object descending = null)
         {
             list = list.OrderBy(i => Filter.Value(i, property.Trim('[', ']'))).ToList();
