@@ -156,7 +156,7 @@ namespace Microsoft.Office.Interop.Outlook
         public bool AllDayEvent { get; set; }
         public string RequiredAttendees => Recipients.Text(false);
 
-        // A series (RRULE FREQ=DAILY or WEEKLY with COUNT and INTERVAL): its occurrences, each
+        // A series (RRULE FREQ=DAILY or WEEKLY with COUNT): its occurrences, each
         // with the series' EntryID, as Items lists them when IncludeRecurrences is set.
         internal int Count = 1, StepDays;
         internal IEnumerable<OutlookItem> Occurrences() => Enumerable.Range(0, Count).Select(k =>
@@ -194,7 +194,7 @@ namespace Microsoft.Office.Interop.Outlook
                 else if (name == "RRULE")
                 {
                     var rule = value.Split(';').Select(x => x.Split('=')).ToDictionary(x => x[0].ToUpperInvariant(), x => x[1]);
-                    a.StepDays = (rule["FREQ"] == "WEEKLY" ? 7 : 1) * (rule.TryGetValue("INTERVAL", out string n2) ? int.Parse(n2) : 1);
+                    a.StepDays = rule["FREQ"] == "WEEKLY" ? 7 : 1;
                     a.Count = int.Parse(rule["COUNT"]);
                 }
                 else if (name == "END" && value == "VEVENT") { yield return a; a = null; }

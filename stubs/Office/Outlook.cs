@@ -134,13 +134,8 @@ namespace Microsoft.Office.Interop.Outlook
         internal Items(MAPIFolder folder, IEnumerable<OutlookItem> items) { this.folder = folder; list = items.ToList(); }
         public int Count => list.Count;
         public object this[int index] => list[index - 1];
-        bool recurrences;
         // Set, it lists each occurrence of a series as an item of its own.
-        public bool IncludeRecurrences
-        {
-            get => recurrences;
-            set { recurrences = value; if (value) list = list.SelectMany(i => i is AppointmentItem a && a.Count > 1 ? a.Occurrences() : new[] { i }).ToList(); }
-        }
+        public bool IncludeRecurrences { set { if (value) list = list.SelectMany(i => i is AppointmentItem a && a.Count > 1 ? a.Occurrences() : new[] { i }).ToList(); } }
         public void Sort(string property, object descending = null)
         {
             list = list.OrderBy(i => Filter.Value(i, property.Trim('[', ']'))).ToList();
