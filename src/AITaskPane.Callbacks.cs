@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
-using OutlookLuft = Microsoft.Office.Interop.Outlook;
+using Outlook = Microsoft.Office.Interop.Outlook;
 using Word = Microsoft.Office.Interop.Word;
 namespace OutlookAIAssistant
 {
@@ -114,8 +114,8 @@ namespace OutlookAIAssistant
             }
         }
 
-        private Func<Task> AntwortOhneStichworte(OutlookLuft.MailItem mail, IWin32Window besitzer, string absenderName,
-            Func<OutlookLuft.MailItem> antwortErzeugen, string betreffText, string koerperText)
+        private Func<Task> AntwortOhneStichworte(Outlook.MailItem mail, IWin32Window besitzer, string absenderName,
+            Func<Outlook.MailItem> antwortErzeugen, string betreffText, string koerperText)
         {
             return () => AntwortSchreibenAsync(mail, besitzer, absenderName, antwortErzeugen, betreffText, koerperText, false);
         }
@@ -132,7 +132,7 @@ namespace OutlookAIAssistant
             lblStatus.Text = L("Fehler: ", "Error: ") + (ex.InnerException?.Message ?? ex.Message);
         }
 
-        private void ZeigeSchnellantworten(string[] replies, OutlookLuft.MailItem mail, string routingLabel)
+        private void ZeigeSchnellantworten(string[] replies, Outlook.MailItem mail, string routingLabel)
         {
             ShowQuickReplyDialog(replies, mail);
             lblStatus.Text = FertigText(routingLabel);
@@ -167,11 +167,11 @@ namespace OutlookAIAssistant
         }
 
         // Ergebnis zu einem Anhang in einer neuen Mail öffnen
-        private void AnhangErgebnisAlsMail(OutlookLuft.Attachment selected)
+        private void AnhangErgebnisAlsMail(Outlook.Attachment selected)
         {
             try
             {
-                var mail = (OutlookLuft.MailItem)Globals.ThisAddIn.Application.CreateItem(OutlookLuft.OlItemType.olMailItem);
+                var mail = (Outlook.MailItem)Globals.ThisAddIn.Application.CreateItem(Outlook.OlItemType.olMailItem);
                 mail.Subject = L("Anhang", "Attachment") + ": " + selected.FileName;
                 mail.Display();
                 // The text is inserted after Display, through the Word editor of the opened
@@ -206,7 +206,7 @@ namespace OutlookAIAssistant
             SetButtonsEnabled(true);
         }
 
-        private void ZeigeTermin(JObject appt, OutlookLuft.MailItem mail, string routingLabel)
+        private void ZeigeTermin(JObject appt, Outlook.MailItem mail, string routingLabel)
         {
             // A missing sender address is passed on as an empty string instead of null.
             ShowAppointmentDialog(appt, mail.SenderEmailAddress ?? "", mail);
@@ -280,7 +280,7 @@ namespace OutlookAIAssistant
             lblStatus.Text = string.Format("⌕ {0} Mails, {1} Termine, analysiere...", mailCount, calCount);
         }
 
-        private void MailsGeprueft(int checkedCount, List<OutlookLuft.MailItem> foundMails)
+        private void MailsGeprueft(int checkedCount, List<Outlook.MailItem> foundMails)
         {
             lblStatus.Text = string.Format("⌕ Mails: {0} geprüft, {1} gefunden", checkedCount, foundMails.Count);
         }
@@ -378,7 +378,7 @@ namespace OutlookAIAssistant
         }
 
         // Ergebnis melden und die übersetzte Mail als Weiterleitung ohne Empfänger öffnen
-        private void UebersetzungAbschliessen(OutlookLuft.MailItem mail, List<string> segments, Dictionary<string, string> translations, string translateRoutingLabel)
+        private void UebersetzungAbschliessen(Outlook.MailItem mail, List<string> segments, Dictionary<string, string> translations, string translateRoutingLabel)
         {
             // The warning lists how many segments are missing, taken as the number of segments
             // minus the number of translations received.
@@ -389,7 +389,7 @@ namespace OutlookAIAssistant
             lblStatus.Text = FertigText(translateRoutingLabel);
             try
             {
-                OutlookLuft.MailItem weiterleitung = mail.Forward();
+                Outlook.MailItem weiterleitung = mail.Forward();
                 // Recipients is a 1-based collection; index 1 is removed repeatedly until it is
                 // empty, so the forward opens without any recipients.
                 while (weiterleitung.Recipients.Count > 0)
