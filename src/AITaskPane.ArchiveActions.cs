@@ -26,7 +26,7 @@ namespace OutlookAIAssistant
         internal async Task ArchivAktionAsync(string modus)
         {
             JObject antwort;
-            string fehler2;
+            string abrufFehler;
 
             JArray orte = aktuellerTreffer?["locations"] as JArray;
 
@@ -52,15 +52,15 @@ namespace OutlookAIAssistant
                 ["with_attachments"] = (modus == "weiterleiten")
             };
 
-            (antwort, fehler2) = await pane.ArchivePostAsync("message", ziel, AbrufFortschritt);
-            ArchivSpur("Serveranfrage beendet, Fehler: " + (fehler2 ?? "keiner"));
+            (antwort, abrufFehler) = await pane.ArchivePostAsync("message", ziel, AbrufFortschritt);
+            ArchivSpur("Serveranfrage beendet, Fehler: " + (abrufFehler ?? "keiner"));
             pane.AufBedienfaden(() => { balken.Visible = false; });
 
             // On a failed fetch the buttons come back as after an opened message, and the error is
             // shown.
             if (antwort == null)
             {
-                pane.AufBedienfaden(() => { NachrichtGeoeffnet(); lblStatusDlg.Text = pane.L("Fehler: ", "Error: ") + fehler2; });
+                pane.AufBedienfaden(() => { NachrichtGeoeffnet(); lblStatusDlg.Text = pane.L("Fehler: ", "Error: ") + abrufFehler; });
                 return;
             }
 
@@ -111,18 +111,18 @@ namespace OutlookAIAssistant
                     if (pane.VomBedienfaden(() => txtQuery.Text.Trim().Length) == 0)
                     {
                         meldung(pane.L("Suchbegriffe werden abgeleitet…", "Deriving search terms…"));
-                        string datenBegriffe = await pane.ResolveSearchTerms(frage);
+                        string abgeleiteteBegriffe = await pane.ResolveSearchTerms(frage);
 
                         // Without derived terms no search is started, because an empty query would
                         // not narrow the archive.
-                        if (string.IsNullOrWhiteSpace(datenBegriffe))
+                        if (string.IsNullOrWhiteSpace(abgeleiteteBegriffe))
                         {
                             meldung(pane.L("Es ließen sich keine Suchbegriffe ableiten. Bitte selbst suchen.", "No search terms could be derived. Please search manually."));
                             return;
                         }
 
-                        pane.AufBedienfaden(() => { txtQuery.Text = datenBegriffe; });
-                        ArchivSpur($"Frage: '{frage}' -> abgeleitete Suchbegriffe: '{datenBegriffe}'");
+                        pane.AufBedienfaden(() => { txtQuery.Text = abgeleiteteBegriffe; });
+                        ArchivSpur($"Frage: '{frage}' -> abgeleitete Suchbegriffe: '{abgeleiteteBegriffe}'");
                     }
 
                     meldung(pane.L("Archiv wird durchsucht…", "Searching the archive…"));
@@ -138,12 +138,12 @@ namespace OutlookAIAssistant
                     }
                 }
 
-                bool vollAnzahl = pane.VomBedienfaden(() => chkVolltexte.Checked);
+                bool mitVolltexten = pane.VomBedienfaden(() => chkVolltexte.Checked);
                 // With "Volltexte" off, wieviele is 0, so the loop below adds nothing, orte stays
                 // empty and no server request for messages is made; the model then gets only the
                 // total count and month distribution. With it on, at most ARCHIV_FRAGE_MAILS hits
                 // are taken, e.g. 40 hits and a limit of 10 give 10.
-                int wieviele = vollAnzahl ? Math.Min(ARCHIV_FRAGE_MAILS, pane.VomBedienfaden(() => liste.Items.Count)) : 0;
+                int wieviele = mitVolltexten ? Math.Min(ARCHIV_FRAGE_MAILS, pane.VomBedienfaden(() => liste.Items.Count)) : 0;
 
                 meldung(wieviele > 0
                     ? string.Format(pane.L("{0} Nachrichten werden geholt…", "Fetching {0} messages…"), wieviele)
@@ -158,46 +158,46 @@ namespace OutlookAIAssistant
                     // because the items belong to the control.
                     for (int i = 0; i < wieviele; i++)
                     {
-                        JObject qu = liste.Items[i].Tag as JObject;
-                        if (qu == null) continue;
+                        JObject fund = liste.Items[i].Tag as JObject;
+                        if (fund == null) continue;
 
                         var loc = new JObject
                         {
-                            ["folder"] = qu["folder"]?.ToString() ?? "",
-                            ["uid"] = (long)(qu["uid"] ?? 0L),
-                            ["uidvalidity"] = (long)(qu["uidvalidity"] ?? 0L)
+                            ["folder"] = fund["folder"]?.ToString() ?? "",
+                            ["uid"] = (long)(fund["uid"] ?? 0L),
+                            ["uidvalidity"] = (long)(fund["uidvalidity"] ?? 0L)
                         };
                         orte.Add(loc);
 
                         // Fehlt die Lesebestätigung im Arbeitsspeicher, aus der Datenbank holen.
-                        if (string.IsNullOrEmpty(qu["read_receipt"]?.ToString()) && PruefeDatenbank())
+                        if (string.IsNullOrEmpty(fund["read_receipt"]?.ToString()) && PruefeDatenbank())
                         {
                             try
                             {
                                 // entry_id takes precedence; eid is only tried when entry_id is
                                 // missing, unparsable or not positive.
                                 int eid = 0;
-                                JToken et = qu["entry_id"];
+                                JToken et = fund["entry_id"];
                                 if (et != null) int.TryParse(et.ToString(), out eid);
-                                if (eid <= 0) int.TryParse(qu["eid"]?.ToString(), out eid);
+                                if (eid <= 0) int.TryParse(fund["eid"]?.ToString(), out eid);
 
                                 if (eid > 0)
                                 {
-                                    int kid = datenbank.Kontonummer(suchKonto.Text) ?? 0;
-                                    int dbid = datenbank.ZentrumID(kid, eid);
+                                    int suchKontoNr = datenbank.Kontonummer(suchKonto.Text) ?? 0;
+                                    int dbid = datenbank.EintragsID(suchKontoNr, eid);
                                     if (dbid > 0)
                                     {
-                                        Outlook.MailItem zent = (Outlook.MailItem)application.Session.GetItemFromID(datenbank.EntryIDAusID(dbid) ?? "", datenbank.StoreIDAusID(dbid));
+                                        Outlook.MailItem eintragsMail = (Outlook.MailItem)application.Session.GetItemFromID(datenbank.EntryIDAusID(dbid) ?? "", datenbank.StoreIDAusID(dbid));
                                         {
-                                            int kk;
-                                            if (int.TryParse(qu["konto"]?.ToString() ?? "", out kk))
+                                            int trefferKontoNr;
+                                            if (int.TryParse(fund["konto"]?.ToString() ?? "", out trefferKontoNr))
                                             {
-                                                datenbank.GemeldeteLesebestaetigungenSchreiben(kk, eid, datenbank.GemeldeteLesebestaetigungen(zent));
-                                                JArray gm = datenbank.GemeldeteLesebestaetigungenLesen(kk, eid);
+                                                datenbank.GemeldeteLesebestaetigungenSchreiben(trefferKontoNr, eid, datenbank.GemeldeteLesebestaetigungen(eintragsMail));
+                                                JArray gemeldete = datenbank.GemeldeteLesebestaetigungenLesen(trefferKontoNr, eid);
                                                 // Entries are joined with ";" as "source sender am
                                                 // date [status]", with the date and status parts
                                                 // left out when absent.
-                                                if (gm != null) qu["read_receipt"] = string.Join(";", from mm in gm.Children() select mm["quelle"]?.ToString() + " " + mm["von"]?.ToString() + (mm["am"] != null ? " am " + mm["am"]?.ToString() : "") + (mm["status"] != null ? " [" + mm["status"]?.ToString() + "]" : ""));
+                                                if (gemeldete != null) fund["read_receipt"] = string.Join(";", from mm in gemeldete.Children() select mm["quelle"]?.ToString() + " " + mm["von"]?.ToString() + (mm["am"] != null ? " am " + mm["am"]?.ToString() : "") + (mm["status"] != null ? " [" + mm["status"]?.ToString() + "]" : ""));
                                             }
                                         }
                                     }
@@ -210,10 +210,10 @@ namespace OutlookAIAssistant
 
                         var mail = new JObject();
                         foreach (string f in new[] { "message_id", "subject", "from", "to", "cc", "date", "folder", "list_unsubscribe", "auto", "direction", "body", "read_receipt", "tags" })
-                            if (qu[f] != null) mail[f] = qu[f];
+                            if (fund[f] != null) mail[f] = fund[f];
 
-                        mail["uid"] = qu["uid"];
-                        mail["uidvalidity"] = qu["uidvalidity"];
+                        mail["uid"] = fund["uid"];
+                        mail["uidvalidity"] = fund["uidvalidity"];
                         eckdaten.Add(mail);
                     }
                 });

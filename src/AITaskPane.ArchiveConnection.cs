@@ -288,14 +288,14 @@ namespace OutlookAIAssistant
 
         /// <summary>
         /// Returns the chosen count only if it is a positive integer; an empty selection, text or
-        /// zero falls back to ARCHIV_ENTWURFSBREITE.
+        /// zero falls back to ARCHIV_TREFFER_HOECHSTZAHL.
         /// </summary>
         private static int AnzahlAusAuswahl(ComboBox feld)
         {
             int anzahl;
             if (int.TryParse((feld.SelectedItem ?? "").ToString(), out anzahl) && anzahl > 0)
                 return anzahl;
-            return ARCHIV_ENTWURFSBREITE;
+            return ARCHIV_TREFFER_HOECHSTZAHL;
         }
 
         private static void ArchivLayoutSchreiben(Form form, ListView liste, int vorschauMass)

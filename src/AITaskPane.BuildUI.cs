@@ -43,7 +43,7 @@ namespace OutlookAIAssistant
             btnSummarize = Knopf("summarize", btnSummarize_Click);
             btnThreadSummarize = Knopf("threadsummarize", btnThread_Click);
             btnReadAttachment = Knopf("attachment", btnAttachmentRead_Click);
-            btnActionPoints = Knopf("actionitems", btnEmail_Click);
+            btnActionPoints = Knopf("actionitems", btnActionItems_Click);
             btnSearchAnalyze = Knopf("searchanalyze", async (s, e) => await SearchMailsCalendarAsync());
             btnExtractInvoices = Knopf("extractinvoices", btnInvoices_Click);
             btnArchiveSearch = Knopf("archivesearch", BtnArchiveSearch_Click);

@@ -197,7 +197,7 @@ namespace OutlookAIAssistant
             b.FlatStyle = FlatStyle.Flat;
             b.BackColor = backColor;
             b.ForeColor = foreColor;
-            var border = borderColor ?? Color.FromArgb(ARCHIV_FRAGE_ECKDATEN, ARCHIV_FRAGE_ECKDATEN, ARCHIV_FRAGE_ECKDATEN);
+            var border = borderColor ?? Color.FromArgb(150, 150, 150);
             b.FlatAppearance.BorderColor = border;
             b.FlatAppearance.BorderSize = 1;
             // The border is drawn again on every paint because custom painting of the fill can

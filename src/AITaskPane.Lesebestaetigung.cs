@@ -44,7 +44,7 @@ namespace OutlookAIAssistant
 
             public int? Kontonummer(string konto) => (int?)daten["konten"]?[konto];
 
-            public int ZentrumID(int konto, int eid) => (int?)daten["eintraege"]?.FirstOrDefault(e => (int?)e["konto"] == konto && (int?)e["eid"] == eid)?["id"] ?? 0;
+            public int EintragsID(int konto, int eid) => (int?)daten["eintraege"]?.FirstOrDefault(e => (int?)e["konto"] == konto && (int?)e["eid"] == eid)?["id"] ?? 0;
 
             public string EntryIDAusID(int id) => (string)daten["eintraege"]?.FirstOrDefault(e => (int?)e["id"] == id)?["entry_id"];
 

@@ -14,7 +14,7 @@ namespace OutlookAIAssistant
 {
     public partial class AITaskPane : UserControl
     {
-        // 51. Archiv-Suchbegriffe ermitteln - Claude formuliert die Volltext-Suchbegriffe
+        // Archiv-Suchbegriffe ermitteln - Claude formuliert die Volltext-Suchbegriffe
         // aus der Nutzerfrage.
         private async Task<string> ResolveSearchTerms(string frage)
         {
@@ -46,9 +46,9 @@ namespace OutlookAIAssistant
         }
 
         // -----------------------------------------------------------------------
-        // 57. Action-Items -> als neue E-Mail erstellen.
+        // Action-Items -> als neue E-Mail erstellen.
         // -----------------------------------------------------------------------
-        private async void btnEmail_Click(object sender, EventArgs e)
+        private async void btnActionItems_Click(object sender, EventArgs e)
         {
             if (!CheckApiKey()) return;
             Outlook.MailItem mail = GetCurrentMail();
@@ -70,9 +70,9 @@ namespace OutlookAIAssistant
             }
             catch { cleanBody = mail.Body ?? ""; }
 
-            string _zielsprache = L("Deutsch", "Englisch");
+            string zielSprache = L("Deutsch", "Englisch");
             await CallClaudeStreaming(
-                "WICHTIG - SPRACHE: Antworte AUSSCHLIESSLICH auf " + _zielsprache + ", unabhängig von der Sprache der Original-Mail. " +
+                "WICHTIG - SPRACHE: Antworte AUSSCHLIESSLICH auf " + zielSprache + ", unabhängig von der Sprache der Original-Mail. " +
                 "Diese Sprachregel hat Vorrang vor allen anderen Anweisungen.\n\n" +
                 "Analysiere die E-Mail und extrahiere Aktionspunkte für " + userName + ".\n" +
                 "Nummerierte Liste: Was tun, Deadline, Priorität.\nKein Markdown. Falls keine: '" + L("Keine Aktionspunkte gefunden.", "No action items found.") + "'\n\n" +

@@ -78,11 +78,10 @@ namespace OutlookAIAssistant
         private System.ComponentModel.IContainer components;
 
         private const string ARCHIV_MAILMUSTER = "[\\w\\.\\-\\+']+@[\\w\\.\\-]+";
-        private const int ARCHIV_ENTWURFSBREITE = 1000;
+        private const int ARCHIV_TREFFER_HOECHSTZAHL = 1000;
         private string _archiveUser = "";
         private string _archivePassword = "";
         private const int ARCHIV_FRAGE_MAILS = 20;
-        private const int ARCHIV_FRAGE_ECKDATEN = 150;
 
         [DllImport("shell32.dll", EntryPoint = "SHGetFileInfo", CharSet = CharSet.Auto)]
         private static extern IntPtr SHGetFileInfo(string pszPath, uint dwFileAttributes, ref SHFILEINFO psfi, uint cbFileInfo, uint uFlags);
@@ -243,25 +242,25 @@ namespace OutlookAIAssistant
             if (lang == null) lang = DetectLanguageHint(null, text);
             // A detected language wins over the UI language; the UI setting decides only when the
             // heuristic returned null.
-            var tEn = lang != null ? lang == "Englisch" : ThisAddIn.UiLanguage == "en";
+            var englisch = lang != null ? lang == "Englisch" : ThisAddIn.UiLanguage == "en";
 
             // Fettphrasen der Fußzeile.
             _footerBoldPhrases.Clear();
 
             // Footer-Zweig: Termin; sonst mit Eingabe bzw. ohne Eingabe.
             string eingabe = (_lastUserInput ?? "").Trim();
-            // With a non-empty user input the footer kind is Staatsdienstbezug, which is the only
+            // With a non-empty user input the footer kind is AntwortMitEingabe, which is the only
             // kind that gets the input substituted. Appointments never get a signature.
             var entwurfsart = isAppointment
                 ? FooterKind.Termin
-                : (eingabe.Length > 0 ? FooterKind.Staatsdienstbezug : FooterKind.BlickAufSonstiges);
-            string footer = ThisAddIn.GetFooterFor(_currentActionAccount, entwurfsart, tEn);
-            string unterschrift = isAppointment ? "" : ThisAddIn.GetSignature(tEn);
+                : (eingabe.Length > 0 ? FooterKind.AntwortMitEingabe : FooterKind.AntwortOhneEingabe);
+            string footer = ThisAddIn.GetFooterFor(_currentActionAccount, entwurfsart, englisch);
+            string unterschrift = isAppointment ? "" : ThisAddIn.GetSignature(englisch);
             // With neither footer nor signature the text is returned untrimmed and the bold list
             // stays empty.
             if (string.IsNullOrEmpty(footer) && string.IsNullOrEmpty(unterschrift)) return text;
 
-            if (!string.IsNullOrEmpty(footer) && entwurfsart == FooterKind.Staatsdienstbezug)
+            if (!string.IsNullOrEmpty(footer) && entwurfsart == FooterKind.AntwortMitEingabe)
             {
                 // Mehrzeilige Eingabe (Zeilenumbrüche/Semikolons/Mehrfachspaces)
                 // zu einer kommagetrennten Zeile zusammenfassen.
@@ -454,27 +453,27 @@ namespace OutlookAIAssistant
                 if (c.AutoSize || c.Dock != DockStyle.None || string.IsNullOrEmpty(c.Text)) continue;
                 if (c is Button || c is CheckBox || c is RadioButton)
                 {
-                    var nw = c.GetPreferredSize(Size.Empty);
+                    var wunschGroesse = c.GetPreferredSize(Size.Empty);
                     // Extra 8 px in width and 4 px in height keep the text clear of the button
                     // border.
-                    if (nw.Width > c.Width) c.Width = nw.Width + 8;
-                    if (nw.Height > c.Height) c.Height = nw.Height + 4;
+                    if (wunschGroesse.Width > c.Width) c.Width = wunschGroesse.Width + 8;
+                    if (wunschGroesse.Height > c.Height) c.Height = wunschGroesse.Height + 4;
                 }
                 else if (c is Label label && !label.AutoEllipsis)   // Labels mit Auslassungspunkten bleiben im Rahmen
                 {
-                    var nw = c.GetPreferredSize(Size.Empty);
-                    int breite = int.MaxValue;
+                    var wunschGroesse = c.GetPreferredSize(Size.Empty);
+                    int grenzeRechts = int.MaxValue;
                     // A control to the right in roughly the same row, within 12 px or the label's
                     // height, limits the label's width to 6 px before that neighbor.
                     foreach (Control d in wurzel.Controls)   // Nachbar rechts in derselben Zeile noch freihalten
                         if (d != c && d.Dock == DockStyle.None && Math.Abs(d.Top - c.Top) < Math.Max(12, c.Height) && d.Left > c.Left)
-                            breite = Math.Min(breite, d.Left - 6);
+                            grenzeRechts = Math.Min(grenzeRechts, d.Left - 6);
                     // Without a neighbor, the label may grow only to 4 px before the container's
                     // right edge.
-                    int wunschB = Math.Min(nw.Width + 4, breite == int.MaxValue
-                        ? wurzel.ClientSize.Width - c.Left - 4 : breite - c.Left);
+                    int wunschB = Math.Min(wunschGroesse.Width + 4, grenzeRechts == int.MaxValue
+                        ? wurzel.ClientSize.Width - c.Left - 4 : grenzeRechts - c.Left);
                     if (wunschB > c.Width) c.Width = wunschB;
-                    if (nw.Height > c.Height) c.Height = nw.Height;
+                    if (wunschGroesse.Height > c.Height) c.Height = wunschGroesse.Height;
                 }
             }
         }

@@ -13,7 +13,7 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 namespace OutlookAIAssistant
 {
     // Art des Hinweises unter einem Entwurf: Termin, Antwort mit eigener Eingabe, Antwort ohne Eingabe.
-    internal enum FooterKind { Termin, Staatsdienstbezug, BlickAufSonstiges }
+    internal enum FooterKind { Termin, AntwortMitEingabe, AntwortOhneEingabe }
 
     public sealed partial class ThisAddIn
     {
@@ -130,7 +130,7 @@ namespace OutlookAIAssistant
             switch (kind)
             {
                 case FooterKind.Termin: return en ? FooterTextAppointmentEn : FooterTextAppointment;
-                case FooterKind.Staatsdienstbezug: return en ? FooterTextReplyEn : FooterTextReply;
+                case FooterKind.AntwortMitEingabe: return en ? FooterTextReplyEn : FooterTextReply;
                 default: return en ? FooterTextReplyNoInputEn : FooterTextReplyNoInput;
             }
         }

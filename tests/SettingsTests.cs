@@ -255,7 +255,7 @@ namespace OutlookAIAssistant.Tests
                 Fertig(dlg, "Abbrechen");
 
                 Assert.Equal("Entworfen aus „{eingabe}\".", Neu().FooterTextReply);
-                Assert.Equal("", ThisAddIn.GetFooterFor("schneider.anna@mail.example", FooterKind.Staatsdienstbezug, false));
+                Assert.Equal("", ThisAddIn.GetFooterFor("schneider.anna@mail.example", FooterKind.AntwortMitEingabe, false));
                 Assert.Equal("", ThisAddIn.GetSignature(true));
                 Sitzung.Ui(() => { foreach (var f in new[] { ("_currentActionAccount", "Anna.Schneider@Nordlicht.example"), ("_lastUserInput", "Termin am Dienstag") }) typeof(AITaskPane).GetField(f.Item1, Privat).SetValue(s.Pane, f.Item2); });
                 string text = (string)Rufe("WithFooter", "Guten Tag, vielen Dank für die Nachricht.", false, null);
