@@ -125,7 +125,7 @@ namespace OutlookAIAssistant
             }
             finally { _stichwortFenster = null; try { form.Dispose(); } catch { } }
 
-                _currentFeature = "Antwort schreiben"; _lastUserInput = stichworte ?? "";
+            _currentFeature = "Antwort schreiben"; _lastUserInput = stichworte ?? "";
             // An empty or whitespace-only entry is trimmed to empty and adds nothing to the
             // prompt, so keywords really are optional.
             string stichwortZeile = string.IsNullOrEmpty(stichworte) ? "" : "\nDiese Stichworte/Inhalte sollen in der Antwort vorkommen: " + stichworte + "\n";
@@ -165,74 +165,74 @@ namespace OutlookAIAssistant
         /// </summary>
         async private Task<string> AntwortenAufArchivAsync(string frage, int gesamtzahl, JArray eckdaten, JArray nachrichten, JArray monate)
         {
-            var haupt = new StringBuilder();
-            haupt.AppendLine("Du beantwortest eine Frage ausschließlich auf Grundlage der unten stehenden E-Mails aus einem Archiv.");
-            haupt.AppendLine("Regeln:");
-            haupt.AppendLine("- Antworte nur mit dem, was in den Mails steht. Rate nichts dazu.");
-            haupt.AppendLine("- Steht die Antwort nicht darin, sage das klar.");
-            haupt.AppendLine("- Antworte in der Sprache der Frage, kein Markdown, keine Sternchen.");
-            haupt.AppendLine();
-            haupt.AppendLine("So soll die Antwort aufgebaut sein:");
-            haupt.AppendLine("1. ZUERST ein Satz, der die Frage direkt beantwortet.");
-            haupt.AppendLine("2. Dann eine Leerzeile.");
-            haupt.AppendLine("3. Dann die Einzelheiten, EINE PRO ZEILE, jede Zeile beginnt mit");
-            haupt.AppendLine("   einem Bindestrich und endet mit der Quelle in eckigen Klammern,");
-            haupt.AppendLine("   z. B.: - Rechnung 26155 an Anna Muster, 25.08.2026 [15]");
-            haupt.AppendLine("4. Wenn es Gruppen gibt (z. B. ausgehend/eingehend), jede Gruppe mit");
-            haupt.AppendLine("   einer eigenen Überschriftszeile und einer Leerzeile davor.");
-            haupt.AppendLine("5. Zum Schluss, falls nötig, ein kurzer Hinweis auf Unsicherheiten.");
-            haupt.AppendLine("Halte die Zeilen kurz. Setze echte Zeilenumbrüche, keine langen Absätze.");
-            haupt.AppendLine();
-            haupt.AppendLine("Frage: " + frage);
-            haupt.AppendLine();
-            haupt.AppendLine("Die Suche im Archiv ergab " + gesamtzahl + " Treffer. Davon sind unten " + eckdaten.Count + " mit Datum, Absender und Betreff aufgelistet; von den ersten " + nachrichten.Count + " liegt zusätzlich der vollständige Text bei.");
-            haupt.AppendLine();
+            var promptText = new StringBuilder();
+            promptText.AppendLine("Du beantwortest eine Frage ausschließlich auf Grundlage der unten stehenden E-Mails aus einem Archiv.");
+            promptText.AppendLine("Regeln:");
+            promptText.AppendLine("- Antworte nur mit dem, was in den Mails steht. Rate nichts dazu.");
+            promptText.AppendLine("- Steht die Antwort nicht darin, sage das klar.");
+            promptText.AppendLine("- Antworte in der Sprache der Frage, kein Markdown, keine Sternchen.");
+            promptText.AppendLine();
+            promptText.AppendLine("So soll die Antwort aufgebaut sein:");
+            promptText.AppendLine("1. ZUERST ein Satz, der die Frage direkt beantwortet.");
+            promptText.AppendLine("2. Dann eine Leerzeile.");
+            promptText.AppendLine("3. Dann die Einzelheiten, EINE PRO ZEILE, jede Zeile beginnt mit");
+            promptText.AppendLine("   einem Bindestrich und endet mit der Quelle in eckigen Klammern,");
+            promptText.AppendLine("   z. B.: - Rechnung 26155 an Anna Muster, 25.08.2026 [15]");
+            promptText.AppendLine("4. Wenn es Gruppen gibt (z. B. ausgehend/eingehend), jede Gruppe mit");
+            promptText.AppendLine("   einer eigenen Überschriftszeile und einer Leerzeile davor.");
+            promptText.AppendLine("5. Zum Schluss, falls nötig, ein kurzer Hinweis auf Unsicherheiten.");
+            promptText.AppendLine("Halte die Zeilen kurz. Setze echte Zeilenumbrüche, keine langen Absätze.");
+            promptText.AppendLine();
+            promptText.AppendLine("Frage: " + frage);
+            promptText.AppendLine();
+            promptText.AppendLine("Die Suche im Archiv ergab " + gesamtzahl + " Treffer. Davon sind unten " + eckdaten.Count + " mit Datum, Absender und Betreff aufgelistet; von den ersten " + nachrichten.Count + " liegt zusätzlich der vollständige Text bei.");
+            promptText.AppendLine();
 
             // Counting questions are pointed to the monthly table because the listed headers are
             // only a part of all hits. Without the table the model is told to refuse counting
             // rather than tally the list.
             if (monate != null && monate.Count > 0)
             {
-                haupt.AppendLine("TREFFER JE MONAT (aus der Datenbank, umfasst ALLE " + gesamtzahl + " Treffer - nicht nur die aufgelisteten):");
-                foreach (JObject zeile in monate) haupt.AppendLine(zeile["month"] + ": " + zeile["count"]);
-                haupt.AppendLine();
-                haupt.AppendLine("Für JEDE Frage nach Anzahl, Verteilung oder Zeitraum nimm ausschließlich diese Tabelle. Sie ist vollständig und exakt. Zähle NIEMALS die Liste darunter ab, um eine Menge anzugeben - sie ist nur ein Ausschnitt.");
-                haupt.AppendLine("Gib die Tabelle NICHT Monat für Monat wieder. Bei mehr als zwölf Monaten nenne Jahressummen und höchstens die drei auffälligsten Monate einzeln. Halte die ganze Antwort unter zwanzig Zeilen.");
+                promptText.AppendLine("TREFFER JE MONAT (aus der Datenbank, umfasst ALLE " + gesamtzahl + " Treffer - nicht nur die aufgelisteten):");
+                foreach (JObject zeile in monate) promptText.AppendLine(zeile["month"] + ": " + zeile["count"]);
+                promptText.AppendLine();
+                promptText.AppendLine("Für JEDE Frage nach Anzahl, Verteilung oder Zeitraum nimm ausschließlich diese Tabelle. Sie ist vollständig und exakt. Zähle NIEMALS die Liste darunter ab, um eine Menge anzugeben - sie ist nur ein Ausschnitt.");
+                promptText.AppendLine("Gib die Tabelle NICHT Monat für Monat wieder. Bei mehr als zwölf Monaten nenne Jahressummen und höchstens die drei auffälligsten Monate einzeln. Halte die ganze Antwort unter zwanzig Zeilen.");
             }
             else
             {
-                haupt.AppendLine("Für Fragen nach Anzahl oder Verteilung liegt keine vollständige Grundlage vor. Sage das, statt die Liste abzuzählen.");
+                promptText.AppendLine("Für Fragen nach Anzahl oder Verteilung liegt keine vollständige Grundlage vor. Sage das, statt die Liste abzuzählen.");
             }
 
-            haupt.AppendLine("Die LISTE dient dazu, einzelne Mails zu benennen und einzuordnen. Für Fragen nach Inhalten nimm die VOLLTEXTE.");
+            promptText.AppendLine("Die LISTE dient dazu, einzelne Mails zu benennen und einzuordnen. Für Fragen nach Inhalten nimm die VOLLTEXTE.");
 
             if (nachrichten.Count == 0)
             {
-                haupt.AppendLine("Es liegen KEINE Volltexte bei. Wenn die Frage den Inhalt einer Mail betrifft, sage, dass dafür die Volltexte nötig sind (Häkchen „Volltexte mitschicken“).");
+                promptText.AppendLine("Es liegen KEINE Volltexte bei. Wenn die Frage den Inhalt einer Mail betrifft, sage, dass dafür die Volltexte nötig sind (Häkchen „Volltexte mitschicken“).");
             }
-            haupt.AppendLine();
-            haupt.AppendLine("LISTE ALLER TREFFER (Datum | Absender | Betreff):");
+            promptText.AppendLine();
+            promptText.AppendLine("LISTE ALLER TREFFER (Datum | Absender | Betreff):");
             // Only the first 10 characters of the date are kept, so "2026-08-25T10:00" becomes
             // "2026-08-25". Shorter values pass through unchanged.
-            foreach (JObject zeile in eckdaten) { string d = zeile["date"]?.ToString() ?? ""; if (d.Length >= 10) d = d.Substring(0, 10); haupt.AppendLine(d + " | " + zeile["from"] + " | " + zeile["subject"] + (zeile["has_attachment"] != null && zeile["has_attachment"].Value<bool>() ? " [Anhang]" : "")); }
-            haupt.AppendLine();
-            if (nachrichten.Count > 0) haupt.AppendLine("VOLLTEXTE DER OBERSTEN TREFFER:");
+            foreach (JObject zeile in eckdaten) { string d = zeile["date"]?.ToString() ?? ""; if (d.Length >= 10) d = d.Substring(0, 10); promptText.AppendLine(d + " | " + zeile["from"] + " | " + zeile["subject"] + (zeile["has_attachment"] != null && zeile["has_attachment"].Value<bool>() ? " [Anhang]" : "")); }
+            promptText.AppendLine();
+            if (nachrichten.Count > 0) promptText.AppendLine("VOLLTEXTE DER OBERSTEN TREFFER:");
             int nr = 1;
             foreach (JObject n in nachrichten)
             {
-                haupt.AppendLine();
+                promptText.AppendLine();
                 // The numbers start at 1 and match the bracketed source references requested in
                 // rule 3, for example [15] is the fifteenth full text.
-                haupt.AppendLine("[" + nr++ + "] " + (n["date"]?.ToString() ?? "").Replace("T", " ") + " | Von: " + n["from"] + " | An: " + n["to"]);
-                haupt.AppendLine("Betreff: " + n["subject"]);
-                if (n["attachments"] is JArray ax && ax.Count > 0) haupt.AppendLine("Anhänge: " + string.Join(", ", ax.Select(a => a.ToString())));
-                haupt.AppendLine(n["text"]?.ToString() ?? "");
-                if (n["gekuerzt"] != null && n["gekuerzt"].Value<bool>()) haupt.AppendLine("[… gekürzt]");
+                promptText.AppendLine("[" + nr++ + "] " + (n["date"]?.ToString() ?? "").Replace("T", " ") + " | Von: " + n["from"] + " | An: " + n["to"]);
+                promptText.AppendLine("Betreff: " + n["subject"]);
+                if (n["attachments"] is JArray ax && ax.Count > 0) promptText.AppendLine("Anhänge: " + string.Join(", ", ax.Select(a => a.ToString())));
+                promptText.AppendLine(n["text"]?.ToString() ?? "");
+                if (n["gekuerzt"] != null && n["gekuerzt"].Value<bool>()) promptText.AppendLine("[… gekürzt]");
             }
 
-            JObject body = new JObject { ["model"] = ThisAddIn.ClaudeModel, ["max_tokens"] = 4000, ["messages"] = new JArray { new JObject { ["role"] = "user", ["content"] = haupt.ToString() } } };
+            JObject body = new JObject { ["model"] = ThisAddIn.ClaudeModel, ["max_tokens"] = 4000, ["messages"] = new JArray { new JObject { ["role"] = "user", ["content"] = promptText.ToString() } } };
 
-            var e = CreateClaudeRequest(body.ToString(), "Mailarchiv: Frage (" + nachrichten.Count + " Volltexte, " + eckdaten.Count + " Eckdaten)"); var antw = await _http.SendAsync(e); string roh = await antw.Content.ReadAsStringAsync();
+            var claudeAnfrage = CreateClaudeRequest(body.ToString(), "Mailarchiv: Frage (" + nachrichten.Count + " Volltexte, " + eckdaten.Count + " Eckdaten)"); var antw = await _http.SendAsync(claudeAnfrage); string roh = await antw.Content.ReadAsStringAsync();
             // An HTTP error is turned into a message string and returned instead of thrown, so the
             // caller shows it as the answer.
             if (!antw.IsSuccessStatusCode) return BuildApiErrorMessage(antw, roh);

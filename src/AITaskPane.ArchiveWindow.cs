@@ -88,7 +88,7 @@ namespace OutlookAIAssistant {
                 File.Delete(ArchivSpurPath);
             } catch {
             }
-            ArchivSpur("Suchfenster geoeffnet, Build B233");
+            ArchivSpur("Suchfenster geoeffnet, Build " + BuildVersion);
 
             suche.form = new Form {
                 Text = L("Mailarchiv durchsuchen", "Search Mail Archive"),
@@ -496,11 +496,11 @@ namespace OutlookAIAssistant {
         }
 
         /// <summary>
-        /// The count line shows eckdaten as the total only when it is positive; otherwise anzahl
-        /// serves as both numbers. Example: anzahl 10 and eckdaten 250 give "based on 250 results,
-        /// 10 of them in full text". With eckdaten 0 it reads "10 results, 10 of them".
+        /// The count line shows gesamtzahl as the total only when it is positive; otherwise anzahl
+        /// serves as both numbers. Example: anzahl 10 and gesamtzahl 250 give "based on 250 results,
+        /// 10 of them in full text". With gesamtzahl 0 it reads "10 results, 10 of them".
         /// </summary>
-        private void AntwortAnzeigen(RichTextBox feld, string frage, string antwort, int anzahl, int eckdaten = 0) {
+        private void AntwortAnzeigen(RichTextBox feld, string frage, string antwort, int anzahl, int gesamtzahl = 0) {
             feld.Clear();
             // Each SelectionFont and SelectionColor pair must precede its AppendText. Otherwise
             // the heading, the grey note and the black answer would share one style.
@@ -511,7 +511,7 @@ namespace OutlookAIAssistant {
             feld.SelectionColor = Color.FromArgb(110, 110, 110);
             string grundlage = string.Format(
                 L("zur Frage „{0}“ – Grundlage: {1} Treffer, davon {2} im Volltext", "on “{0}” – based on {1} results, {2} of them in full text"),
-                frage, eckdaten > 0 ? eckdaten : anzahl, anzahl);
+                frage, gesamtzahl > 0 ? gesamtzahl : anzahl, anzahl);
             feld.AppendText(grundlage + Environment.NewLine + Environment.NewLine);
             feld.SelectionFont = new Font(feld.Font, FontStyle.Regular);
             feld.SelectionColor = Color.Black;

@@ -162,7 +162,7 @@ namespace OutlookAIAssistant
             balken.Visible = true;
             var anfrage = new Newtonsoft.Json.Linq.JObject
             {
-                ["folder"] = (ort["folder"])?.ToString(),
+                ["folder"] = ort["folder"]?.ToString(),
                 ["uid"] = ort["uid"]?.Value<long>() ?? 0,
                 ["uidvalidity"] = ort["uidvalidity"]?.Value<long>() ?? 0,
                 ["with_attachments"] = true
