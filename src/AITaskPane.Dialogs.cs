@@ -41,11 +41,11 @@ namespace OutlookAIAssistant
                     EventHandler click = (s2, ev2) => { txtResult.Text = replies[idx]; selectedIdx = idx; form.DialogResult = DialogResult.OK; form.Close(); };
                     panel.Controls.Add(DialogAuswahlZeile(replies[i], 520, Color.FromArgb(245, 252, 245), Color.FromArgb(16, 124, 16), click));
                 }
-                var b2 = DialogKnopf(L("Abbrechen", "Cancel"));
-                b2.DialogResult = DialogResult.Cancel;
-                panel.Controls.Add(DialogKnopfzeile(b2));
+                var cancelBtn = DialogKnopf(L("Abbrechen", "Cancel"));
+                cancelBtn.DialogResult = DialogResult.Cancel;
+                panel.Controls.Add(DialogKnopfzeile(cancelBtn));
                 form.Controls.Add(panel);
-                form.CancelButton = b2;
+                form.CancelButton = cancelBtn;
                 // Keeps the auto-sized dialog within the screen; AutoScroll covers longer texts.
                 form.MaximumSize = new Size(Screen.PrimaryScreen.WorkingArea.Width - 60, Screen.PrimaryScreen.WorkingArea.Height - 80);
                 form.AutoScroll = true;
@@ -71,7 +71,7 @@ namespace OutlookAIAssistant
         private const string PR_ENTRY_ID = "EntryID";
 
         // Der Ton wird in der Ton-Zeile des Taskbereichs gewählt.
-        private string ShowToneDialog() => cmbTone.SelectedItem?.ToString();
+        private string GetSelectedTone() => cmbTone.SelectedItem?.ToString();
 
         // Tonfall ändern
         private async void BtnTone_Click(object sender, EventArgs e)
@@ -81,8 +81,8 @@ namespace OutlookAIAssistant
             var mail = GetCurrentMail();
             if (mail == null) { lblStatus.Text = L("Bitte Mail auswählen.", "Please select an email."); return; }
 
-            // Ton-Dialog anzeigen
-            string tone = ShowToneDialog();
+            // Gewählten Ton lesen
+            string tone = GetSelectedTone();
             if (string.IsNullOrEmpty(tone)) return;
 
             _currentActionAccount = GetAccountForMail(mail);
@@ -93,8 +93,8 @@ namespace OutlookAIAssistant
 
             // A feature-request tone is detected by substring and uses its own instruction instead
             // of the tone template.
-            bool feat = tone.Contains("Feature-Anfrage");
-            string anweisung = feat
+            bool isFeatureRequest = tone.Contains("Feature-Anfrage");
+            string anweisung = isFeatureRequest
                 ? L(@"Formuliere dieses Produkt-Feature-Request professionell auf Deutsch um. 
 Kompakt, sachlich, ohne Marketing-Floskeln. 
 Beschreibe das Problem/den Bedarf und den konkreten Lösungsvorschlag klar.
@@ -119,7 +119,7 @@ Original:
             if (success)
             {
                 lblStatus.Text = L("Fertig. Tonfall geändert:", "Done. Tone changed:") + " " + tone + ". " + L("Prüfe und kopiere.", "Review and copy.");
-                if (feat) lblStatus.Text += "  " + L("💡 Prompt für Feature-Requests einstellbar (Settings).", "💡 Prompt for feature requests configurable (Settings).");
+                if (isFeatureRequest) lblStatus.Text += "  " + L("💡 Prompt für Feature-Requests einstellbar (Settings).", "💡 Prompt for feature requests configurable (Settings).");
             }
             else lblStatus.Text = L("Fehler bei der Umformulierung.", "Reformatting error.");
         }
@@ -621,8 +621,8 @@ Thread:
                     if (candidates.Count == 0) return null;
 
                     // Datumsangaben im vorderen Teil des Dokuments bevorzugen
-                    List<(int index, int length, DateTime date)> anchoredList = candidates.Where(c => c.index < text.Length * 0.7).ToList();
-                    var search = anchoredList.Count > 0 ? anchoredList : candidates;
+                    List<(int index, int length, DateTime date)> earlyCandidates = candidates.Where(c => c.index < text.Length * 0.7).ToList();
+                    var search = earlyCandidates.Count > 0 ? earlyCandidates : candidates;
 
                     // Rechnungsdatum-Label-Nähe: Datum höchstens 40 Zeichen vom Label entfernt
                     var labelPattern = new Regex(
@@ -697,29 +697,29 @@ Thread:
             {
                 int i = kandidaten[k];
                 Attachment att = mail.Attachments[i];
-                string a_dateiname = att.FileName;
-                string tmpPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(a_dateiname));
+                string originalDateiname = att.FileName;
+                string tmpPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(originalDateiname));
                 try 
                 {
                     att.SaveAsFile(tmpPath);
-                    Nullable<DateTime> extractiertesDatum = TryExtractInvoiceDateFromPdf(tmpPath);
+                    Nullable<DateTime> extrahiertesDatum = TryExtractInvoiceDateFromPdf(tmpPath);
                     // Falls back to the received time, then to the current time, so every saved
                     // file always gets a date prefix.
-                    DateTime datum = extractiertesDatum ?? (mail.ReceivedTime != DateTime.MinValue ? mail.ReceivedTime : DateTime.Now);
+                    DateTime datum = extrahiertesDatum ?? (mail.ReceivedTime != DateTime.MinValue ? mail.ReceivedTime : DateTime.Now);
                     // With date 2025-03-12 and attachment "MB-13350.pdf", the result is
                     // "2025-03-12 MB-13350.pdf".
-                    string dateiname = datum.ToString("yyyy-MM-dd") + " " + System.IO.Path.GetFileNameWithoutExtension(a_dateiname) + System.IO.Path.GetExtension(a_dateiname);
+                    string dateiname = datum.ToString("yyyy-MM-dd") + " " + System.IO.Path.GetFileNameWithoutExtension(originalDateiname) + System.IO.Path.GetExtension(originalDateiname);
                     
-                    Folder anderenOrdner;
+                    Folder ablageOrdner;
                     // Attachments matched by name are filed in the default inbox. Attachments that
                     // are candidates only by content go into the folder holding the source mail.
                     if (!inhaltKandidaten.Contains(i))
-                        anderenOrdner = (Folder)mail.Application.GetNamespace("MAPI")
+                        ablageOrdner = (Folder)mail.Application.GetNamespace("MAPI")
                             .GetDefaultFolder(OlDefaultFolders.olFolderInbox);
                     else
-                        anderenOrdner = mail.Parent as Folder;
+                        ablageOrdner = mail.Parent as Folder;
                     // The item is created in the chosen folder and only saved, never sent.
-                    MailItem newMail = (MailItem)anderenOrdner.Items.Add(OlItemType.olMailItem);
+                    MailItem newMail = (MailItem)ablageOrdner.Items.Add(OlItemType.olMailItem);
                     newMail.Subject = L("Rechnung/Beleg ", "Invoice/Document ") + dateiname;
                     string tmpDateiname = System.IO.Path.Combine(System.IO.Path.GetTempPath(), dateiname);
                     // The copy under the dated name is what gets attached, so the attachment
@@ -733,7 +733,7 @@ Thread:
                     File.Delete(tmpDateiname);
                     File.Delete(tmpPath);
                 }
-                catch (System.Exception exFile) { txtResult.AppendText(string.Format(L("Fehler bei {0}: {1}\n", "Error with {0}: {1}\n"), a_dateiname, exFile.Message)); }
+                catch (System.Exception exFile) { txtResult.AppendText(string.Format(L("Fehler bei {0}: {1}\n", "Error with {0}: {1}\n"), originalDateiname, exFile.Message)); }
             }
 
             lblStatus.Text = string.Format(L("{0} von {1} Rechnungen mit korrigierten Datum gespeichert.", "{0} of {1} invoices saved with corrected date."), gespeichert, kandidaten.Count);

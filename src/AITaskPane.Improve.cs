@@ -31,7 +31,7 @@ namespace OutlookAIAssistant
             WordInterop.Application wordApp = null;
             WordInterop.Selection selection = null;
             WordInterop.Range selRange = null;
-            var targetRange = (WordInterop.Range)null;
+            WordInterop.Range targetRange = null;
 
             try
             {

@@ -121,9 +121,9 @@ namespace OutlookAIAssistant
                 if (m.Success)
                 {
                     applied = m.Groups[1].Value;
-                    string pm = applied.ToLowerInvariant();
-                    bool high = pm == "hoch" || pm == "high";
-                    bool low = pm == "niedrig" || pm == "low";
+                    string priorityWord = applied.ToLowerInvariant();
+                    bool high = priorityWord == "hoch" || priorityWord == "high";
+                    bool low = priorityWord == "niedrig" || priorityWord == "low";
                     // Any matched value other than high or low falls through to normal; this
                     // branch only runs after a successful match.
                     mail.Importance = high ? Outlook.OlImportance.olImportanceHigh
@@ -349,7 +349,7 @@ namespace OutlookAIAssistant
         // Anhang lesen
         // ----------------------------------------------------------------
         // Nach erfolgreichem Lesen: Ergebnis in normaler Farbe von oben zeigen.
-        private void FinalizeLocalModel()
+        private void FinalizeAttachmentResult()
         {
             txtResult.ForeColor = SystemColors.WindowText;
             txtResult.SelectionStart = 0;
@@ -393,8 +393,8 @@ namespace OutlookAIAssistant
             {
                 System.IO.Directory.CreateDirectory(tempDir);
                 selected.SaveAsFile(tempPath);
-                // FinalizeLocalModel is only called when reading reported success.
-                if (await SummarizeAttachment(tempPath, ext, selected.FileName)) { this.Invoke(new Action(FinalizeLocalModel)); AnhangErgebnisAlsMail(selected); }
+                // FinalizeAttachmentResult is only called when reading reported success.
+                if (await SummarizeAttachment(tempPath, ext, selected.FileName)) { this.Invoke(new Action(FinalizeAttachmentResult)); AnhangErgebnisAlsMail(selected); }
             }
             catch (Exception ex) { this.Invoke(new Action(() => { txtResult.ForeColor = Color.FromArgb(180, 0, 0); txtResult.Text = L("Fehler beim Lesen: ", "Error reading file: ") + ex.Message; lblStatus.Text = L("Fehler.", "Error."); })); }
             finally

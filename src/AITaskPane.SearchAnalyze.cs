@@ -23,7 +23,7 @@ namespace OutlookAIAssistant
             DateTime von = DateTime.Today.AddDays(-30), bis = DateTime.Today.AddDays(14);
             Outlook.NameSpace ns = Globals.ThisAddIn.Application.Session;
 
-            // Folder seçenekleri
+            // Ordner-Auswahl
             List<Outlook.MAPIFolder> folders = new List<Outlook.MAPIFolder>(); List<string> folderNames = new List<string>();
             int currentFolderIndex = -1;
             try { var cf = Globals.ThisAddIn.Application.ActiveExplorer()?.CurrentFolder; if (cf != null) { currentFolderIndex = folders.Count; folders.Add(cf); folderNames.Add(L("Nur aktueller Ordner", "Current folder only") + ": " + cf.Name); } } catch { }
@@ -38,12 +38,12 @@ namespace OutlookAIAssistant
             int selectedFolderIndex = currentFolderIndex >= 0 ? currentFolderIndex : 0;
 
             // Dialog: Suche & Analyse
-            using (Form fd = new Form())
+            using (Form searchDialog = new Form())
             {
-                fd.Text = L("Mails/Kalender suchen & analysieren", "Search & Analyze Emails/Calendar");
-                fd.FormBorderStyle = FormBorderStyle.FixedDialog; fd.StartPosition = FormStartPosition.CenterScreen;
-                fd.MaximizeBox = false; fd.MinimizeBox = false;
-                fd.AutoSize = true; fd.AutoSizeMode = AutoSizeMode.GrowAndShrink; fd.AutoScaleMode = AutoScaleMode.None; fd.Padding = new Padding(12, 10, 12, 10);
+                searchDialog.Text = L("Mails/Kalender suchen & analysieren", "Search & Analyze Emails/Calendar");
+                searchDialog.FormBorderStyle = FormBorderStyle.FixedDialog; searchDialog.StartPosition = FormStartPosition.CenterScreen;
+                searchDialog.MaximizeBox = false; searchDialog.MinimizeBox = false;
+                searchDialog.AutoSize = true; searchDialog.AutoSizeMode = AutoSizeMode.GrowAndShrink; searchDialog.AutoScaleMode = AutoScaleMode.None; searchDialog.Padding = new Padding(12, 10, 12, 10);
 
                 var root = DialogStapel();
                 // --- Bereich 1: Wonach soll gesucht werden? (Ordner, Mail/Kalender, Kriterium, Suchbegriff, Zeitraum) ---
@@ -67,11 +67,11 @@ namespace OutlookAIAssistant
                 cmbQuick.SelectedIndex = 0;
                 DialogZeile(sucheTabelle, L("Zeitraum:", "Time Range:"), cmbQuick);
 
-                var vonPanel = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, WrapContents = true, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0) };
+                var zeitraumPanel = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, WrapContents = true, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0) };
                 var dtpVon = new DateTimePicker { Width = 175, Format = DateTimePickerFormat.Short, Value = von, Font = new System.Drawing.Font("Segoe UI", 9F), Margin = new Padding(0, 3, 8, 3) };
                 var dtpBis = new DateTimePicker { Width = 175, Format = DateTimePickerFormat.Short, Value = bis, Font = new System.Drawing.Font("Segoe UI", 9F), Margin = new Padding(0, 3, 0, 3) };
-                vonPanel.Controls.Add(dtpVon); vonPanel.Controls.Add(dtpBis);
-                DialogZeile(sucheTabelle, L("Zeitraum (von/bis):", "Date Range (from/to):"), vonPanel);
+                zeitraumPanel.Controls.Add(dtpVon); zeitraumPanel.Controls.Add(dtpBis);
+                DialogZeile(sucheTabelle, L("Zeitraum (von/bis):", "Date Range (from/to):"), zeitraumPanel);
                 root.Controls.Add(sucheTabelle);
                 // Bei "Diese Woche" / "Dieser Monat" / "Dieses Jahr": Datumsfelder automatisch setzen und sperren
                 cmbQuick.SelectedIndexChanged += (s, ev) => {
@@ -111,17 +111,17 @@ namespace OutlookAIAssistant
                 var hintQ = DialogText(L("z.B. 'Wie viel habe ich bezahlt?', 'Finde Terminüberschneidungen', 'Wann habe ich frei?'", "e.g. 'How much did I pay?', 'Find scheduling conflicts', 'When am I free?'"), false, 520);
                 hintQ.ForeColor = System.Drawing.Color.Gray;
                 root.Controls.Add(hintQ);
-                var txtF = new TextBox { Width = 520, Multiline = true, ScrollBars = ScrollBars.Vertical, Font = new System.Drawing.Font("Segoe UI", 9F), Margin = new Padding(0, 2, 0, 4) };
+                var txtQuestion = new TextBox { Width = 520, Multiline = true, ScrollBars = ScrollBars.Vertical, Font = new System.Drawing.Font("Segoe UI", 9F), Margin = new Padding(0, 2, 0, 4) };
                 // The height is four times the single-line preferred height, enough for about four
                 // lines of text.
-                txtF.Height = txtF.PreferredHeight * 4;  // Platz für ca. 4 Zeilen
-                root.Controls.Add(txtF);
+                txtQuestion.Height = txtQuestion.PreferredHeight * 4;  // Platz für ca. 4 Zeilen
+                root.Controls.Add(txtQuestion);
 
                 // --- Bereich 3: Sonstige Optionen ---
                 var optionenTabelle = DialogTabelle();
                 // The limit of 1 to 500 bounds maxAnzahl. It applies to mails only, and
                 // appointments are not counted against it.
-                var nudMax = new NumericUpDown { Width = 100, Minimum = 1, Maximum = 500, Value = 200, Font = new System.Drawing.Font("Segoe UI", 9F) };
+                var nudMax = new NumericUpDown { Width = 100, Minimum = 1, Maximum = 500, Value = maxAnzahl, Font = new System.Drawing.Font("Segoe UI", 9F) };
                 DialogZeile(optionenTabelle, L("Max. Mails:", "Max. Emails:"), nudMax);
                 optionenTabelle.Margin = new Padding(0, 8, 0, 0);
                 root.Controls.Add(optionenTabelle);
@@ -133,10 +133,10 @@ namespace OutlookAIAssistant
                 var btnCancel = DialogKnopf(L("Abbrechen", "Cancel"));
                 btnCancel.DialogResult = DialogResult.Cancel;
                 root.Controls.Add(DialogKnopfzeile(btnCancel, btnOk));
-                fd.Controls.Add(root);
-                fd.AcceptButton = btnOk; fd.CancelButton = btnCancel;
+                searchDialog.Controls.Add(root);
+                searchDialog.AcceptButton = btnOk; searchDialog.CancelButton = btnCancel;
 
-                if (DialogAnzeigen(fd) != DialogResult.OK) return;
+                if (DialogAnzeigen(searchDialog) != DialogResult.OK) return;
                 selectedFolderIndex = cmbFolder.SelectedIndex;
                 // These German keys drive all later branches. "Beide" runs both the mail and the
                 // calendar section because it differs from both "Mails" and "Kalender".
@@ -148,7 +148,7 @@ namespace OutlookAIAssistant
                 von = dtpVon.Value.Date; bis = dtpBis.Value.Date.AddDays(1).AddSeconds(-1);
                 // An empty question falls back to a generic summary request, so the prompt never
                 // has an empty AUFGABE.
-                frage = string.IsNullOrWhiteSpace(txtF.Text) ? "Fasse den Inhalt zusammen." : txtF.Text.Trim();
+                frage = string.IsNullOrWhiteSpace(txtQuestion.Text) ? "Fasse den Inhalt zusammen." : txtQuestion.Text.Trim();
                 maxAnzahl = (int)nudMax.Value;
                 includeBody = chkBody.Checked;
                 // This check runs after the dialog has closed but before the buttons are disabled,
@@ -274,10 +274,9 @@ namespace OutlookAIAssistant
                     // BeginInvoke only queues the label update. It takes effect at the next
                     // message pump, for example at DoEvents.
                     BeginInvoke((Action)(() => lblStatus.Text = L("⌕ Durchsuche Kalender...", "⌕ Searching calendar...")));
-                    Outlook.NameSpace ns2 = Globals.ThisAddIn.Application.Session;
                     List<Outlook.MAPIFolder> calFolders = new List<Outlook.MAPIFolder>();
-                    try { calFolders.Add(ns2.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar)); } catch { }
-                    try { foreach (Outlook.Store s in ns2.Stores) { try { calFolders.Add(s.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar)); } catch { } } } catch { }
+                    try { calFolders.Add(ns.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar)); } catch { }
+                    try { foreach (Outlook.Store s in ns.Stores) { try { calFolders.Add(s.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar)); } catch { } } } catch { }
                     // A calendar store is only added if its name is not already listed from the
                     // mail search.
                     foreach (Outlook.MAPIFolder folder in calFolders) { try { var cn = folder.Store?.DisplayName ?? ""; if (!usedAccounts.Contains(cn)) usedAccounts.Add(cn); } catch { } }

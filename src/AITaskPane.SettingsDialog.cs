@@ -25,7 +25,7 @@ namespace OutlookAIAssistant
                 // Only the top margin changes. The other sides keep the values the control already
                 // had.
                 Action<Control, int> rand = (c, px) => c.Margin = new Padding(c.Margin.Left, px, c.Margin.Right, c.Margin.Bottom);
-                Func<int, TextBox> feldder = zeilen =>
+                Func<int, TextBox> mehrzeilenFeld = zeilen =>
                 {
                     var t = new TextBox { Width = 560, Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical,
                         Font = new Font("Segoe UI", 8.5f), Margin = new Padding(0, 2, 0, 6) };
@@ -45,7 +45,7 @@ namespace OutlookAIAssistant
                 var konten = new List<string>();
                 // The duplicate check ignores case, because the same mailbox can appear as an
                 // account address and as a store name. Blank IDs are never added.
-                void kk(string id) { if (!string.IsNullOrWhiteSpace(id) && !konten.Exists(k => string.Equals(k, id, StringComparison.OrdinalIgnoreCase))) konten.Add(id); }
+                void kontoMerken(string id) { if (!string.IsNullOrWhiteSpace(id) && !konten.Exists(k => string.Equals(k, id, StringComparison.OrdinalIgnoreCase))) konten.Add(id); }
                 // Each Interop property read has its own try block, so one account that fails
                 // leaves the others in the list. The outer try/catch means a failing Accounts or
                 // Session call leaves an empty list rather than crashing the dialog.
@@ -54,11 +54,11 @@ namespace OutlookAIAssistant
                       // If an account has no SMTP address, its display name is used as the ID
                       // instead.
                       if (string.IsNullOrWhiteSpace(id)) { try { id = konto.DisplayName ?? ""; } catch { } }
-                      kk(id); } } catch { }
+                      kontoMerken(id); } } catch { }
                 // Store display names are added as well, so mailboxes that are not set up as
                 // accounts can also be ticked.
                 try { foreach (Outlook.Store sp in Globals.ThisAddIn.Application.Session.Stores)
-                    { try { kk(sp.DisplayName ?? ""); } catch { } } } catch { }
+                    { try { kontoMerken(sp.DisplayName ?? ""); } catch { } } } catch { }
                 // An item starts ticked when its ID matches a stored footer account, ignoring
                 // case.
                 foreach (string id in konten) lst.Items.Add(id, ThisAddIn.FooterAccounts.Any(a => string.Equals(a, id, StringComparison.OrdinalIgnoreCase)));
@@ -92,11 +92,11 @@ namespace OutlookAIAssistant
 
                 F.Controls.Add(DialogText(L("Text für Antworten, Weiterleitungen und neue Mails MIT eigener Eingabe — {eingabe} wird ersetzt:",
                     "Text for replies, forwards and new emails WITH your own input — {eingabe} is replaced:"), true, 560));
-                var txtReply = feldder(3); F.Controls.Add(txtReply);
+                var txtReply = mehrzeilenFeld(3); F.Controls.Add(txtReply);
                 F.Controls.Add(DialogText(L("Text für Mails OHNE eigene Eingabe:", "Text for emails generated without any input:"), true, 560));
-                var txtNoInput = feldder(3); F.Controls.Add(txtNoInput);
+                var txtNoInput = mehrzeilenFeld(3); F.Controls.Add(txtNoInput);
                 F.Controls.Add(DialogText(L("Text für Termine:", "Text for appointments:"), true, 560));
-                var txtAppt = feldder(3); F.Controls.Add(txtAppt);
+                var txtAppt = mehrzeilenFeld(3); F.Controls.Add(txtAppt);
                 var chkSig = new CheckBox { Text = L("Festen Abschlussgruß anhängen (Termine ausgenommen)",
                     "Append a fixed closing (not for appointments)"), AutoSize = true,
                     Font = new Font("Segoe UI", 9f, FontStyle.Bold), Checked = ThisAddIn.SignatureEnabled,
@@ -104,9 +104,9 @@ namespace OutlookAIAssistant
                 F.Controls.Add(chkSig);
                 F.Controls.Add(DialogText(L("Abschlussgruß (mehrzeilig erlaubt, z. B. „Liebe Grüße“ und Name):",
                     "Closing (multiple lines allowed, e.g. \"Best regards\" and your name):"), false, 560));
-                var txtSig = feldder(3); F.Controls.Add(txtSig);
+                var txtSig = mehrzeilenFeld(3); F.Controls.Add(txtSig);
 
-                Action<string> ladDort = l =>
+                Action<string> ladeTexte = l =>
                 {
                     // Stored texts use "\n" as the line break, and a multiline TextBox needs
                     // Environment.NewLine to show the breaks. When the texts are saved back they
@@ -116,17 +116,17 @@ namespace OutlookAIAssistant
                     txtAppt.Text = texte[l][2].Replace("\n", Environment.NewLine);
                     txtSig.Text = texte[l][3].Replace("\n", Environment.NewLine);
                 };
-                Action<string> sicherDort = l =>
+                Action<string> sichereTexte = l =>
                 {
                     // Trim runs only on texts the user has seen or changed. Texts for the language
                     // that was never opened are saved exactly as they were loaded.
                     texte[l] = new[] { txtReply.Text.Trim(), txtNoInput.Text.Trim(), txtAppt.Text.Trim(), txtSig.Text.Trim() };
                 };
-                ladDort(curLang);
+                ladeTexte(curLang);
                 // The order matters. The visible fields are first saved under the language they
                 // belong to, and only then is the other language loaded. Reversing the steps would
                 // copy one language's texts into the other.
-                cmbLang.SelectedIndexChanged += (s, ev) => { sicherDort(curLang); curLang = cmbLang.SelectedIndex == 1 ? "en" : "de"; ladDort(curLang); };
+                cmbLang.SelectedIndexChanged += (s, ev) => { sichereTexte(curLang); curLang = cmbLang.SelectedIndex == 1 ? "en" : "de"; ladeTexte(curLang); };
 
                 var reset = DialogKnopf(L("Standardtexte", "Default texts"));
                 reset.Click += (s, ev) =>
@@ -180,7 +180,7 @@ namespace OutlookAIAssistant
                     // The language on screen is written into "texte" only at this point. The other
                     // language was already saved when the selector last changed, so both languages
                     // are complete before they are saved.
-                    sicherDort(curLang);
+                    sichereTexte(curLang);
                     if (chkSig.Checked)
                     {
                         // A closing that is only whitespace counts as empty. The warning shows
@@ -267,7 +267,7 @@ namespace OutlookAIAssistant
                     // The width preset takes effect at once on click, even if the dialog is later
                     // cancelled. All buttons are reset to grey first, and then the clicked one is
                     // highlighted.
-                    btnW.Click += (s, ev) => { Globals.ThisAddIn.ApplyTaskPaneWidthPreset(p.Width); foreach (var kw in widthButtons) { kw.BackColor = Color.FromArgb(235, 235, 235); kw.ForeColor = Color.FromArgb(30, 30, 30); } btnW.BackColor = Color.FromArgb(0, 120, 212); btnW.ForeColor = Color.White; };
+                    btnW.Click += (s, ev) => { Globals.ThisAddIn.ApplyTaskPaneWidthPreset(p.Width); foreach (var widthBtn in widthButtons) { widthBtn.BackColor = Color.FromArgb(235, 235, 235); widthBtn.ForeColor = Color.FromArgb(30, 30, 30); } btnW.BackColor = Color.FromArgb(0, 120, 212); btnW.ForeColor = Color.White; };
                     widthButtons.Add(btnW);
                     widthFlow.Controls.Add(btnW);
                 }
@@ -301,10 +301,10 @@ namespace OutlookAIAssistant
                         "Installed version: B233 – update available: " + _availableUpdateBuild), false, 400);
                 lblInstalledVersion.ForeColor = Color.Gray;
                 rand(lblInstalledVersion, 12); panel.Controls.Add(lblInstalledVersion);
-                var linkDowngrade = new LinkLabel { Text = L("Aktuelle Version herunterladen…", "Download the latest version…"), AutoSize = true,
+                var linkDownload = new LinkLabel { Text = L("Aktuelle Version herunterladen…", "Download the latest version…"), AutoSize = true,
                     Font = new Font("Segoe UI", 8.5f), Margin = new Padding(0, 0, 0, 4) };
-                linkDowngrade.LinkClicked += (s, ev) => OpenUpdateDownloadPage();
-                panel.Controls.Add(linkDowngrade);
+                linkDownload.LinkClicked += (s, ev) => OpenUpdateDownloadPage();
+                panel.Controls.Add(linkDownload);
 
                 var ok = DialogKnopf(L("Speichern", "Save"), Color.FromArgb(0, 120, 212)); ok.DialogResult = DialogResult.OK;
                 var no = DialogKnopf(L("Abbrechen", "Cancel")); no.DialogResult = DialogResult.Cancel;

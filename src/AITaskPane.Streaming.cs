@@ -349,7 +349,7 @@ namespace OutlookAIAssistant
                 string translated = rgx.Replace(html, m =>
                 {
                     string orig = System.Net.WebUtility.HtmlDecode(m.Value).Trim();
-                    if (translations.TryGetValue(orig, out string tr2))
+                    if (translations.TryGetValue(orig, out _))
                         return UebersetzungEinsetzen(m, translations);
                     return m.Value;
                 });

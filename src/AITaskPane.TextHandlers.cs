@@ -42,11 +42,11 @@ namespace OutlookAIAssistant
                 return;
             }
 
-            var mail2 = GetCurrentMail();
-            if (mail2 == null) return;
+            var selectedMail = GetCurrentMail();
+            if (selectedMail == null) return;
 
             // Taken from the source mail before ResetMode runs.
-            _currentActionAccount = GetAccountForMail(mail2);
+            _currentActionAccount = GetAccountForMail(selectedMail);
             ResetMode();
             lblStatus.Text = L("✂ Kürze Mail...", "✂ Shortening email...");
             _currentFeature = "Mail kürzen";
@@ -56,17 +56,17 @@ namespace OutlookAIAssistant
             {
                 // HTML is preferred and reduced to plain text; Body is the fallback when HTMLBody
                 // is empty or throws.
-                string html = mail2.HTMLBody ?? "";
-                mailBody = string.IsNullOrEmpty(html) ? (mail2.Body ?? "") : HtmlToPlainText(html);
+                string html = selectedMail.HTMLBody ?? "";
+                mailBody = string.IsNullOrEmpty(html) ? (selectedMail.Body ?? "") : HtmlToPlainText(html);
             }
-            catch { mailBody = mail2.Body ?? ""; }
+            catch { mailBody = selectedMail.Body ?? ""; }
 
             // LangInstruction sees subject and body so the reply language can follow the email.
-            await CallClaudeStreaming(LangInstruction(mail2.Subject, mailBody) + "\n\nKürze die folgende E-Mail auf das Wesentliche.\nFloskeln entfernen, Anrede und Grußformel behalten, kein Markdown.\n\nMail von " + mail2.SenderName + ":\n" + mailBody);
+            await CallClaudeStreaming(LangInstruction(selectedMail.Subject, mailBody) + "\n\nKürze die folgende E-Mail auf das Wesentliche.\nFloskeln entfernen, Anrede und Grußformel behalten, kein Markdown.\n\nMail von " + selectedMail.SenderName + ":\n" + mailBody);
             try
             {
                 MailItem mail = (MailItem)Globals.ThisAddIn.Application.CreateItem(OlItemType.olMailItem);
-                mail.Subject = L("Gekürzt", "Shortened") + ": " + mail2.Subject;
+                mail.Subject = L("Gekürzt", "Shortened") + ": " + selectedMail.Subject;
                 mail.Display();
                 await Task.Delay(300);
                 InsertTextViaWordEditor(mail, txtResult.Text);
@@ -74,7 +74,7 @@ namespace OutlookAIAssistant
             }
             catch { }
 
-            mail2 = null;
+            selectedMail = null;
         }
 
         private async void btnSummarize_Click(object sender, EventArgs e)

@@ -340,7 +340,7 @@ namespace OutlookAIAssistant
             if (aktiveKeywords.Count == 0) aktiveKeywords = DefaultInvoiceKeywords.ToList();
 
             // Schreibweise z. B. "'invoice'/'rechnung'/'gutschrift'"
-            var keywordsSzenario = string.Join("'/'", aktiveKeywords);
+            var keywordsAnzeige = string.Join("'/'", aktiveKeywords);
 
             int found = 0, duplicates = 0, saved = 0, dateFiltered = 0, folderErrors = 0;
 
@@ -477,14 +477,14 @@ namespace OutlookAIAssistant
 
                 txtResult.Text = L(
                     $"Rechnungssuche abgeschlossen (Zeitraum: {zeitraumLabel}):\n\n" +
-                    $"Mails mit '{keywordsSzenario}' im Betreff im Zeitraum: {found}\n" +
+                    $"Mails mit '{keywordsAnzeige}' im Betreff im Zeitraum: {found}\n" +
                     $"PDFs gespeichert: {saved}\n" +
                     $"Duplikate übersprungen: {duplicates}\n" +
                     $"Außerhalb Zeitraum übersprungen: {dateFiltered}{skipInfo}\n\n" +
                     $"Zielordner: {exportPath}\n" +
                     $"(Unterordner pro Monat: JJJJ-MM)",
                     $"Invoice search completed (time range: {zeitraumLabel}):\n\n" +
-                    $"Emails with '{keywordsSzenario}' in the subject within the time range: {found}\n" +
+                    $"Emails with '{keywordsAnzeige}' in the subject within the time range: {found}\n" +
                     $"PDFs saved: {saved}\n" +
                     $"Duplicates skipped: {duplicates}\n" +
                     $"Outside time range skipped: {dateFiltered}{skipInfo}\n\n" +
