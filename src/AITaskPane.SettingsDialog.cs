@@ -21,7 +21,7 @@ namespace OutlookAIAssistant
         {
             using (Form dlg = DialogFenster(L("Abschlussgruß und Hinweis auf den KI-Assistenten", "Closing and note about the AI Assistant")))
             {
-                var F = DialogStapel();
+                var stapel = DialogStapel();
                 // Only the top margin changes. The other sides keep the values the control already
                 // had.
                 Action<Control, int> rand = (c, px) => c.Margin = new Padding(c.Margin.Left, px, c.Margin.Right, c.Margin.Bottom);
@@ -34,12 +34,12 @@ namespace OutlookAIAssistant
                     t.Height = t.PreferredHeight * zeilen;
                     return t;
                 };
-                F.Controls.Add(DialogText(L("Der Hinweis wird an Antworten, Weiterleitungen, neue Mails und Termine angehängt – aber nur für die hier angehakten Konten. Zusammenfassungen, Kürzungen und andere Arbeitsergebnisse für Sie selbst bleiben unberührt.",
+                stapel.Controls.Add(DialogText(L("Der Hinweis wird an Antworten, Weiterleitungen, neue Mails und Termine angehängt – aber nur für die hier angehakten Konten. Zusammenfassungen, Kürzungen und andere Arbeitsergebnisse für Sie selbst bleiben unberührt.",
                     "The note is appended to replies, forwards, new emails and appointments – but only for the accounts ticked here. Summaries, shortened texts and other results meant for you are left untouched."), false, 560));
 
                 var lblKonten = DialogText(L("Konten:", "Accounts:"), true, 0);
                 rand(lblKonten, 10);
-                F.Controls.Add(lblKonten);
+                stapel.Controls.Add(lblKonten);
                 var lst = new CheckedListBox { Width = 560, Font = new Font("Segoe UI", 9f), CheckOnClick = true,
                     IntegralHeight = false, Margin = new Padding(0, 2, 0, 4) };
                 var konten = new List<string>();
@@ -69,7 +69,7 @@ namespace OutlookAIAssistant
                 // example, 8 accounts give 5 rows and scroll, and 1 account gives 3 rows. The
                 // extra 6 pixels leave room for the border.
                 lst.Height = lst.ItemHeight * Math.Min(5, Math.Max(3, lst.Items.Count)) + 6;
-                F.Controls.Add(lst);
+                stapel.Controls.Add(lst);
 
                 var texte = new Dictionary<string, string[]> {
                     ["de"] = new[] { ThisAddIn.FooterTextReply, ThisAddIn.FooterTextReplyNoInput, ThisAddIn.FooterTextAppointment, ThisAddIn.SignatureTextDe },
@@ -88,23 +88,23 @@ namespace OutlookAIAssistant
                 var lblHinw = DialogText(L("Wird automatisch nach der Mail gewählt.", "Chosen automatically per email."), false, 0);
                 lblHinw.ForeColor = Color.FromArgb(110, 110, 110);
                 kopf.Controls.Add(lblHinw);
-                F.Controls.Add(kopf);
+                stapel.Controls.Add(kopf);
 
-                F.Controls.Add(DialogText(L("Text für Antworten, Weiterleitungen und neue Mails MIT eigener Eingabe — {eingabe} wird ersetzt:",
+                stapel.Controls.Add(DialogText(L("Text für Antworten, Weiterleitungen und neue Mails MIT eigener Eingabe — {eingabe} wird ersetzt:",
                     "Text for replies, forwards and new emails WITH your own input — {eingabe} is replaced:"), true, 560));
-                var txtReply = mehrzeilenFeld(3); F.Controls.Add(txtReply);
-                F.Controls.Add(DialogText(L("Text für Mails OHNE eigene Eingabe:", "Text for emails generated without any input:"), true, 560));
-                var txtNoInput = mehrzeilenFeld(3); F.Controls.Add(txtNoInput);
-                F.Controls.Add(DialogText(L("Text für Termine:", "Text for appointments:"), true, 560));
-                var txtAppt = mehrzeilenFeld(3); F.Controls.Add(txtAppt);
+                var txtReply = mehrzeilenFeld(3); stapel.Controls.Add(txtReply);
+                stapel.Controls.Add(DialogText(L("Text für Mails OHNE eigene Eingabe:", "Text for emails generated without any input:"), true, 560));
+                var txtNoInput = mehrzeilenFeld(3); stapel.Controls.Add(txtNoInput);
+                stapel.Controls.Add(DialogText(L("Text für Termine:", "Text for appointments:"), true, 560));
+                var txtAppt = mehrzeilenFeld(3); stapel.Controls.Add(txtAppt);
                 var chkSig = new CheckBox { Text = L("Festen Abschlussgruß anhängen (Termine ausgenommen)",
                     "Append a fixed closing (not for appointments)"), AutoSize = true,
                     Font = new Font("Segoe UI", 9f, FontStyle.Bold), Checked = ThisAddIn.SignatureEnabled,
                     Margin = new Padding(0, 10, 0, 2) };
-                F.Controls.Add(chkSig);
-                F.Controls.Add(DialogText(L("Abschlussgruß (mehrzeilig erlaubt, z. B. „Liebe Grüße“ und Name):",
+                stapel.Controls.Add(chkSig);
+                stapel.Controls.Add(DialogText(L("Abschlussgruß (mehrzeilig erlaubt, z. B. „Liebe Grüße“ und Name):",
                     "Closing (multiple lines allowed, e.g. \"Best regards\" and your name):"), false, 560));
-                var txtSig = mehrzeilenFeld(3); F.Controls.Add(txtSig);
+                var txtSig = mehrzeilenFeld(3); stapel.Controls.Add(txtSig);
 
                 Action<string> ladeTexte = l =>
                 {
@@ -158,8 +158,8 @@ namespace OutlookAIAssistant
                 ok.DialogResult = DialogResult.OK;
                 var no = DialogKnopf(L("Abbrechen", "Cancel"));
                 no.DialogResult = DialogResult.Cancel;
-                F.Controls.Add(DialogKnopfzeile(no, ok, reset));
-                dlg.Controls.Add(F);
+                stapel.Controls.Add(DialogKnopfzeile(no, ok, reset));
+                dlg.Controls.Add(stapel);
                 dlg.AcceptButton = ok;
                 dlg.CancelButton = no;
                 if (DialogAnzeigen(dlg) == DialogResult.OK)
@@ -186,15 +186,15 @@ namespace OutlookAIAssistant
                         // A closing that is only whitespace counts as empty. The warning shows
                         // only when exactly one language has a closing. When both are empty or
                         // both are filled, nothing is shown.
-                        bool dtLeer = string.IsNullOrWhiteSpace(texte["de"][3]);
+                        bool deutschLeer = string.IsNullOrWhiteSpace(texte["de"][3]);
                         bool enLeer = string.IsNullOrWhiteSpace(texte["en"][3]);
                         // This is only a warning. The settings are still saved, including the
                         // one-sided closing.
-                        if (dtLeer != enLeer) MeldungVorn(
-                            L("Der Abschlussgruß ist nur für " + (dtLeer ? "englische" : "deutsche") + " Mails hinterlegt. Bei "
-                              + (dtLeer ? "deutschen" : "englischen") + " Mails wird deshalb keiner angehängt.\n\nZum Ergänzen oben im Auswahlfeld die Sprache wechseln.",
-                                "The closing is only defined for " + (dtLeer ? "English" : "German") + " emails. No closing will be added to "
-                              + (dtLeer ? "German" : "English") + " emails.\n\nSwitch the language selector above to fill in the other one."),
+                        if (deutschLeer != enLeer) MeldungVorn(
+                            L("Der Abschlussgruß ist nur für " + (deutschLeer ? "englische" : "deutsche") + " Mails hinterlegt. Bei "
+                              + (deutschLeer ? "deutschen" : "englischen") + " Mails wird deshalb keiner angehängt.\n\nZum Ergänzen oben im Auswahlfeld die Sprache wechseln.",
+                                "The closing is only defined for " + (deutschLeer ? "English" : "German") + " emails. No closing will be added to "
+                              + (deutschLeer ? "German" : "English") + " emails.\n\nSwitch the language selector above to fill in the other one."),
                             L("Abschlussgruß unvollständig", "Closing incomplete"));
                     }
                     Globals.ThisAddIn.SaveFooterSettings(alle, texte["de"][0], texte["de"][1], texte["de"][2],
@@ -296,9 +296,9 @@ namespace OutlookAIAssistant
                 panel.Controls.Add(btnArchiveCreds);
 
                 var lblInstalledVersion = DialogText(string.IsNullOrEmpty(_availableUpdateBuild)
-                    ? L("Installierte Version: B233", "Installed version: B233")
-                    : L("Installierte Version: B233 – neu verfügbar: " + _availableUpdateBuild,
-                        "Installed version: B233 – update available: " + _availableUpdateBuild), false, 400);
+                    ? L("Installierte Version: " + BuildVersion, "Installed version: " + BuildVersion)
+                    : L("Installierte Version: " + BuildVersion + " – neu verfügbar: " + _availableUpdateBuild,
+                        "Installed version: " + BuildVersion + " – update available: " + _availableUpdateBuild), false, 400);
                 lblInstalledVersion.ForeColor = Color.Gray;
                 rand(lblInstalledVersion, 12); panel.Controls.Add(lblInstalledVersion);
                 var linkDownload = new LinkLabel { Text = L("Aktuelle Version herunterladen…", "Download the latest version…"), AutoSize = true,
