@@ -565,7 +565,7 @@ Thread:
         // Extrahiert ein aussagekräftiges Rechnungsdatum aus dem Text eines Rechnungs-PDFs.
         // Datum mit Label-Nähe (z. B. "Rechnungsdatum") wird bevorzugt, ansonsten das erste
         // plausible Datum. Gibt null zurück, wenn kein Datum erkennbar ist.
-        private Nullable<DateTime> TryExtractInvoiceDateFromPdf(string pdfPath)
+        private DateTime? TryExtractInvoiceDateFromPdf(string pdfPath)
         {
             try
             {
@@ -702,7 +702,7 @@ Thread:
                 try 
                 {
                     att.SaveAsFile(tmpPath);
-                    Nullable<DateTime> extrahiertesDatum = TryExtractInvoiceDateFromPdf(tmpPath);
+                    DateTime? extrahiertesDatum = TryExtractInvoiceDateFromPdf(tmpPath);
                     // Falls back to the received time, then to the current time, so every saved
                     // file always gets a date prefix.
                     DateTime datum = extrahiertesDatum ?? (mail.ReceivedTime != DateTime.MinValue ? mail.ReceivedTime : DateTime.Now);

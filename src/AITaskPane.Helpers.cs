@@ -666,8 +666,8 @@ namespace OutlookAIAssistant
         {
             foreach (var entry in ButtonCatalog)
             {
-                if (entry.Item1 == id)
-                    return L(entry.Item2, entry.Item3);
+                if (entry.Id == id)
+                    return L(entry.Name, entry.NameEn);
             }
             // Unknown ids are shown as they are rather than failing.
             return id;

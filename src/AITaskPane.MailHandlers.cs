@@ -23,8 +23,8 @@ namespace OutlookAIAssistant
             var mail = GetCurrentMail();
             if (mail == null) return;
             var namePrompt = ShowNamePromptDialog();
-            string recipientName = namePrompt.Item1;
-            string keywords = namePrompt.Item2;
+            string recipientName = namePrompt.name;
+            string keywords = namePrompt.hinweis;
             // An empty or whitespace name cancels the action before any state is reset or the API
             // is called.
             if (string.IsNullOrWhiteSpace(recipientName)) return;

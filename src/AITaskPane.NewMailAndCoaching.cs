@@ -171,7 +171,7 @@ namespace OutlookAIAssistant
         /// failure, timeout included, is turned into an error string, so callers never see an
         /// exception from here.
         /// </summary>
-        private async Task<System.ValueTuple<JObject, string>> CallArchiveApi(string endpunkt, JObject koerper, Action<int> fortschritt = null)
+        private async Task<(JObject, string)> CallArchiveApi(string endpunkt, JObject koerper, Action<int> fortschritt = null)
         {
             // Credentials are written into the caller's JObject, so the passed object is modified
             // and keeps them after the call.
@@ -237,21 +237,21 @@ namespace OutlookAIAssistant
                         // to obtain new ones.
                         if (httpResp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                             ForgetArchiveCredentials();
-                        return new System.ValueTuple<JObject, string>(null, detail);
+                        return (null, detail);
                     }
                     // A successful response with a non-JSON body throws here and ends up in the
                     // generic catch as its exception message.
-                    return new System.ValueTuple<JObject, string>(JObject.Parse(respString), null);
+                    return (JObject.Parse(respString), null);
                 }
             }
             catch (OperationCanceledException)
             {
-                return new System.ValueTuple<JObject, string>(null, L("Zeitüberschreitung – der Server hat nicht geantwortet.",
+                return (null, L("Zeitüberschreitung – der Server hat nicht geantwortet.",
                                                                        "Timeout – the server did not respond."));
             }
             catch (Exception ex)
             {
-                return new System.ValueTuple<JObject, string>(null, ex.Message);
+                return (null, ex.Message);
             }
         }
 

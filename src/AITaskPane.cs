@@ -31,10 +31,10 @@ namespace OutlookAIAssistant
         private bool _newMailMode = false;
         private string _newMailSubject = "";
         private string _currentFeature = "Sonstige";
-        // B167: pro Aufruf ermitteltes Konto: bei Antwort-Aktionen das des
+        // Pro Aufruf ermitteltes Konto: bei Antwort-Aktionen das des
         // ausgewählten Mails, bei Neu-Mail-Aktionen das aktuelle Outlook-Konto.
         private string _currentActionAccount = "";
-        // B188: Original-Eingabe (Stichworte etc.) der aktuellen Aktion;
+        // Original-Eingabe (Stichworte etc.) der aktuellen Aktion;
         // wird nur in die Fußzeile eingesetzt (WithFooter).
         private string _lastUserInput = "";
         // Textteile, die im erzeugten Mailtext fett markiert werden:
@@ -141,7 +141,7 @@ namespace OutlookAIAssistant
             };
         }
 
-        // B164: Antwort von api.anthropic.com/v1/messages: Textblöcke des Arrays
+        // Antwort von api.anthropic.com/v1/messages: Textblöcke des Arrays
         // content[] zusammenfügen (nur Blöcke mit type text).
         private static string ExtractClaudeText(JObject parsed)
         {
@@ -220,7 +220,7 @@ namespace OutlookAIAssistant
                     }
                     // If no account owns the store, the store's display name is returned, which
                     // may not be an email address.
-                    return (string)(store.DisplayName ?? GetCurrentAccount());
+                    return store.DisplayName ?? GetCurrentAccount();
                 }
             }
             catch { }
