@@ -227,7 +227,7 @@ namespace OutlookAIAssistant
                 // The archive is asked to sort only when all three hold: the column is date or
                 // size, which the archive can sort itself; not every hit is loaded; and the order
                 // is descending. In every other case the rows are sorted locally.
-                if (serverSortierbar & nurTeilGeladen && vergleich.Absteigend)
+                if (serverSortierbar && nurTeilGeladen && vergleich.Absteigend)
                 {
                     // den ganzen Bestand sortiert vom Archiv holen
                     cmbSort.SelectedIndex = ev.Column == 0 ? 1 : 2;
