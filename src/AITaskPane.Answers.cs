@@ -225,7 +225,7 @@ namespace OutlookAIAssistant
                 // rule 3, for example [15] is the fifteenth full text.
                 promptText.AppendLine("[" + nr++ + "] " + (n["date"]?.ToString() ?? "").Replace("T", " ") + " | Von: " + n["from"] + " | An: " + n["to"]);
                 promptText.AppendLine("Betreff: " + n["subject"]);
-                if (n["attachments"] is JArray ax && ax.Count > 0) promptText.AppendLine("Anhänge: " + string.Join(", ", ax.Select(a => a.ToString())));
+                if (n["attachments"] is JArray anhangsNamen && anhangsNamen.Count > 0) promptText.AppendLine("Anhänge: " + string.Join(", ", anhangsNamen.Select(a => a.ToString())));
                 promptText.AppendLine(n["text"]?.ToString() ?? "");
                 if (n["gekuerzt"] != null && n["gekuerzt"].Value<bool>()) promptText.AppendLine("[… gekürzt]");
             }

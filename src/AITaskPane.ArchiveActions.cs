@@ -177,8 +177,8 @@ namespace OutlookAIAssistant
                                 // entry_id takes precedence; eid is only tried when entry_id is
                                 // missing, unparsable or not positive.
                                 int eid = 0;
-                                JToken et = fund["entry_id"];
-                                if (et != null) int.TryParse(et.ToString(), out eid);
+                                JToken eintragsFeld = fund["entry_id"];
+                                if (eintragsFeld != null) int.TryParse(eintragsFeld.ToString(), out eid);
                                 if (eid <= 0) int.TryParse(fund["eid"]?.ToString(), out eid);
 
                                 if (eid > 0)

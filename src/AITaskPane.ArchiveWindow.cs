@@ -445,7 +445,7 @@ namespace OutlookAIAssistant {
             suche.liste.SelectedIndexChanged += suche.VorschauAngefordert;
             suche.cmbVorschau.SelectedIndexChanged += suche.VorschauPositionGeaendert;
             suche.btnMore.Click += suche.WeitereGeklickt;
-            suche.cmbAnzahl.SelectedIndexChanged += suche.FundeAnzeigenGeklickt;
+            suche.cmbAnzahl.SelectedIndexChanged += suche.AnzahlAuswahlGeaendert;
             suche.btnCopy.Click += suche.VorschauKopieren;
             suche.archivAktion = suche.ArchivAktionAsync;
             suche.fragen = () => suche.FrageStellenAsync(suche.StatusSetzen);

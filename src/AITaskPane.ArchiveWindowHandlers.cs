@@ -68,7 +68,7 @@ namespace OutlookAIAssistant
             /// <summary>
             /// This only searches again when there are already hits in the list.
             /// </summary>
-            internal async void FundeAnzeigenGeklickt(object s, EventArgs ev) { if (liste.Items.Count > 0) await pane.SicherAusfuehren("Funde anzeigen", () => suchen(false)); }
+            internal async void AnzahlAuswahlGeaendert(object s, EventArgs ev) { if (liste.Items.Count > 0) await pane.SicherAusfuehren("Funde anzeigen", () => suchen(false)); }
             internal void VorschauKopieren(object s, EventArgs ev)
             {
                 // An empty preview leaves the clipboard as it is, and clipboard errors are

@@ -114,7 +114,7 @@ namespace OutlookAIAssistant
             }
         }
 
-        private Func<Task> AntwortOhneStichworte(Outlook.MailItem mail, IWin32Window besitzer, string absenderName,
+        private Func<Task> AntwortMitKI(Outlook.MailItem mail, IWin32Window besitzer, string absenderName,
             Func<Outlook.MailItem> antwortErzeugen, string betreffText, string koerperText)
         {
             return () => AntwortSchreibenAsync(mail, besitzer, absenderName, antwortErzeugen, betreffText, koerperText, false);

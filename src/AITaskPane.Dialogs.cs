@@ -759,7 +759,7 @@ Thread:
         /// <summary>
         /// Übersetzt den HTML-Körper einer Mail und öffnet das Ergebnis als Kopie.
         /// </summary>
-        private async Task TranslateHtmlInPlaceAsync(MailItem mail, string zielsprache)
+        private async Task TranslateHtmlIntoCopyAsync(MailItem mail, string zielsprache)
         {
             lblStatus.Text = string.Format(L("HTML-Mail nach {0} übersetzen...", "Translating HTML email to {0}..."), zielsprache);
             txtResult.Text = "";

@@ -614,7 +614,7 @@ namespace OutlookAIAssistant
             catch { }
         }
 
-        private void InsertPriorityViaWordEditor(MailItem mail, string level, string fullText)
+        private void InsertPriorityIntoHtmlBody(MailItem mail, string level, string fullText)
         {
             try
             {

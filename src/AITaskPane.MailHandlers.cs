@@ -146,7 +146,7 @@ namespace OutlookAIAssistant
                 // The short delay gives the freshly displayed inspector time to create its Word
                 // editor before text is inserted into it.
                 await Task.Delay(600);
-                InsertPriorityViaWordEditor(newItem, applied, txtResult.Text);
+                InsertPriorityIntoHtmlBody(newItem, applied, txtResult.Text);
             }
             catch { }
         }

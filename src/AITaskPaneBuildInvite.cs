@@ -39,9 +39,9 @@ namespace OutlookAIAssistant
     public partial class AITaskPane : UserControl
     {
         // Build-Angabe hinter Fehlermeldungen, für Rückfragen beim Support.
-        private static readonly string _codeHint = " (" + BuildVersion + ")";
+        private static readonly string _buildHint = " (" + BuildVersion + ")";
 
-        private void ShowResult(string text)
+        private void ShowErrorResult(string text)
         {
             txtResult.Text = text;
             lblStatus.Text = L("Fehler.", "Error.");
@@ -112,7 +112,7 @@ namespace OutlookAIAssistant
                 var respBody = await resp.Content.ReadAsStringAsync();
                 // The HTTP work resumes on the UI thread, so Invoke is used here to be consistent
                 // with the other result paths.
-                if (!resp.IsSuccessStatusCode) { Invoke(new Action(() => ShowResult(BuildApiErrorMessage(resp, respBody)))); return; }
+                if (!resp.IsSuccessStatusCode) { Invoke(new Action(() => ShowErrorResult(BuildApiErrorMessage(resp, respBody)))); return; }
                 var responseObj = JObject.Parse(respBody);
                 var text = ExtractClaudeText(responseObj);
                 // An empty reply becomes "{}", which parses, so an empty appointment is shown
@@ -129,7 +129,7 @@ namespace OutlookAIAssistant
                 // Usage nach dem Invoke aktualisieren
                 RefreshUsageDisplayAsync();
             }
-            catch (Exception ex) { Invoke(new Action(() => ShowResult(L("Fehler: ", "Error: ") + ex.Message + _codeHint))); }
+            catch (Exception ex) { Invoke(new Action(() => ShowErrorResult(L("Fehler: ", "Error: ") + ex.Message + _buildHint))); }
             finally { Invoke(new Action(() => RestoreNormalView(mail))); }
         }
 
@@ -279,8 +279,8 @@ namespace OutlookAIAssistant
                         // Days since the most recent Monday, with Monday as week start. DayOfWeek
                         // has Sunday=0, so on a Sunday (0 - 1 + 7) % 7 = 6 steps back, and on a
                         // Wednesday (3 - 1 + 7) % 7 = 2.
-                        int daysToMon = ((int)today.DayOfWeek - (int)DayOfWeek.Monday + 7) % 7;
-                        datumVon = today.AddDays(-daysToMon);
+                        int daysSinceMonday = ((int)today.DayOfWeek - (int)DayOfWeek.Monday + 7) % 7;
+                        datumVon = today.AddDays(-daysSinceMonday);
                         // The range ends one second before the next Monday, so with the inclusive
                         // comparison below the whole Sunday is covered.
                         datumBis = datumVon.AddDays(7).AddSeconds(-1);
@@ -342,7 +342,7 @@ namespace OutlookAIAssistant
             // Schreibweise z. B. "'invoice'/'rechnung'/'gutschrift'"
             var keywordsAnzeige = string.Join("'/'", aktiveKeywords);
 
-            int found = 0, duplicates = 0, saved = 0, dateFiltered = 0, folderErrors = 0;
+            int found = 0, duplicates = 0, saved = 0, dateFiltered = 0, skippedByError = 0;
 
             try
             {
@@ -355,7 +355,7 @@ namespace OutlookAIAssistant
                         items = folder.Items;
                         total = items.Count;
                     }
-                    catch { folderErrors++; continue; }
+                    catch { skippedByError++; continue; }
 
                     // Outlook collections are 1-based, so indices run 1..total inclusive. total is
                     // read once before the loop, so items added or removed during the scan are not
@@ -374,11 +374,11 @@ namespace OutlookAIAssistant
 
                         Microsoft.Office.Interop.Outlook.MailItem mail = null;
                         try { mail = items[i] as Microsoft.Office.Interop.Outlook.MailItem; }
-                        catch { folderErrors++; continue; }
+                        catch { skippedByError++; continue; }
                         if (mail == null) continue;
 
                         string subject = "";
-                        try { subject = mail.Subject ?? ""; } catch { folderErrors++; continue; }
+                        try { subject = mail.Subject ?? ""; } catch { skippedByError++; continue; }
 
                         // Case-insensitive substring match, so the keyword "rechnung" also matches
                         // "Rechnungskorrektur".
@@ -452,7 +452,7 @@ namespace OutlookAIAssistant
                                 savedFiles.Add(filePath.Substring(exportPath.Length).TrimStart('\\', '/'));
                             }
                         }
-                        catch { folderErrors++; }
+                        catch { skippedByError++; }
                     }
                 }
 
@@ -472,8 +472,8 @@ namespace OutlookAIAssistant
 
                 string zeitraumLabel = ZeitraumBezeichnung(selectedZeitraum);
 
-                string skipInfo = folderErrors == 0 ? "" :
-                    L($"\nWegen Fehler übersprungen: {folderErrors}", $"\nSkipped due to errors: {folderErrors}");
+                string skipInfo = skippedByError == 0 ? "" :
+                    L($"\nWegen Fehler übersprungen: {skippedByError}", $"\nSkipped due to errors: {skippedByError}");
 
                 txtResult.Text = L(
                     $"Rechnungssuche abgeschlossen (Zeitraum: {zeitraumLabel}):\n\n" +
@@ -508,7 +508,7 @@ namespace OutlookAIAssistant
                     summaryText.AppendLine($"{L("Gefundene Mails", "Emails found")}: {found}");
                     summaryText.AppendLine($"{L("Gespeicherte PDFs", "PDFs saved")}: {saved}");
                     summaryText.AppendLine($"{L("Duplikate übersprungen", "Duplicates skipped")}: {duplicates}");
-                    if (folderErrors > 0) summaryText.AppendLine($"{L("Wegen Fehler übersprungen", "Skipped due to errors")}: {folderErrors}");
+                    if (skippedByError > 0) summaryText.AppendLine($"{L("Wegen Fehler übersprungen", "Skipped due to errors")}: {skippedByError}");
                     if (savedFiles.Count > 0)
                     {
                         summaryText.AppendLine();
